@@ -1,0 +1,109 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace TelraVo
+{
+    public class Json
+    {
+        /// <summary>
+        /// Uses the static type T, not the runtime type, so the properties come from the declared
+        /// type.
+        /// </summary>
+        public static string ToJsonObject<T>(T @object)
+        {
+            if (!typeof(T).GetProperties().Any())
+            {
+                return "{\"object\":\"" + @object + "\"}";
+            }
+
+            return ToJsonObjectCore(@object);
+        }
+
+        private static string ToJsonObjectCore<T>(T boardObject)
+        {
+            var properties = typeof(T).GetProperties();
+            if (!properties.Any())
+            {
+                return $"\"{boardObject}\"";
+            }
+
+            // The output has no surrounding braces. Nested objects become bare "name":value lists,
+            // and callers wrap the text themselves if needed.
+            var stringBuilder = new StringBuilder();
+            for (var i = 0; i < properties.Length; i++)
+            {
+                var propertyInfo = properties[i];
+                if (stringBuilder.Length > 0)
+                {
+                    stringBuilder.Append(',');
+                }
+
+                stringBuilder.AppendFormat("\"{0}\":{1}", propertyInfo.Name, ToJsonValue(propertyInfo.GetValue(boardObject, null)));
+            }
+
+            return stringBuilder.ToString();
+        }
+
+        private static string ToJsonValue(object value)
+        {
+            if (value == null)
+            {
+                return "null";
+            }
+
+            if ((value is not string) && value.GetType() != typeof(object))
+            {
+                if (value is bool)
+                {
+                    return value.ToString().ToLower();
+                }
+
+                return IsBuiltinType(value) ? value.ToString() : NonBuiltinTypeToJsonValue(value);
+            }
+            else
+            {
+                // Strings are quoted without escaping, so quotes or backslashes in the value
+                // produce invalid JSON.
+                var text = "\"";
+                return text + value + text;
+            }
+        }
+
+        private static bool IsBuiltinType(object value)
+        {
+            if (value == null)
+            {
+                throw new ArgumentNullException(nameof(value));
+            }
+
+            return (value is string) || (value is bool) || (value is byte) || (value is sbyte) || (value is char) ||
+                   (value is decimal) || (value is double) || (value is float) || (value is int) || (value is uint) ||
+                   (value is long) || value is ulong || value is short || value is ushort || value.GetType() == typeof(object);
+        }
+
+        /// <summary>
+        /// Collections are written in full. Other enumerables are capped at 10 items to bound the
+        /// output of lazy or endless sequences.
+        /// </summary>
+        private static string NonBuiltinTypeToJsonValue(object value)
+        {
+            IEnumerable<object> enumerable = null;
+            if (value is ICollection collection)
+            {
+                enumerable = collection.Cast<object>();
+            }
+            else if (value is IEnumerable enumerable2)
+            {
+                enumerable = enumerable2.Cast<object>().Take(10);
+            }
+
+            // ToJsonObjectCore is called with T as object, which has no properties, so other
+            // objects come out as their quoted ToString text.
+            return enumerable == null ? ToJsonObjectCore(value) :
+                $"[{string.Join(",", enumerable.Select(ToJsonValue))}]";
+        }
+    }
+}

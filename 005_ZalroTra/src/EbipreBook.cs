@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Runtime.ExceptionServices;
+using System.Text;
+using BookFramework;
+
+namespace ZalroTra
+{
+	public class EbipreBook : IBookInfo, IDisposable
+	{
+		private static object holder = null;
+
+		private unsafe CEbookBookJallelixPre* book_ptr_pre;
+
+		private unsafe CEbookBookJallelixPre.BOOK_INFO_PRE* book_info_pre_ptr;
+
+		private string _id;
+
+		private string _comment;
+
+		private ushort _count;
+
+		private string _container_vertion;
+
+		private string _formatExtention;
+
+		private string _bookCd;
+
+		private List<EbipreFont> _fontDataList;
+
+		/// <summary>
+		/// Runs once, before the type is first used; the result is kept in a static field for the
+		/// life of the process.
+		/// </summary>
+		static unsafe EbipreBook()
+		{
+			holder = ae.Initialize();
+		}
+
+		private unsafe string toEncoding(string str)
+		{
+			byte[] bytes = Encoding.Unicode.GetBytes(str);
+			return Encoding.GetEncoding(65001).GetString(bytes);
+		}
+
+		private unsafe void ReleaseBook()
+		{
+			// Detach runs first, while book_ptr_pre still points at the native book.
+			DetachPre();
+			CEbookBookJallelixPre* ptr = book_ptr_pre;
+			if (ptr != null)
+			{
+				Module1.wk(ptr);
+				Module1.delete(ptr, 1120u);
+			}
+			// Nulling both pointers means a repeated release skips the detach call and the book
+			// block.
+			book_ptr_pre = null;
+			Module1.delete(book_info_pre_ptr, 5396u);
+			book_info_pre_ptr = null;
+		}
+
+		private void FinalizeBook()
+		{
+			ReleaseBook();
+		}
+
+		public unsafe void DetachPre()
+		{
+			if (book_ptr_pre != null)
+			{
+				Debug.WriteLine("DetachPre***********************************************************");
+				Module1.wl(book_ptr_pre);
+			}
+		}
+
+		public virtual string BookCD
+		{
+			get
+			{
+				return _bookCd;
+			}
+			set
+			{
+				_bookCd = value;
+			}
+		}
+
+		public virtual string ID => _id;
+
+		public virtual string Comment => _comment;
+
+		public virtual ushort PageCount
+		{
+			get
+			{
+				return _count;
+			}
+			set
+			{
+				_count = value;
+			}
+		}
+
+		/// <summary>
+		/// Members this format does not support throw InvalidOperationException, so callers must
+		/// not read them.
+		/// </summary>
+		public virtual string FilePath => throw new InvalidOperationException();
+
+		public virtual UnmanagedMemoryStream Thumbnail => throw new InvalidOperationException();
+
+		public virtual UnmanagedMemoryStream Spine => throw new InvalidOperationException();
+
+		public virtual IEnumerable<IChapter> Chapters => throw new InvalidOperationException();
+
+		public virtual RentalState RentalStatus => RentalState.RentalStatusNotRental;
+
+		public virtual DateTime RentalFinishDate => default(DateTime);
+
+		public virtual bool HasTranslateBalloon
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				throw new InvalidOperationException();
+			}
+		}
+
+		public virtual bool Available
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				throw new InvalidOperationException();
+			}
+		}
+
+		public virtual bool HasKey
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				throw new InvalidOperationException();
+			}
+		}
+
+		/// <summary>
+		/// Valid only before release, since ReleaseBook nulls this pointer.
+		/// </summary>
+		public virtual unsafe string TitleId => book_info_pre_ptr->title_id.ToString();
+
+		public virtual unsafe int Resolution => book_info_pre_ptr->resolution;
+
+		public virtual unsafe int VolumeIndex => book_info_pre_ptr->volume_index;
+
+		public virtual unsafe string LibraryVersion
+		{
+			get
+			{
+				// Takes no book argument, so every instance gets the same value; null when the
+				// native call returns null.
+				char* str = Module1.wi();
+				return str == null ? null : new string(str);
+			}
+		}
+
+		public List<EbipreFont> FontDataList
+		{
+			get
+			{
+				return _fontDataList;
+			}
+			set
+			{
+				_fontDataList = value;
+			}
+		}
+
+		public string JallelixContainerVersion => _container_vertion;
+
+		public virtual string FormatExtention => _formatExtention;
+
+		[HandleProcessCorruptedStateExceptions]
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			if (disposing)
+			{
+				ReleaseBook();
+				return;
+			}
+			ReleaseBook();
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}

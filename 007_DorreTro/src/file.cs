@@ -1,0 +1,193 @@
+using System;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+
+namespace DorreTro
+{
+    internal class AutoLock : IDisposable
+    {
+        // Fields
+        private CriticalSection m_critsec;
+        private bool m_unlocked;
+
+        // Methods
+        public AutoLock(CriticalSection c)
+        {
+            this.m_critsec = c;
+            this.m_unlocked = false;
+            // The lock is held from construction until UnLock or Dispose.
+            this.m_critsec.Enter();
+        }
+        private void Destroy()
+        {
+            this.UnLock();
+        }
+        public void UnLock()
+        {
+            // The flag lets UnLock be called before Dispose while the critical section is left
+            // only once.
+            if (!this.m_unlocked)
+            {
+                this.m_critsec.Leave();
+                this.m_unlocked = true;
+            }
+        }
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        {
+            // Only an explicit Dispose leaves the lock; the false path does nothing.
+            if (A_0)
+            {
+                this.UnLock();
+            }
+        }
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    public abstract class RefCountDisposable : IDisposable
+    {
+        // Fields
+        private SharedCounter _counter;
+
+        // Methods
+        public RefCountDisposable()
+        {
+            SharedCounter counter = new SharedCounter();
+            this._counter = counter;
+            // The creator holds the first reference.
+            counter.Addref();
+        }
+        public RefCountDisposable GetDisposable()
+        {
+            // Returns this same instance with one more reference, so every caller of GetDisposable
+            // must call Dispose once; Disposed runs only after all of them have.
+            this._counter.Addref();
+            return this;
+        }
+        private void InternalDispose()
+        {
+            // Once cleanup has run, later Dispose calls do nothing, so the count is never
+            // decremented past that point.
+            if (!this._counter.IsDisposed)
+            {
+                this._counter.Release();
+                if (this._counter.IsFree)
+                {
+                    this.Disposed();
+                    // Set only after Disposed returns.
+                    this._counter.IsDisposed = true;
+                }
+            }
+        }
+        private void Destroy()
+        {
+            this.InternalDispose();
+        }
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        {
+            if (A_0)
+            {
+                this.InternalDispose();
+            }
+            else
+            {
+                // Both paths drop a reference, so the false path counts as a release too.
+                this.InternalDispose();
+            }
+        }
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        protected abstract void Disposed();
+
+        // Properties
+        public bool IsDisposed
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this._counter.IsDisposed;
+            }
+        }
+
+        // Nested Types
+        private class SharedCounter
+        {
+            // Fields
+            private int _count;
+            private bool _isDisposed;
+
+            // Methods
+            public SharedCounter()
+            {
+                this._count = 0;
+            }
+            public void Addref()
+            {
+                this._count++;
+            }
+            public void Release()
+            {
+                this._count--;
+            }
+
+            // Properties
+            public bool IsFree
+            {
+                [return: MarshalAs(UnmanagedType.U1)]
+                get
+                {
+                    // Free at zero or below. Example: the constructor makes the count 1 and one
+                    // GetDisposable makes it 2, so two Dispose calls bring it to 0.
+                    return ((this._count <= 0) ? 1 : 0) != 0;
+                }
+            }
+            public bool IsDisposed
+            {
+                [return: MarshalAs(UnmanagedType.U1)]
+                get
+                {
+                    return this._isDisposed;
+                }
+                [param: MarshalAs(UnmanagedType.U1)]
+                set
+                {
+                    this._isDisposed = value;
+                }
+            }
+        }
+    }
+    public partial class WicScaler : IDisposable
+    {
+        private unsafe CJallelixNativeWicScaler* m_pScaler;
+
+        private void Destroy()
+        {
+            this.InternalDispose();
+        }
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        {
+            if (A_0)
+            {
+                // Both paths release the native scaler the same way.
+                this.InternalDispose();
+            }
+            else
+            {
+                this.InternalDispose();
+            }
+        }
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
