@@ -19,7 +19,7 @@ namespace TelraVo
                 return "{\"object\":\"" + @object + "\"}";
             }
 
-            return ToJsonObjectCore(@object);
+            return "{" + ToJsonObjectCore(@object) + "}";
         }
 
         private static string ToJsonObjectCore<T>(T boardObject)
@@ -30,8 +30,7 @@ namespace TelraVo
                 return $"\"{boardObject}\"";
             }
 
-            // The output has no surrounding braces. Nested objects become bare "name":value lists,
-            // and callers wrap the text themselves if needed.
+            // The output has no surrounding braces: ToJsonObject wraps it.
             var stringBuilder = new StringBuilder();
             for (var i = 0; i < properties.Length; i++)
             {
