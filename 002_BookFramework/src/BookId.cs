@@ -43,6 +43,10 @@ namespace BookFramework
 		/// 期間限定掲載コンテンツであるかどうかを取得します。
 		/// </summary>
 		public bool IsLimitedFree { get; private set; }
+		/// <summary>
+		/// ID が設定されているかどうかを取得します。
+		/// </summary>
+		public bool IsSet => ID != null;
 
 		/// <summary>
 		/// このオブジェクトの文字列を返します。

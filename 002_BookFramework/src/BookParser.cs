@@ -108,6 +108,8 @@ namespace BookFramework
         None = 0,
         Started = 1,
         Finish = 2,
+        Unretained = None,
+        RentalStatusNotRental = None,
     }
 
     /// <summary>

@@ -57,7 +57,11 @@ namespace BookFramework
         Chart = 13,
         ContinuingPub = 14,
         Appendix = 15,
-        NotUse = 16
+        NotUse = 16,
+        None = Padding,
+        NotAddendum = NotUse,
+        CoverImage = 17,
+        OnePageWideImage = 18
     }
 
     public enum PageState : int
@@ -69,7 +73,17 @@ namespace BookFramework
         /// <summary>
         /// A separate error state, distinct from the general Error value.
         /// </summary>
-        ErrorUnsramble
+        ErrorUnsramble,
+        Partial,
+        TimeOut,
+        Canceled,
+        Loaded = Complete,
+        Busy = Reading,
+        Unloaded = None,
+        Failed = Error,
+        Unloadable = Error,
+        ExtractFailed = ErrorUnsramble,
+        Extractable = ErrorUnsramble
     }
 
     public enum ImageType : int
@@ -80,7 +94,12 @@ namespace BookFramework
         Link,
         Colophon,
         Addendum,
-        BodyPage
+        BodyPage,
+        Epub,
+        LargeImage = BodyPage,
+        InsertPage = Addendum,
+        Afterward = Link,
+        WholeBook = Colophon
     }
 
     public enum PageRotation : int

@@ -1,4 +1,3 @@
-using BookFramework.Plugin;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows;

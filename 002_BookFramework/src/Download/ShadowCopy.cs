@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
-using Reader_System.Reactive.Subject;
+using System.Reactive.Subjects;
 
 namespace BookFramework.Download
 {

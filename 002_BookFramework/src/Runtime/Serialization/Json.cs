@@ -10,7 +10,7 @@ namespace BookFramework.Runtime.Serialization
         public static string ToJsonObject<T>(T @object)
         {
             if (typeof(T).GetProperties().Any())
-                return ToJsonObjectCore(@object);
+                return "{" + ToJsonObjectCore(@object) + "}";
             return "{\"object\":\"" + @object + "\"}";
         }
 
