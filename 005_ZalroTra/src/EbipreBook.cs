@@ -43,6 +43,22 @@ namespace ZalroTra
 			holder = ae.Initialize();
 		}
 
+		/// <summary>
+		/// Opens the preview book. A file the engine cannot read throws EbipreExtractException.
+		/// </summary>
+		public unsafe EbipreBook(string path)
+		{
+			book_ptr_pre = Module1.Open(path);
+			EbipreEngine engine = Module1.Engine(book_ptr_pre);
+			book_info_pre_ptr = Module1.CopyInfo(book_ptr_pre);
+			_id = engine.Id;
+			_comment = engine.Comment;
+			_container_vertion = engine.Version;
+			_formatExtention = engine.FormatExtension;
+			_count = engine.PageCount;
+			_fontDataList = engine.Fonts.ConvertAll(font => new EbipreFont(font));
+		}
+
 		private unsafe string toEncoding(string str)
 		{
 			byte[] bytes = Encoding.Unicode.GetBytes(str);
@@ -95,6 +111,54 @@ namespace ZalroTra
 		public virtual string ID => _id;
 
 		public virtual string Comment => _comment;
+
+		public virtual unsafe string Name => new string(book_info_pre_ptr->name);
+
+		public virtual unsafe string NameK => new string(book_info_pre_ptr->nameK);
+
+		public virtual unsafe string SeriesName => new string(book_info_pre_ptr->seriesName);
+
+		public virtual unsafe string SeriesNameK => new string(book_info_pre_ptr->seriesNameK);
+
+		public virtual unsafe string WriterName => new string(book_info_pre_ptr->writerName);
+
+		public virtual unsafe string WriterNameK => new string(book_info_pre_ptr->writerNameK);
+
+		public virtual unsafe string PublisherName => new string(book_info_pre_ptr->publisherName);
+
+		public virtual unsafe string PublisherNameK => new string(book_info_pre_ptr->publisherNameK);
+
+		public virtual unsafe string BookClassID => new string(book_info_pre_ptr->bookClassId);
+
+		public virtual unsafe string BookDate => new string(book_info_pre_ptr->bookDate);
+
+		public virtual unsafe string ISBN => new string(book_info_pre_ptr->isbn);
+
+		public virtual unsafe string CCode => new string(book_info_pre_ptr->cCode);
+
+		public virtual unsafe string TitleWithoutVolumeLabel => new string(book_info_pre_ptr->titleWithoutVolumeLabel);
+
+		public virtual unsafe string VolumeLabel => new string(book_info_pre_ptr->volumeLabel);
+
+		/// <summary>
+		/// Only exactly "R" in the direction slot opens to the right.
+		/// </summary>
+		public virtual unsafe bool IsOpenRight => new string(book_info_pre_ptr->direction) == "R";
+
+		/// <summary>
+		/// The expiry of the book's key; default(DateTime) when it holds none.
+		/// </summary>
+		public virtual unsafe DateTime ExpireTime => Module1.Engine(book_ptr_pre).ExpireTime;
+
+		/// <summary>
+		/// A non-page image (cover...), or null when the book has none of that type.
+		/// </summary>
+		public virtual unsafe UnmanagedMemoryStream Extract(ImageType imageType) => Module1.Engine(book_ptr_pre).Image((int)imageType);
+
+		/// <summary>
+		/// The page-size index for a font, its size and a "width,height,scale" key; -1 when the book has none.
+		/// </summary>
+		public virtual unsafe int GetPageSizeIndex(string fontId, string fontSizeId, string key) => Module1.Engine(book_ptr_pre).PageSizeIndex(fontId, fontSizeId, key);
 
 		public virtual ushort PageCount
 		{

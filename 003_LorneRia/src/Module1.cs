@@ -1,0 +1,14 @@
+using System;
+
+namespace LorneRia
+{
+	/// <summary>
+	/// The managed part of the wrapper's global functions: the two lambdas of EbixBook.
+	/// </summary>
+	internal static partial class Module1
+	{
+		internal static Tuple<EbixPage, int> aku(EbixPage page, int index) => Tuple.Create(page, index);
+
+		internal static long akv(long sum, EbixPage page) => sum + page.Length;
+	}
+}
