@@ -107,12 +107,12 @@ namespace BookStreaming
 		/// <summary>
 		/// 作品ID決定メソッドオーバーライド
 		/// </summary>
-		protected override string ComputeLocalPath()
+		protected override string ComputeLocalName()
 		{
 			return this.GetLocalFileName();
 		}
 
-		protected override void ProcessStream(Stream stream)
+		protected override void ProcessDownloadStream(Stream stream)
 		{
 		}
 

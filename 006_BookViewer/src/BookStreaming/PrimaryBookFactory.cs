@@ -4,7 +4,7 @@ using BookViewer;
 
 namespace BookStreaming
 {
-    internal partial class PrimaryBookFactory : BookFactoryBase
+    internal partial class PrimaryBookFactory : BookViewer.BookFactoryBase
     {
         /// <summary>
         /// Yields one extension only.
@@ -73,7 +73,7 @@ namespace BookStreaming
         /// </summary>
         public override System.Windows.Forms.Form CreateDetailDialog(string filePath)
         {
-            var form = new DetailDialog();
+            var form = new InfoDetailForm();
             form.LoadBook(filePath);
             return form;
         }

@@ -4,7 +4,7 @@ using BookViewer;
 
 namespace BookStreaming
 {
-    internal partial class SecondaryBookFactory : BookFactoryBase
+    internal partial class SecondaryBookFactory : BookViewer.BookFactoryBase
     {
         #region interface stereotype
 

@@ -8,7 +8,7 @@ using BookFramework.IO;
 using BookViewer;
 using LorneRia;
 using LordaDor;
-using Reader_System.Reactive.Subject;
+using System.Reactive.Subjects;
 
 namespace BookStreaming
 {
@@ -135,7 +135,7 @@ namespace BookStreaming
         /// False until the book is usable and the body download has begun. The page must be within
         /// the map.
         /// </summary>
-        protected override bool IsPageLoaded(int page)
+        protected override bool ValidatePage(int page)
         {
             if (!IsAvailable) { return false; }
             if (!IsBodyDownloadStarted) { return false; }
@@ -234,7 +234,7 @@ namespace BookStreaming
         }
 
         /// <summary>
-        /// The map is filled before the state turns usable, because IsPageLoaded reads the map once
+        /// The map is filled before the state turns usable, because ValidatePage reads the map once
         /// IsAvailable is true. A null map means no page is loaded yet.
         /// </summary>
         public void OnInitialized(Stream buffer, bool[] downloadedPageadMap)
@@ -615,7 +615,7 @@ namespace BookStreaming
                     book = OpenEbixBook(filePath);
 
                     if (book.PageDataList == null) { return false; }
-                    hz = new EbixBookModel.EbixBookHolder(book);
+                    this.book = new EbixBookModel.EbixBookHolder(book);
 
                     SetCurrentBook(book);
 

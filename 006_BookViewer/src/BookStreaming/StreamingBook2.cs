@@ -4,9 +4,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Reader_System.Reactive.Subject;
+using System.Reactive.Subjects;
 using BookFramework;
-using BookFramework.Base;
 using LordaDor;
 
 namespace BookStreaming
@@ -271,7 +270,7 @@ namespace BookStreaming
 			return this.IsAvailable;
 		}
 
-		protected override bool IsPageReady(int page)
+		protected override bool ValidatePage(int page)
 		{
 			if (!this.IsAvailable)
 			{

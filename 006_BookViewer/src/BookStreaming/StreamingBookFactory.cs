@@ -6,7 +6,6 @@ using Factory = LordaDor.Factory;
 using System;
 using System.Windows.Forms;
 using BookFramework;
-using BookFramework.Base;
 using BookViewer;
 
 namespace BookStreaming
@@ -15,25 +14,25 @@ namespace BookStreaming
 	/// Builds book objects for this format. CreateInstance keeps type code, streaming flag and book
 	/// count from the most recently created book, and the getters return those values.
 	/// </summary>
-	class StreamingBookFactory : BookFactoryBase
+	class StreamingBookFactory : BookViewer.BookFactoryBase
 	{
 		ushort xmdfTypeCode;
 		bool supportsStreaming;
 		int bookCount;
 
-		protected override ushort GetXmdfTypeCode
+		protected override ushort GetDisplayOrder()
 		{
-			get { return this.xmdfTypeCode; }
+			return this.xmdfTypeCode;
 		}
 
-		protected override bool GetSupportsStreaming
+		protected override bool GetSupportsStreaming()
 		{
-			get { return this.supportsStreaming; }
+			return this.supportsStreaming;
 		}
 
-		protected override int GetBookCount
+		protected override int GetBookCount()
 		{
-			get { return this.bookCount; }
+			return this.bookCount;
 		}
 
 		internal override System.Collections.Generic.IEnumerable<string> GetFilePaths()
@@ -95,9 +94,9 @@ namespace BookStreaming
 		}
 
 		#region JallelixPlat削減
-		internal override bool IsSupported
+		internal override bool IsSupported()
 		{
-			get { return true; }
+			return true;
 		}
 
 		Func<string> pathResolver;

@@ -220,7 +220,7 @@ namespace BookViewer
         /// </summary>
         private void OnListButtonClick(object sender, EventArgs e)
         {
-            using (ListDialog listDialog = new ListDialog())
+            using (UrlListDialog listDialog = new UrlListDialog())
             {
                 listDialog.LoadList(this.bookFilePath);
                 listDialog.ShowDialog();

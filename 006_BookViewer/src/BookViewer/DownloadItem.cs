@@ -14,7 +14,7 @@ namespace BookViewer
 	{
 		public override string Cmd
 		{
-			get { return this.commit_info.aig(); }
+			get { return this.commit_info?.aig(); }
 		}
 
 		/// <summary>

@@ -66,22 +66,22 @@ namespace BookViewer
 			theInnerBook = ebip;
 		}
 
-		protected override IPage[] GetPages3()
+		protected override IPage[] GetPages()
 		{
 			throw new InvalidOperationException();
 		}
 
-		internal sealed override JallelixContainerVersion GetContainerVersion()
+		internal sealed override JallelixContainerVersion GetFormatVersion()
 		{
 			// Only "HVQBOOK5.00" is recognised. Any other string gives Unsupported.
 			if (theInnerBook.JallelixContainerVersion == "HVQBOOK5.00")
 			{
-				return JallelixContainerVersion.Version5_00;
+				return JallelixContainerVersion.Version500;
 			}
 			return JallelixContainerVersion.Unsupported;
 		}
 
-		protected override UnmanagedMemoryStream ExtractImage(ImageType flag)
+		protected override UnmanagedMemoryStream LoadImageStream(ImageType flag)
 		{
 			return theBook.Extract(flag);
 		}
@@ -114,7 +114,7 @@ namespace BookViewer
 
 		#region private members
 
-		protected override List<IFont> CreateFontList(string bookFile)
+		protected override List<IFont> LoadFontData(string bookFile)
 		{
 			var bookName = Path.GetFileNameWithoutExtension(bookFile);
 			var bookFolderForFont = Path.Combine(Path.GetDirectoryName(bookFile), bookName);

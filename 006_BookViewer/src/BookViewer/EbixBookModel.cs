@@ -162,9 +162,15 @@ namespace BookViewer
 							{
 								// The decoded image is used only for its size and is then
 								// released.
+								// A local function, so that OpenEbixBook itself names no BookPage and
+								// compiles where BookPage cannot load (Mono: no PresentationCore).
+								IPage AdditionalPage()
+								{
 								var jpg = new BookPage(i, new System.Windows.Size(img.Width, img.Height), new System.Windows.Rect(0, 0, img.Width, img.Height), 0, 0, 0, 0);
 								jpg.PagePresentNumber = (ushort)(i + 1);
-								additionalHVQPages[i] = jpg;
+								return jpg;
+								}
+								additionalHVQPages[i] = AdditionalPage();
 								i++;
 							}
 						}
@@ -221,7 +227,7 @@ namespace BookViewer
 		/// <summary>
 		/// Returns the list for the current mode. Either list can be null.
 		/// </summary>
-		protected override IPage[] GetPages4()
+		protected override IPage[] GetPages()
 		{
 			if (IsNaviDocument)
 			{
@@ -230,25 +236,25 @@ namespace BookViewer
 			return finalHVQPages;
 		}
 
-		internal sealed override JallelixContainerVersion GetContainerVersion()
+		internal sealed override JallelixContainerVersion GetFormatVersion()
 		{
 			// Only the 4.00, 4.10 and 4.20 strings are recognised.
 			if (theInnerBook.JallelixContainerVersion == "HVQBOOK4.00")
 			{
-				return JallelixContainerVersion.Version4_00;
+				return JallelixContainerVersion.Version400;
 			}
 			if (theInnerBook.JallelixContainerVersion == "HVQBOOK4.10")
 			{
-				return JallelixContainerVersion.Version4_10;
+				return JallelixContainerVersion.Version410;
 			}
 			if (theInnerBook.JallelixContainerVersion == "HVQBOOK4.20")
 			{
-				return JallelixContainerVersion.Version4_20;
+				return JallelixContainerVersion.Version420;
 			}
 			return JallelixContainerVersion.Unsupported;
 		}
 
-		protected override UnmanagedMemoryStream ExtractImage(ImageType flag)
+		protected override UnmanagedMemoryStream LoadImageStream(ImageType flag)
 		{
 			return theBook.Extract(flag);
 		}
@@ -343,7 +349,7 @@ namespace BookViewer
 
 		public override ushort GetPageCountValue() { return PageCount; }
 
-		protected override List<IFont> CreateFontList(string bookFile)
+		protected override List<IFont> LoadFontData(string bookFile)
 		{
 			return new List<IFont>();
 		}

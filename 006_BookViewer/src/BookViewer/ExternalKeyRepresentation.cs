@@ -5,20 +5,22 @@ using BookFramework;
 namespace BookViewer
 {
 	/// <summary>
-	/// Unknown is the default value. GetContainerVersion returns Unsupported for any version string
+	/// Unknown is the default value. GetFormatVersion returns Unsupported for any version string
 	/// it does not recognise.
 	/// </summary>
 	enum JallelixContainerVersion
 	{
 		Unknown,
-		Legacy,
-		Version2,
-		Version3,
-		Version4_00,
-		Version4_10,
-		Version4_20,
-		Version5_00,
+		Version100,
+		Version100Minor500,
+		Version200,
+		Version300,
+		Version400,
+		Version410,
+		Version420,
+		Version500,
 		Unsupported,
+		Latest,
 	}
 
 	interface IKeyStore

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace BookViewer
 {
-	internal class InfoDetailForm : Form
+	internal partial class InfoDetailForm : Form
 	{
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.PictureBox pictureBoxSpine;
@@ -23,6 +23,11 @@ namespace BookViewer
 		}
 		private void btnList_Click(object sender, EventArgs e)
 		{
+			using (var listDialog = new UrlListDialog())
+			{
+				listDialog.LoadList(this.bookFilePath);
+				listDialog.ShowDialog();
+			}
 		}
 
 		private void InfoDetailDialog_Shown(object sender, EventArgs e)

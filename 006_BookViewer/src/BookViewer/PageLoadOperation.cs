@@ -19,7 +19,11 @@ namespace BookViewer
             Idle,
             Queued,
             Running,
-            Finished
+            Finished,
+            LoadRequest,
+            DelegateRequest,
+            ExitRequest,
+            TerminateRequest
         }
 
         #region private fields

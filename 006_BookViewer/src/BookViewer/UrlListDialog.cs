@@ -64,13 +64,28 @@ namespace BookViewer
             ShowItemInfo();
         }
 
+        /// <summary>
+        /// Lists the fonts of the book, opened as its own type, as "font,status,url" rows; the
+        /// status is OK once the font file is present.
+        /// </summary>
+        public void LoadList(string filename)
+        {
+            var listBox = new ListBox();
+            if (File.Exists(filename))
+                using (var book = LordaDor.Factory.GetFactory(filename).CreateInstanceInfoOnly(filename))
+                    foreach (var font in book.FontData)
+                        listBox.Items.Add(font.FontFileName + "," + (File.Exists(font.FilePath) ? "OK" : "NG") + "," + font.URL);
+            SetUrlListBox(listBox);
+            LoadUrlFile(filename);
+        }
+
         #endregion
 
         #region Methods
 
         private void ShowItemInfo()
         {
-            EbipreBookModel info = PrimaryBookFactory.CreatePrimaryInfoBook(bookFilePath);
+            var info = LordaDor.Factory.GetFactory(bookFilePath).CreateInstanceInfoOnly(bookFilePath);
             lbBookId.Text = "BookID : " + info.ID;
             lbFilename.Text = "FileName : " + Path.GetFileName(bookFilePath);
             this.Text = "Ebix URL List : " + info.Name;

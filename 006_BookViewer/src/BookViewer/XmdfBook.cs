@@ -408,7 +408,7 @@ namespace BookViewer
 		private void BuildPages(string bookPath, XmdfProperty property)
 		{
 			// When either seed call failed while opening, the page array stays null, so
-			// GetPageCount reports 0 and no pages are built.
+			// GetPageCountValue reports 0 and no pages are built.
 			if (!this.isSeedValid)
 			{
 				this.virtualPages = null;
@@ -1103,7 +1103,7 @@ namespace BookViewer
 		/// The book must be open, which also sets isSeedValid and ebixBook, before the renderer
 		/// builds pages from them.
 		/// </summary>
-		protected override void LoadBook(string bookPath)
+		protected override void OnFilePathChanged(string bookPath)
 		{
 			EbixBook book = this.OpenEbixBook(bookPath);
 			this.bookHandle = new XmdfBook.EbixBookHandle(book);
@@ -1112,7 +1112,7 @@ namespace BookViewer
 			this.isReleased = false;
 		}
 
-		protected override IPage[] GetPages2()
+		protected override IPage[] GetPages()
 		{
 			return this.virtualPages;
 		}
@@ -1120,7 +1120,7 @@ namespace BookViewer
 		/// <summary>
 		/// Container strings not listed here map to Latest.
 		/// </summary>
-		internal sealed override JallelixContainerVersion GetFormatVersion2()
+		internal sealed override JallelixContainerVersion GetFormatVersion()
 		{
 			if (this.containerVersion == "HVQBOOK4.00")
 			{
@@ -1137,7 +1137,7 @@ namespace BookViewer
 			return JallelixContainerVersion.Latest;
 		}
 
-		protected override UnmanagedMemoryStream ExtractPageImage(ImageType imageType)
+		protected override UnmanagedMemoryStream LoadImageStream(ImageType imageType)
 		{
 			if (this.ebixBook == null)
 			{
@@ -1318,7 +1318,7 @@ namespace BookViewer
 			return XmdfBook.ReadLibraryVersion();
 		}
 
-		public override ushort GetPageCount()
+		public override ushort GetPageCountValue()
 		{
 			if (this.virtualPages != null)
 			{
@@ -1342,7 +1342,7 @@ namespace BookViewer
 			return builder.ToString();
 		}
 
-		protected override List<IFont> GetFonts(string fontName)
+		protected override List<IFont> LoadFontData(string fontName)
 		{
 			return new List<IFont>();
 		}
@@ -1417,7 +1417,7 @@ namespace BookViewer
 		/// <summary>
 		/// Engine-wide setup runs before anything else. A null path or a header that fails to load
 		/// returns early without setting HasKey. With deferOpen, the renderer is opened later by
-		/// LoadBook.
+		/// OnFilePathChanged.
 		/// </summary>
 		public XmdfBook(string bookPath, bool useDefaultLoader, bool deferOpen = true, XmdfProperty property = null) : base(bookPath)
 		{
@@ -1496,7 +1496,7 @@ namespace BookViewer
 		/// While a render is running, this only clears the flag and leaves resources in place.
 		/// Otherwise the engine is closed before the book handle is disposed.
 		/// </summary>
-		protected override void ReleaseBook()
+		protected override void ReleaseResources()
 		{
 			if (!this.isRendering)
 			{
@@ -1625,7 +1625,7 @@ namespace BookViewer
 					this.renderer.ebiwrap_getLeftPageImage(positionPointer3, (int)size3);
 				}
 			}
-			// ReleaseBook called while rendering only clears isRendering. The release is then
+			// ReleaseResources called while rendering only clears isRendering. The release is then
 			// finished here once the image has been copied.
 			if (!this.isRendering)
 			{

@@ -8,6 +8,7 @@ using BookFramework.Download;
 using LordaDor.Exchange;
 using BookViewer;
 using BookStreaming;
+using BookFactoryBase = BookViewer.BookFactoryBase;
 
 namespace LordaDor
 {

@@ -35,7 +35,7 @@ namespace LordaDor
 			/// Requests with a callback go to the front, so a page someone waits for is decoded
 			/// before prefetches.
 			/// </summary>
-			public override void Enqueue(PageLoadOperation item)
+			public override void Add(PageLoadOperation item)
 			{
 				if (item.AsyncCallback != null)
 				{
