@@ -18,11 +18,13 @@ namespace Example
         {
             if (args.Length < 4)
             {
-                Console.Error.WriteLine("usage: Example.exe <keyFolder> <userId> <verb> <file>   verbs: info fonts book detail key writekey delete");
+                Console.Error.WriteLine("usage: Example.exe <keyFolder> <userId> <verb> <file>   verbs: info fonts book detail key writekey delete; download <url> <folder> <key, hex> [stream]; ad <domain> <group> [user]");
                 return 2;
             }
             TelraVo.Logger.SetLogger(message => Console.Error.WriteLine("[log] " + message));
             Factory.LoadFactory(Path.GetDirectoryName(typeof(Factory).Assembly.Location), () => args[0], () => args[1]);
+            if (args[2] == "download") return Download(args.Skip(3).ToArray(), Console.Out);
+            if (args[2] == "ad") return Ad(args.Skip(3).ToArray(), Console.Out);
             return Run(args[2], args[3], Console.Out);
         }
 
@@ -184,6 +186,66 @@ namespace Example
             var structure = factory.IsXmdfBook ? Factory.GetFileStructure<BookViewer.ComponentFileStructure>() : Factory.GetFileStructure(file);
             structure.Destory(Path.GetDirectoryName(Path.GetFullPath(file)), Path.GetFileName(file), new BookFramework.BookId(id));
             output.WriteLine("Deleted " + file + " (" + structure.GetType().Name + "), book file left: " + File.Exists(file) + ", key " + id);
+            return 0;
+        }
+
+        /// <summary>
+        /// download &lt;url&gt; &lt;folder&gt; &lt;key, hex&gt; [stream]: splits the URL, builds the job of
+        /// one book with its key, then downloads it into the folder through this program's
+        /// delegates, or with "stream" feeds it into a shadow copy. The key is recorded in the
+        /// key folder meanwhile, and the server gets the job's commits.
+        /// </summary>
+        static int Download(string[] args, TextWriter output)
+        {
+            if (args.Length < 3)
+            {
+                output.WriteLine("usage: download <url> <folder> <key, hex> [stream]");
+                return 2;
+            }
+            var parts = Factory.Exchange.ExtractUrl(args[0]);
+            output.WriteLine("Location: " + parts.Item1);
+            output.WriteLine("File: " + parts.Item2);
+            output.WriteLine("Query: " + parts.Item3);
+            var job = Factory.Exchange.GetQueueBuilder().CreateDownloadQue(parts.Item2, Path.GetFileNameWithoutExtension(parts.Item2),
+                Util.HexTextToBinary(args[2]), args[0], Directory.CreateDirectory(args[1]).FullName);
+            output.WriteLine("Job: " + job.Title + " " + job.Ext + " " + job.BookId + " cmd=" + job.Cmd + " pid=" + job.ProcessId);
+            output.WriteLine("Local file: " + job.LocalFilePath);
+            if (args.Length > 3 && args[3] == "stream")
+            {
+                using (var shadow = new BookFramework.Download.ShadowCopy())
+                {
+                    long received = 0;
+                    shadow.Copy += (buffer, writeKey) => { received = buffer.Length; return false; };
+                    job.ProcessStreaming(job.LocalFilePath, shadow, false, (temporary, file, id) => { }, file => output.WriteLine("Opened: " + file));
+                    output.WriteLine("Streamed: " + received + " of " + shadow.FileLength + " bytes");
+                    return received > 0 && received == shadow.FileLength ? 0 : 1;
+                }
+            }
+            job.Process(job.LocalFilePath + ".part", job.LocalFilePath, path => new FileStream(path, FileMode.Create, FileAccess.ReadWrite),
+                (url, stream, resume, start, title, ext, modified) =>
+                {
+                    using (var response = System.Net.WebRequest.Create(url).GetResponse())
+                        response.GetResponseStream().CopyTo(stream);
+                },
+                (source, target, id) => { File.Copy(source, target, true); File.Delete(source); output.WriteLine("Supplied " + id + ": " + target); },
+                (source, target) => { File.Copy(source, target, true); File.Delete(source); output.WriteLine("Supplied: " + target); });
+            return File.Exists(job.LocalFilePath) ? 0 : 1;
+        }
+
+        /// <summary>
+        /// ad &lt;domain&gt; &lt;group&gt; [user]: domain and group membership of the current user, and the
+        /// groups of the user, from the directory that AD_DIRECTORY_FILE names.
+        /// </summary>
+        static int Ad(string[] args, TextWriter output)
+        {
+            var ad = new ActiveDirectoryLibrary.ActiveDirectoryMember(args[0]);
+            output.WriteLine("version " + ActiveDirectoryLibrary.ActiveDirectoryMember.GetVersion());
+            output.WriteLine($"member: {ad.IsMember(out var name, out var ret)} {name} {ret}");
+            try { output.WriteLine($"in {args[1]}: {ad.IsGroupMember(args[1], out name)} {name}"); }
+            catch (Exception e) { output.WriteLine($"in {args[1]}: Error: {e.Message}"); }
+            var user = args.Length > 2 ? args[2] : System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+            try { output.WriteLine($"groups of {user}: {ad.GetUserBelongedGroupNames(user, out var groups, out ret)} [{string.Join(", ", groups)}] {ret}"); }
+            catch (Exception e) { output.WriteLine($"groups of {user}: Error: {e.Message}"); }
             return 0;
         }
 
