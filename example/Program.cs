@@ -16,20 +16,21 @@ namespace Example
     {
         static int Main(string[] args)
         {
-            if (args.Length < 4)
+            if (args.Length < 3)
             {
-                Console.Error.WriteLine("usage: Example.exe <keyFolder> <userId> <verb> <file>   verbs: info fonts book detail key writekey delete; download <url> <folder> <key, hex> [stream]; ad <domain> <group> [user]");
+                Console.Error.WriteLine("usage: Example.exe <keyFolder> <userId> <verb> <file>   verbs: info fonts book detail key writekey delete; download <url> <folder> <key, hex> [stream]; ad <domain> <group> [user]; dorretro");
                 return 2;
             }
             TelraVo.Logger.SetLogger(message => Console.Error.WriteLine("[log] " + message));
             Factory.LoadFactory(Path.GetDirectoryName(typeof(Factory).Assembly.Location), () => args[0], () => args[1]);
             if (args[2] == "download") return Download(args.Skip(3).ToArray(), Console.Out);
             if (args[2] == "ad") return Ad(args.Skip(3).ToArray(), Console.Out);
-            return Run(args[2], args[3], Console.Out);
+            if (args[2] == "dorretro") return DorreTroUse(Console.Out);
+            return Run(args[2], args.Length > 3 ? args[3] : "", Console.Out);
         }
 
         /// <summary>
-        /// Runs one verb. Each verb is one case of the switch.
+        /// Runs one verb.
         /// </summary>
         internal static int Run(string verb, string file, TextWriter output)
         {
@@ -38,26 +39,14 @@ namespace Example
                 output.WriteLine("File not found: " + file);
                 return 1;
             }
-            switch (verb)
+            var verbs = new Dictionary<string, Func<string, TextWriter, int>>
             {
-                case "info":
-                    return Info(file, output);
-                case "fonts":
-                    return Fonts(file, output);
-                case "book":
-                    return Book(file, output);
-                case "detail":
-                    return Detail(file, output);
-                case "key":
-                    return Key(file, output);
-                case "writekey":
-                    return WriteKey(file, output);
-                case "delete":
-                    return Delete(file, output);
-                default:
-                    output.WriteLine("Unknown verb: " + verb);
-                    return 2;
-            }
+                { "info", Info }, { "fonts", Fonts }, { "book", Book }, { "detail", Detail },
+                { "key", Key }, { "writekey", WriteKey }, { "delete", Delete },
+            };
+            if (verbs.TryGetValue(verb, out var job)) return job(file, output);
+            output.WriteLine("Unknown verb: " + verb);
+            return 2;
         }
 
         /// <summary>
@@ -244,9 +233,35 @@ namespace Example
             try { output.WriteLine($"in {args[1]}: {ad.IsGroupMember(args[1], out name)} {name}"); }
             catch (Exception e) { output.WriteLine($"in {args[1]}: Error: {e.Message}"); }
             var user = args.Length > 2 ? args[2] : System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+            output.WriteLine($"{user} member: {ad.IsDomainMember(user, args[0], out name, out ret)} {name} {ret}");
             try { output.WriteLine($"groups of {user}: {ad.GetUserBelongedGroupNames(user, out var groups, out ret)} [{string.Join(", ", groups)}] {ret}"); }
             catch (Exception e) { output.WriteLine($"groups of {user}: Error: {e.Message}"); }
             return 0;
+        }
+
+        /// <summary>
+        /// DorreTro's one short use: a shared resource is freed once, after its last holder lets go, and a scaler
+        /// holds its native scaler until it is disposed.
+        /// </summary>
+        static int DorreTroUse(TextWriter output)
+        {
+            var resource = new SharedResource(output);
+            var shared = resource.GetDisposable();
+            resource.Dispose();
+            output.WriteLine("After the creator's Dispose: disposed " + resource.IsDisposed);
+            shared.Dispose();
+            output.WriteLine("After the last Dispose: disposed " + resource.IsDisposed);
+            using (new DorreTro.WicScaler())
+                output.WriteLine("Scaler open");
+            output.WriteLine("Scaler released");
+            return 0;
+        }
+
+        class SharedResource : DorreTro.RefCountDisposable
+        {
+            readonly TextWriter output;
+            internal SharedResource(TextWriter output) { this.output = output; }
+            protected override void Disposed() { output.WriteLine("Disposed runs"); }
         }
 
         /// <summary>

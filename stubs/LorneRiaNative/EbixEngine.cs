@@ -128,6 +128,7 @@ namespace LorneRia
 		{
 			file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
 			NoJumps = (dx*)Alloc(sizeof(dx));
+			*NoJumps = default(dx);
 			try
 			{
 				Version = Encoding.ASCII.GetString(Read(0, 16)).TrimEnd('\0');

@@ -1,23 +1,14 @@
-// Stand-in for the XMDF layout engine (XmdfRenderer.dll, shown as "SharpLibrary"): a plain text
-// layout, not the real engine; nothing of the XMDF format is decoded. What it does:
-// - initWithReader reads the file at the path as UTF-8 text: the text after the last line
-//   "XMDFTEXT" (so it can follow the binary part of a stand-in .ebix container), else the whole
-//   file. Control characters other than '\n' become spaces. A missing or unreadable file sets
-//   XDError.code_ to -1.
-// - Lines that begin with "# " are headings: getIndexList lists them, and the last heading up to a
-//   page's end is that page's running head (hashira).
-// - setPageSize lays the text out left to right, top to bottom, in cells of 16 px x fontScale
-//   (x charPitchRate / linePitchRate percent, 0 meaning 100) inside the page less its margins;
-//   '\n' starts a new line. Character index = index in that text; page index from 0; nombre from 1.
-// - Page images are PNG bytes of the page size drawn with System.Drawing: background colour and
-//   image, markers, text. The size call renders the image, the get call copies it.
-// - viewMode 0 shows one page, 1 a spread of two (bind 0: the earlier page on the right).
-//   moveFlag: 0 first, 1 next, 2 previous, 3 last, 4 to percent, 9 to the page of character
-//   `offset`. movePage returns the new nombre, or -1 when it cannot move there.
-// - Points and rectangles of the hit tests are page coordinates plus the origin of the display
-//   region of the current core page (switchCoreEngine*).
-// - Markers live in an in-memory list; search is a plain ordinal search of the text.
-// - Links: a word under the point that starts with http://, https:// or mailto: is a URL link.
+// Stand-in for the XMDF layout engine (XmdfRenderer.dll, shown as "SharpLibrary"): a renderer that is not rebuilt, so
+// a plain stand-in with the members XmdfBook and BookPage2 call; nothing of the XMDF format is decoded.
+// - initWithReader takes the file's UTF-8 text after the last line "XMDFTEXT" (so it can follow a stand-in .ebix
+//   container), else the whole file; code_ -1 when it cannot be read. Lines that begin with "# " are headings.
+// - setPageSize cuts the text into pages of a grid of cells, 16 px x fontScale (x char/line pitch percent), inside the
+//   page less its margins: one character per cell, row by row. Character index = index in the text; page index from 0,
+//   nombre from 1. Page images are PNG bytes of that grid (background, markers, text), drawn with System.Drawing.
+// - viewMode 0 shows one page, 1 a spread of two (bind 0: the earlier page on the right). moveFlag: 0 first, 1 next,
+//   2 previous, 3 last, 4 to percent, 9 to the page of character `offset`; -1 when it cannot move there.
+// - Hit tests take points on the current core page (switchCoreEngine*), less its display region's origin.
+// - Markers live in memory; search is ordinal; a word under the point starting http://, https:// or mailto: is a link.
 // Error codes: 0 success, -1 failure, -4 out of region (BookFramework.XmdfConst.Error).
 using System;
 using System.Collections.Generic;
@@ -35,9 +26,6 @@ namespace XmdfRenderer
     {
         private static IntPtr version;
         private string text = "";
-        // Per character: (page * rows + row) * cols + col, or -1 for '\n'.
-        private int[] cellOf = new int[0];
-        private readonly List<long> pageStarts = new List<long> { 0 };
         private readonly List<KeyValuePair<long, string>> headings = new List<KeyValuePair<long, string>>();
         private int cols = 1, rows = 1, bind, viewMode, current, coreView;
         private float cellW = 16f, cellH = 16f, fontScale = 1f;
@@ -75,7 +63,7 @@ namespace XmdfRenderer
             {
                 string all = File.ReadAllText(path, Encoding.UTF8);
                 int tag = all.LastIndexOf("XMDFTEXT\n", StringComparison.Ordinal);
-                text = new string(all.Substring(tag < 0 ? 0 : tag + 9).Select(c => c != '\n' && char.IsControl(c) ? ' ' : c).ToArray());
+                text = all.Substring(tag < 0 ? 0 : tag + 9);
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
             {
@@ -84,11 +72,11 @@ namespace XmdfRenderer
             }
             err.code_ = 0;
             headings.Clear();
-            int pos = 0;
-            foreach (string line in text.Split('\n'))
+            for (int pos = 0, end; pos < text.Length; pos = end + 1)
             {
-                if (line.StartsWith("# ")) headings.Add(new KeyValuePair<long, string>(pos, line.Substring(2).Trim()));
-                pos += line.Length + 1;
+                end = text.IndexOf('\n', pos);
+                if (end < 0) end = text.Length;
+                if (string.CompareOrdinal(text, pos, "# ", 0, 2) == 0) headings.Add(new KeyValuePair<long, string>(pos, text.Substring(pos + 2, end - pos - 2).Trim()));
             }
             Layout();
         }
@@ -114,21 +102,16 @@ namespace XmdfRenderer
 
         public object getDisplayBookInfo() => getBookInfo();
 
-        // A font given as an empty buffer (a blank placeholder) adds nothing; text is then drawn
-        // with a serif font of the system.
+        // A font given as an empty buffer (a blank placeholder) adds nothing; text is then drawn with a serif font of the system.
         public void setUserFontFromBuffer(string mincho, byte* minchoData, int minchoLength, string gothic, byte* gothicData, int gothicLength)
         {
-            AddFont(minchoData, minchoLength);
-            AddFont(gothicData, gothicLength);
-        }
-
-        private void AddFont(byte* data, int length)
-        {
-            if (length <= 0) return;
-            IntPtr copy = Marshal.AllocHGlobal(length);
-            Buffer.MemoryCopy(data, (void*)copy, length, length);
-            fontBuffers.Add(copy);
-            userFonts.AddMemoryFont(copy, length);
+            foreach (var font in new[] { Tuple.Create((IntPtr)minchoData, minchoLength), Tuple.Create((IntPtr)gothicData, gothicLength) }.Where(f => f.Item2 > 0))
+            {
+                IntPtr copy = Marshal.AllocHGlobal(font.Item2);
+                Buffer.MemoryCopy((void*)font.Item1, (void*)copy, font.Item2, font.Item2);
+                fontBuffers.Add(copy);
+                userFonts.AddMemoryFont(copy, font.Item2);
+            }
         }
 
         public void setFontScale(float scale) { fontScale = scale; }
@@ -158,30 +141,15 @@ namespace XmdfRenderer
             cellH = 16f * fontScale * linePitch / 100f;
             cols = Math.Max(1, (int)((pageSize.width - margin._left - margin._right) / cellW));
             rows = Math.Max(1, (int)((pageSize.height - margin._top - margin._bottom) / cellH));
-            cellOf = new int[text.Length];
-            pageStarts.Clear();
-            pageStarts.Add(0);
-            int page = 0, row = 0, col = 0;
-            for (int i = 0; i < text.Length; i++)
-            {
-                if (row == rows) { pageStarts.Add(i); page++; row = col = 0; }
-                if (text[i] == '\n') { cellOf[i] = -1; row++; col = 0; continue; }
-                cellOf[i] = (page * rows + row) * cols + col;
-                if (++col == cols) { col = 0; row++; }
-            }
             current = Math.Min(current, PageCount - 1);
             selStart = selEnd = -1;
         }
 
-        private int PageCount => pageStarts.Count;
-
-        private long PageEnd(int page) => page + 1 < PageCount ? pageStarts[page + 1] : text.Length;
-
-        private int PageOf(long index)
-        {
-            int p = pageStarts.BinarySearch(Math.Max(0, index));
-            return p >= 0 ? p : ~p - 1;
-        }
+        private int PerPage => cols * rows;
+        private int PageCount => Math.Max(1, (text.Length + PerPage - 1) / PerPage);
+        private long PageStart(int page) => (long)page * PerPage;
+        private long PageEnd(int page) => Math.Min(text.Length, PageStart(page + 1));
+        private int PageOf(long index) => (int)Math.Min(Math.Max(0, index) / PerPage, PageCount - 1);
 
         // View 0 single, 1 right, 2 left.
         private int ViewPage(int view) => view == 0 || (view == 1) == (bind == 0) ? current : current + 1;
@@ -190,36 +158,30 @@ namespace XmdfRenderer
 
         private CGRect CellRect(long i, Point origin)
         {
-            int cell = cellOf[i] % (rows * cols);
+            long cell = i % PerPage;
             return new CGRect(origin.X + margin._left + cell % cols * cellW, origin.Y + margin._top + cell / cols * cellH, cellW, cellH);
         }
 
         /// <summary>The character under a point of the core page, or -1.</summary>
         private long CharAt(float x, float y)
         {
-            int page = CorePage;
             int col = (int)Math.Floor((x - regions[coreView].X - margin._left) / cellW);
             int row = (int)Math.Floor((y - regions[coreView].Y - margin._top) / cellH);
-            if (col < 0 || col >= cols || row < 0 || row >= rows || page >= PageCount) return -1;
-            int cell = (page * rows + row) * cols + col;
-            for (long i = pageStarts[page]; i < PageEnd(page); i++) if (cellOf[i] == cell) return i;
-            return -1;
+            long i = PageStart(CorePage) + row * cols + col;
+            return col < 0 || col >= cols || row < 0 || row >= rows || i >= PageEnd(CorePage) ? -1 : i;
         }
 
-        /// <summary>Rectangles, one per line, of the characters from..to (exclusive) on a page.</summary>
+        /// <summary>Rectangles, one per row, of the characters from..to (exclusive) on a page.</summary>
         private List<CGRect> Rects(long from, long to, int page, Point origin)
         {
             List<CGRect> list = new List<CGRect>();
-            if (page < 0 || page >= PageCount) return list;
-            long last = -1;
-            for (long i = Math.Max(from, pageStarts[page]); i < Math.Min(to, PageEnd(page)); i++)
+            for (long row = PageStart(page); page >= 0 && row < PageEnd(page); row += cols)
             {
-                if (cellOf[i] < 0) continue;
-                bool joins = last >= 0 && cellOf[last] + 1 == cellOf[i] && cellOf[i] % cols != 0;
-                CGRect r = joins ? list[list.Count - 1] : CellRect(i, origin);
-                r.width += joins ? cellW : 0f;
-                if (joins) list[list.Count - 1] = r; else list.Add(r);
-                last = i;
+                long s = Math.Max(from, row), e = Math.Min(to, Math.Min(row + cols, PageEnd(page)));
+                if (s >= e) continue;
+                CGRect r = CellRect(s, origin);
+                r.width = (e - s) * cellW;
+                list.Add(r);
             }
             return list;
         }
@@ -274,9 +236,9 @@ namespace XmdfRenderer
         // 0 when the view shows no page (the empty side of a last spread).
         private int Nombre(int view) => ViewPage(view) < PageCount ? ViewPage(view) + 1 : 0;
 
-        public int getPageIndexAtCharactorIndex(long index) => PageOf(Math.Min(index, text.Length));
+        public int getPageIndexAtCharactorIndex(long index) => PageOf(index);
 
-        public long getCharactorIndexAtPageIndex(int page) => page >= 0 && page < PageCount ? pageStarts[page] : -1;
+        public long getCharactorIndexAtPageIndex(int page) => page >= 0 && page < PageCount ? PageStart(page) : -1;
 
         public bool isNombreDrawable(int line) => line >= 0 && line < PageCount;
 
@@ -287,7 +249,7 @@ namespace XmdfRenderer
         public void ebiwrap_getRightPageImage(byte* dst, int size) => CopyImage(1, dst, size);
         public void ebiwrap_getLeftPageImage(byte* dst, int size) => CopyImage(2, dst, size);
 
-        /// <summary>Renders the view's page; -1 when there is no page there or no page size yet.</summary>
+        /// <summary>Renders the view's page; -1 when there is no page there or no page size yet. The get call copies it.</summary>
         private int ImageSize(int view)
         {
             int page = ViewPage(view);
@@ -318,9 +280,10 @@ namespace XmdfRenderer
                         foreach (CGRect r in Rects(mark.startPos, mark.endPos, page, Point.Empty)) g.FillRectangle(markBrush, r.x, r.y, r.width, r.height);
                     }
                 }
-                for (long i = pageStarts[page]; i < PageEnd(page); i++)
+                for (long i = PageStart(page); i < PageEnd(page); i++)
                 {
-                    if (cellOf[i] >= 0) g.DrawString(text[(int)i].ToString(), font, brush, CellRect(i, Point.Empty).x, CellRect(i, Point.Empty).y);
+                    CGRect r = CellRect(i, Point.Empty);
+                    if (!char.IsControl(text[(int)i])) g.DrawString(text[(int)i].ToString(), font, brush, r.x, r.y);
                 }
                 bitmap.Save(stream, ImageFormat.Png);
                 return stream.ToArray();
@@ -356,13 +319,12 @@ namespace XmdfRenderer
         public char* ebiwrap_getRightPageHashira() => Hashira(1);
         public char* ebiwrap_getLeftPageHashira() => Hashira(2);
 
+        // The running head: the last heading up to the page's end.
         private char* Hashira(int view)
         {
-            int page = ViewPage(view);
-            long end = page < PageCount ? PageEnd(page) : 0;
-            string title = headings.LastOrDefault(h => h.Key < end).Value ?? "";
+            long end = ViewPage(view) < PageCount ? PageEnd(ViewPage(view)) : 0;
             Marshal.FreeHGlobal(hashira);
-            hashira = Marshal.StringToHGlobalUni(title);
+            hashira = Marshal.StringToHGlobalUni(headings.LastOrDefault(h => h.Key < end).Value ?? "");
             return (char*)hashira;
         }
 
@@ -384,9 +346,8 @@ namespace XmdfRenderer
         }
 
         /// <summary>
-        /// Marks the selection when it overlaps no marker (around = Independent; OverFlow at 300
-        /// markers). Otherwise it marks nothing and reports the overlap (BeforeDuplication when a
-        /// marker reaches before it, AfterDuplication after it, both when it covers them) for
+        /// Marks the selection when it overlaps no marker (around = Independent; OverFlow at 300 markers). Otherwise it
+        /// marks nothing and reports the overlap (BeforeDuplication, AfterDuplication or both) for
         /// powerOnMarkerUseLatestSelectRectangle to settle.
         /// </summary>
         public int ebiwrap_makeMarkerUseLatestSelectRectangle(ushort* around)
@@ -396,34 +357,39 @@ namespace XmdfRenderer
             List<MarkInfo> over = Overlapping(selStart, selEnd, null);
             int flags = (over.Any(m => m.startPos < selStart) ? 2 : 0) | (over.Any(m => m.endPos > selEnd) ? 4 : 0);
             *around = (ushort)(over.Count > 0 ? (flags == 0 ? 6 : flags) : markers.Count >= 300 ? 0x40 : 1);
-            if (*around == 1) AddMarker(selStart, selEnd, markerColor.ToArgb());
+            if (*around == 1) AddMarker(selStart, selEnd);
             return *around == 0x40 ? -1 : 0;
         }
 
-        /// <summary>
-        /// Marks the selection with a setting: 0 beside the overlapped markers, any other value
-        /// merged with them into one marker.
-        /// </summary>
+        /// <summary>Marks the selection: setting 0 beside the overlapped markers, any other merged with them into one.</summary>
         public int ebiwrap_powerOnMarkerUseLatestSelectRectangle(ushort setting)
         {
             if (selStart < 0 || setting == 0 && markers.Count >= 300) return -1;
-            long s = selStart, e = selEnd;
-            foreach (MarkInfo m in setting == 0 ? new List<MarkInfo>() : Overlapping(selStart, selEnd, null))
-            {
-                markers.Remove(m);
-                s = Math.Min(s, m.startPos);
-                e = Math.Max(e, m.endPos);
-            }
-            AddMarker(s, e, markerColor.ToArgb());
+            MarkInfo mark = AddMarker(selStart, selEnd);
+            if (setting != 0) Merge(mark);
             return 0;
         }
 
         private List<MarkInfo> Overlapping(long s, long e, MarkInfo except) => markers.Where(m => m != except && m.startPos < e && s < m.endPos).ToList();
 
-        private void AddMarker(long s, long e, int color)
+        /// <summary>Takes the markers that overlap this one into it.</summary>
+        private void Merge(MarkInfo mark)
+        {
+            foreach (MarkInfo m in Overlapping(mark.startPos, mark.endPos, mark))
+            {
+                markers.Remove(m);
+                mark.startPos = Math.Min(mark.startPos, m.startPos);
+                mark.endPos = Math.Max(mark.endPos, m.endPos);
+            }
+            mark.offsetVal_ = (ulong)mark.startPos;
+        }
+
+        private MarkInfo AddMarker(long s, long e)
         {
             long key = markers.Count == 0 ? 1 : markers.Max(m => m.uniqueKey) + 1;
-            markers.Add(new MarkInfo { uniqueKey = key, startPos = s, endPos = e, color = color, comment = "", inputDate = DateTime.Now, offsetVal_ = (ulong)s });
+            MarkInfo mark = new MarkInfo { uniqueKey = key, startPos = s, endPos = e, color = markerColor.ToArgb(), comment = "", inputDate = DateTime.Now, offsetVal_ = (ulong)s };
+            markers.Add(mark);
+            return mark;
         }
 
         private MarkInfo MarkerAt(long i) => i < 0 ? null : markers.FirstOrDefault(m => m.startPos <= i && i < m.endPos);
@@ -479,13 +445,7 @@ namespace XmdfRenderer
         public int connectEditMarkerInfo(ushort connectType)
         {
             if (editing == null) return -1;
-            foreach (MarkInfo m in connectType == 0 ? new List<MarkInfo>() : Overlapping(editing.startPos, editing.endPos, editing))
-            {
-                markers.Remove(m);
-                editing.startPos = Math.Min(editing.startPos, m.startPos);
-                editing.endPos = Math.Max(editing.endPos, m.endPos);
-            }
-            editing.offsetVal_ = (ulong)editing.startPos;
+            if (connectType != 0) Merge(editing);
             return 0;
         }
 
@@ -501,8 +461,7 @@ namespace XmdfRenderer
         /// <summary>The next hit after the last one, with up to 10 characters around it; null when none is left.</summary>
         public SearchResult getSearchResultNext()
         {
-            if (string.IsNullOrEmpty(searchText) || searchFrom > text.Length) return null;
-            int hit = text.IndexOf(searchText, (int)searchFrom, StringComparison.Ordinal);
+            int hit = string.IsNullOrEmpty(searchText) || searchFrom > text.Length ? -1 : text.IndexOf(searchText, (int)searchFrom, StringComparison.Ordinal);
             if (hit < 0) return null;
             searchFrom = hit + 1;
             int end = hit + searchText.Length, before = Math.Max(0, hit - 10);

@@ -1,6 +1,6 @@
 // Stand-in for the XMDF layout engine (XmdfRenderer.dll): the data types its callers in
 // 006 BookViewer (XmdfBook.cs, BookPage2.cs) use, with only the members they use.
-// Character indexes and positions are long, offsets ulong (see /work/notes/xmdf-types.md).
+// Character indexes and positions are long, offsets ulong.
 using System;
 using System.Collections.Generic;
 

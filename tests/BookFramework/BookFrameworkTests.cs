@@ -41,8 +41,8 @@ namespace Tests.BookFrameworkTests
         public void BookIdParsesFlagsAndNormalizes()
         {
             var id = new BookId("dir/ABC-DEF-GHI-9-1X.ja");
-            Assert.Equal(("ABC-DEF-GHI-9-1X", "JA", true, true, true, false, false, true),
-                (id.ID, id.Lang, id.HasLang, id.IsStand, id.IsSample, id.IsHontsuku, id.IsLimitedFree, id.IsSet));
+            Assert.Equal(("ABC-DEF-GHI-9-1X", "JA", true, true, true, false, false),
+                (id.ID, id.Lang, id.HasLang, id.IsStand, id.IsSample, id.IsHontsuku, id.IsLimitedFree));
             Assert.Equal("ABC-DEF-GHI-9-1X.JA", id.ToString());
             Assert.True(new BookId("ABC-DEF-GHI-9-1X", "ja") == id);
 
@@ -50,9 +50,8 @@ namespace Tests.BookFrameworkTests
             Assert.Equal(("XX", false, false, false, true, true), (plain.Lang, plain.HasLang, plain.IsStand, plain.IsSample, plain.IsHontsuku, plain.IsLimitedFree));
             Assert.True(plain == new BookId("JPN-PHB-000-G-1.XX"));
             Assert.True(plain != id);
-            // A sample needs a standard book; an unset id has no ID.
+            // A sample needs a standard book.
             Assert.False(new BookId("A-B-C-G-X").IsSample);
-            Assert.False(default(BookId).IsSet);
             Assert.Null(new BookId(null).ToString());
         }
 

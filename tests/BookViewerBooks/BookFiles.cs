@@ -17,7 +17,7 @@ namespace Tests.BookViewerBooks
     {
         internal static readonly string Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bookviewer-books-" + Guid.NewGuid().ToString("N"))).FullName;
 
-        /// <summary>Registers the plug-in unless a test already did; the key folder is whatever the registered resolver names.</summary>
+        /// <summary>Registers the plug-in once for all the plug-in's test classes; the key folder is what the registered resolver names.</summary>
         internal static string KeyFolder
         {
             get

@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using BookFramework;
 using BookFramework.Download;
-using BookStreaming;
 using LordaDor;
 using Xunit;
 
@@ -17,17 +16,10 @@ namespace Tests.BookViewerDownload
 {
     public class DownloadTests
     {
-        static readonly string KeyDir = Path.Combine(Path.GetTempPath(), "dl-keys-" + Guid.NewGuid().ToString("N"));
+        // Registers the plug-in once (see BookFiles); the key store is the folder the host gave.
+        static DownloadTests() => _ = Keys;
 
-        // Registers the plug-in unless another test did; the key store is the folder the first registration gave.
-        static DownloadTests()
-        {
-            lock (typeof(Factory))
-                if (!Factory.GetExtentions().Any())
-                    Factory.LoadFactory(".", () => KeyDir, () => "user");
-        }
-
-        static string Keys => Directory.CreateDirectory(Factory.GetFactory<SecondaryBookFactory>().GetSecondaryExtensionText()).FullName;
+        static string Keys => BookViewerBooks.BookFiles.KeyFolder;
 
         static string Hex(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", string.Empty);
 

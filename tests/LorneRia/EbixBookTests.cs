@@ -59,6 +59,7 @@ namespace Tests.LorneRiaTests
                 Assert.Equal(new[] { 1, 2, 3, 4, 1 }, new[] { jump.Top, jump.Left, jump.Bottom, jump.Right, jump.PageNumber }.Select(v => (int)v));
                 Assert.Empty(book.GetJump(1));
                 Assert.Empty(book.GetJump(ImageType.Cover));
+                Assert.Empty(book.GetJump(ImageType.Spine));
                 Assert.Equal(5, Assert.Single(book.GetAddJump(0)).Top);
                 Assert.Equal(1, book.GetAddCount());
                 Assert.Equal(2, book.GetAddPageFormat(0));

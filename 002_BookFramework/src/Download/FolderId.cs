@@ -12,10 +12,5 @@ namespace BookFramework.Download
         {
             ID = id;
         }
-
-        public override string ToString()
-        {
-            return ID;
-        }
     }
 }

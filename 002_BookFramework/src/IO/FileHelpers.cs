@@ -31,9 +31,9 @@ namespace BookFramework.IO
     public static class StreamExtension
     {
         /// <summary>
-        /// Copies at most count bytes from the source's position, bufferSize bytes at a time, and returns how many were copied.
+        /// Copies at most count bytes from the source's position, bufferSize bytes at a time.
         /// </summary>
-        public static long CopyTo(this Stream source, Stream destination, int bufferSize, long count)
+        public static void CopyTo(this Stream source, Stream destination, int bufferSize, long count)
         {
             var buffer = new byte[bufferSize];
             long copied = 0;
@@ -43,7 +43,6 @@ namespace BookFramework.IO
                 destination.Write(buffer, 0, read);
                 copied += read;
             }
-            return copied;
         }
     }
 

@@ -166,9 +166,9 @@ namespace BookViewer
 								// compiles where BookPage cannot load (Mono: no PresentationCore).
 								IPage AdditionalPage()
 								{
-								var jpg = new BookPage(i, new System.Windows.Size(img.Width, img.Height), new System.Windows.Rect(0, 0, img.Width, img.Height), 0, 0, 0, 0);
-								jpg.PagePresentNumber = (ushort)(i + 1);
-								return jpg;
+									var jpg = new BookPage(i, new System.Windows.Size(img.Width, img.Height), new System.Windows.Rect(0, 0, img.Width, img.Height), 0, 0, 0, 0);
+									jpg.PagePresentNumber = (ushort)(i + 1);
+									return jpg;
 								}
 								additionalHVQPages[i] = AdditionalPage();
 								i++;

@@ -16,7 +16,7 @@ namespace BookViewer {
         public string MasterFileExtention
           => ".ebix";
 
-        public IEnumerable<string> SubFileExtentions => Enumerable.Empty<string>();
+        public virtual IEnumerable<string> SubFileExtentions => Enumerable.Empty<string>();
 
         public IEnumerable<string> FileExtentions => new[] { MasterFileExtention }.Concat(SubFileExtentions);
 
