@@ -48,11 +48,11 @@
 // only while the key slot's expiry is in the future (else JallelixExtractException, HasKey = a key is present).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using BookContainerStandIn;
 using BookFramework;
 
 namespace LorneRia
@@ -107,7 +107,7 @@ namespace LorneRia
 		internal dx* jumps;
 	}
 
-	internal sealed unsafe class EbixEngine
+	internal sealed unsafe class EbixEngine : ContainerFile
 	{
 		internal string Version, Id, Comment, FormatExtension;
 		internal byte AddendumValid;
@@ -120,13 +120,10 @@ namespace LorneRia
 		internal Dictionary<EpisodeParamType, string> Episodes = new Dictionary<EpisodeParamType, string>();
 		private readonly List<IntPtr> blocks = new List<IntPtr>();
 		private byte[] info;
-		private long keyOffset;
-		private FileStream file;
 		internal readonly dx* NoJumps;
 
-		internal EbixEngine(string path)
+		internal EbixEngine(string path) : base(path)
 		{
-			file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
 			NoJumps = (dx*)Alloc(sizeof(dx));
 			*NoJumps = default(dx);
 			try
@@ -187,14 +184,6 @@ namespace LorneRia
 			return p;
 		}
 
-		private static byte[] Bytes(BinaryReader r, int n)
-		{
-			var b = r.ReadBytes(n);
-			return b.Length == n ? b : throw new EndOfStreamException();
-		}
-
-		private static string Str(BinaryReader r) => Encoding.Unicode.GetString(Bytes(r, r.ReadUInt16() * 2));
-
 		private dx* Jumps(BinaryReader r)
 		{
 			int n = r.ReadUInt16();
@@ -207,26 +196,7 @@ namespace LorneRia
 			return table;
 		}
 
-		private long At(long position) => BitConverter.ToUInt32(Read(position, 4), 0);
-
-		/// <summary>Reads from the file; a range past its end (truncated, or not yet downloaded) is refused.</summary>
-		internal byte[] Read(long position, long length, bool hasKey = false)
-		{
-			lock (this)
-			{
-				if (file == null || position < 0 || position + length > file.Length)
-				{
-					throw new JallelixExtractException("range " + position + "+" + length + " is not in the file", hasKey);
-				}
-				var buffer = new byte[length];
-				file.Position = position;
-				for (int done = 0, n; done < length; done += n)
-				{
-					if ((n = file.Read(buffer, done, (int)length - done)) == 0) throw new JallelixExtractException("file shrank", hasKey);
-				}
-				return buffer;
-			}
-		}
+		protected override Exception Refuse(string message, bool hasKey) => new JallelixExtractException(message, hasKey);
 
 		internal CEbookBookJA.BOOK_INFO_EX* CopyInfo()
 		{
@@ -234,12 +204,6 @@ namespace LorneRia
 			Marshal.Copy(info, 0, p, info.Length);
 			return (CEbookBookJA.BOOK_INFO_EX*)p;
 		}
-
-		/// <summary>The key slot is read from the file each time, so a key written while the book is open counts.</summary>
-		private byte[] Key() => Read(keyOffset, 1120);
-
-		internal DateTime ExpireTime => DateTime.TryParseExact(Encoding.ASCII.GetString(Key(), 40, 14), "yyyyMMddHHmmss",
-			CultureInfo.InvariantCulture, DateTimeStyles.None, out var expire) ? expire : default(DateTime);
 
 		internal string UserId => Encoding.ASCII.GetString(Key(), 64, 64).Split('\0')[0];
 
@@ -252,15 +216,6 @@ namespace LorneRia
 				throw new JallelixExtractException(expire == default(DateTime) ? "no key" : "key expired at " + expire, expire != default(DateTime));
 			}
 			return Read(position, length, true);
-		}
-
-		internal void Detach()
-		{
-			lock (this)
-			{
-				file?.Dispose();
-				file = null;
-			}
 		}
 
 		internal void Free()

@@ -25,10 +25,10 @@
 //     yyyyMMddHHmmss, zero bytes = no key). Nothing follows.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using BookContainerStandIn;
 
 namespace ZalroTra
 {
@@ -59,7 +59,7 @@ namespace ZalroTra
 		}
 	}
 
-	internal sealed class EbipreEngine
+	internal sealed class EbipreEngine : ContainerFile
 	{
 		internal string Version, Id, Comment, FormatExtension;
 		internal ushort PageCount;
@@ -67,18 +67,15 @@ namespace ZalroTra
 		internal List<Tuple<string, string, string, string, int, string>> Fonts = new List<Tuple<string, string, string, string, int, string>>();
 		private readonly Dictionary<string, int> pageSizes = new Dictionary<string, int>();
 		private readonly Dictionary<int, long[]> images = new Dictionary<int, long[]>();
-		private long keyOffset;
-		private FileStream file;
 
-		internal EbipreEngine(string path)
+		internal EbipreEngine(string path) : base(path)
 		{
-			file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
 			try
 			{
 				Version = Encoding.ASCII.GetString(Read(0, 16)).TrimEnd('\0');
 				long a = At(100), h = At(a + 4);
 				keyOffset = At(16);
-				if (!Version.StartsWith("HVQBOOK5.") || Encoding.ASCII.GetString(Read(a, 4)) != "INFO" || keyOffset + 1120 > file.Length)
+				if (!Version.StartsWith("HVQBOOK5.") || Encoding.ASCII.GetString(Read(a, 4)) != "INFO" || keyOffset + 1120 > FileLength)
 				{
 					throw new EbipreExtractException("not an ebipre container");
 				}
@@ -110,34 +107,7 @@ namespace ZalroTra
 			}
 		}
 
-		private static byte[] Bytes(BinaryReader r, int n)
-		{
-			var b = r.ReadBytes(n);
-			return b.Length == n ? b : throw new EndOfStreamException();
-		}
-
-		private static string Str(BinaryReader r) => Encoding.Unicode.GetString(Bytes(r, r.ReadUInt16() * 2));
-
-		private long At(long position) => BitConverter.ToUInt32(Read(position, 4), 0);
-
-		/// <summary>Reads from the file; a range past its end is refused.</summary>
-		private byte[] Read(long position, long length)
-		{
-			lock (this)
-			{
-				if (file == null || position < 0 || length < 0 || position + length > file.Length)
-				{
-					throw new EbipreExtractException("range " + position + "+" + length + " is not in the file");
-				}
-				var buffer = new byte[length];
-				file.Position = position;
-				for (int done = 0, n; done < length; done += n)
-				{
-					if ((n = file.Read(buffer, done, (int)length - done)) == 0) throw new EbipreExtractException("file shrank");
-				}
-				return buffer;
-			}
-		}
+		protected override Exception Refuse(string message, bool hasKey) => new EbipreExtractException(message);
 
 		/// <summary>The page-size index stored for the font, its size and the "width,height,scale" key; -1 when none.</summary>
 		internal int PageSizeIndex(string fontId, string fontSizeId, string key)
@@ -149,19 +119,6 @@ namespace ZalroTra
 		internal UnmanagedMemoryStream Image(int imageType)
 		{
 			return images.TryGetValue(imageType, out var image) ? new NativeStream(Read(image[0], image[1])) : null;
-		}
-
-		/// <summary>The key slot is read from the file each time, so a key written while the book is open counts.</summary>
-		internal DateTime ExpireTime => DateTime.TryParseExact(Encoding.ASCII.GetString(Read(keyOffset, 1120), 40, 14), "yyyyMMddHHmmss",
-			CultureInfo.InvariantCulture, DateTimeStyles.None, out var expire) ? expire : default(DateTime);
-
-		internal void Detach()
-		{
-			lock (this)
-			{
-				file?.Dispose();
-				file = null;
-			}
 		}
 
 		private sealed unsafe class NativeStream : UnmanagedMemoryStream
