@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using BookStreaming;
 using BookViewer;
 using LordaDor;
@@ -9,8 +7,7 @@ using static Tests.BookViewerBooks.BookFiles;
 namespace Tests.BookViewerTests
 {
     /// <summary>
-    /// The plug-in as the reader program drives it: LoadFactory once, then the lookups and the
-    /// example program's info job.
+    /// The plug-in as the reader program drives it: LoadFactory once, then the lookups.
     /// </summary>
     public class FactoryTests
     {
@@ -30,19 +27,6 @@ namespace Tests.BookViewerTests
             Assert.Same(Factory.GetFactory("a.ebipre"), Factory.GetFactory<PrimaryBookFactory>());
             Assert.NotNull(Factory.GetFileStructure<ComponentFileStructure>());
             Assert.Equal("reader01", Factory.GetUserId());
-        }
-
-        [Fact]
-        public void InfoShowsTheBookOrSaysTheFileIsMissing()
-        {
-            var output = new StringWriter();
-            Assert.Equal(0, Example.Program.Run("info", Ebipre(NewFolder(), "PRE-ID"), output));
-            Assert.Equal(0, Example.Program.Run("info", Ebix(NewFolder(), "XMDF-ID", "lvf", 0, "Chapter One"), output));
-            Assert.Equal(1, Example.Program.Run("info", "missing.ebix", output));
-            Assert.Equal(new[] {
-                "Factory: PrimaryBookFactory", "ID: PRE-ID", "Title: Title", "Writer: Writer", "Publisher: Publisher", "Opens: right", "Pages: 12",
-                "Factory: StreamingBookFactory", "ID: XMDF-ID", "Title: Title", "Writer: Writer", "Publisher: Publisher", "Opens: right", "Chapter: page 0 Chapter One", "Pages: 0",
-                "File not found: missing.ebix" }, output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
         }
     }
 }

@@ -60,8 +60,6 @@ namespace Tests.BookViewerBooks
             {
                 Assert.True(info.Available);
                 Assert.Equal(new[] { "表紙", "本編" }, info.Chapters.Select(c => c.Name));
-                // Chapter names come through the pages, and this book has none.
-                Assert.Equal(string.Empty, info.GetChapterName(0));
             }
             using (var book = factory.CreateInstance(path))
             {

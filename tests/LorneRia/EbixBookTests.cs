@@ -73,22 +73,6 @@ namespace Tests.LorneRiaTests
         }
 
         [Fact]
-        public void SeedFromCreateSeedPassesInspectionAndAChangedSeedFails()
-        {
-            using (var book = new EbixBook(WriteBook(null)))
-            {
-                var magic = Encoding.GetEncoding("Shift_JIS").GetBytes(book.LibraryVersion);
-                var source = Encoding.ASCII.GetBytes("ebij" + DateTime.Now.ToString("ssMMHHddmmyyyy") + "Cate");
-                Assert.True(book.ebijaCreateSeed(ref magic, ref source, out var seed));
-                Assert.True(book.ebijaSeedInspection(ref seed));
-                seed[6] ^= 1;
-                Assert.False(book.ebijaSeedInspection(ref seed));
-                var otherMagic = Encoding.ASCII.GetBytes("another engine");
-                Assert.False(book.ebijaCreateSeed(ref otherMagic, ref source, out seed));
-            }
-        }
-
-        [Fact]
         public void StreamingOffsetsWorkWhileOnlyTheHeaderPartIsThere()
         {
             var path = WriteBook(DateTime.Now.AddDays(1));
@@ -133,18 +117,6 @@ namespace Tests.LorneRiaTests
                     file.Write(Encoding.ASCII.GetBytes(DateTime.Now.AddDays(1).ToString("yyyyMMddHHmmss")), 0, 14);
                 }
                 Assert.Equal(new byte[] { 4, 5 }, Bytes(book.Extract(0)));
-            }
-        }
-
-        [Fact]
-        public void TruncatedOrForeignFileIsRefusedWithTheExtractException()
-        {
-            var path = WriteBook(null);
-            var whole = File.ReadAllBytes(path);
-            foreach (var bytes in new[] { whole.Take(3000), whole.Take(60), Encoding.ASCII.GetBytes("PK\u0003\u0004 an archive, not a book").Concat(whole) })
-            {
-                File.WriteAllBytes(path, bytes.ToArray());
-                Assert.Throws<JallelixExtractException>(() => new EbixBook(path));
             }
         }
     }

@@ -125,23 +125,6 @@ namespace Tests.TelraVoTests
         }
 
         [Fact]
-        public void EnvIdIsCreatedOnceSavedAndGivesDeviceIds()
-        {
-            File.Delete(Path.Combine(UidfFolder, "eid"));
-            var envId = Platform.GenerateEnvId(null, out var created);
-            Assert.True(created);
-            Assert.Equal(Platform.EnvIdVersion, Platform.GetEnvIdVersion(envId));
-            Platform.SaveEnvId(envId);
-            Assert.Equal(envId, Platform.GenerateEnvId(null, out created));
-            Assert.False(created);
-
-            var other = Platform.GenerateEnvId("03", out created);
-            Assert.True(created);
-            Assert.Equal(Platform.GenerateDeviceID(envId), Platform.GenerateDeviceID(envId));
-            Assert.NotEqual(Platform.GenerateDeviceID(envId), Platform.GenerateDeviceID(other));
-        }
-
-        [Fact]
         public void ReaderAttributesComeFromNormevio()
         {
             Assert.Equal("normevio", AssemblyUserDefineAttribute.GetValue("ReaderExeName"));

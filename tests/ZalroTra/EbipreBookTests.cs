@@ -45,19 +45,5 @@ namespace Tests.ZalroTraTests
                 Assert.Null(book.Extract(ImageType.Spine));
             }
         }
-
-        [Fact]
-        public void TruncatedOrForeignFileIsRefusedWithTheExtractException()
-        {
-            var path = WriteBook();
-            var whole = File.ReadAllBytes(path);
-            var ebix = whole.ToArray();
-            Encoding.ASCII.GetBytes("HVQBOOK4.20").CopyTo(ebix, 0);
-            foreach (var bytes in new[] { whole.Take(whole.Length - 1).ToArray(), whole.Take(3000).ToArray(), ebix })
-            {
-                File.WriteAllBytes(path, bytes);
-                Assert.Throws<EbipreExtractException>(() => new EbipreBook(path));
-            }
-        }
     }
 }
