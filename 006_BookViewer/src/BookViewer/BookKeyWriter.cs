@@ -35,7 +35,7 @@ namespace BookViewer
             Logger.WriteLine(string.Format("BookInfoWriter.WriteVersion4Key wrote({0}): {1} bytes.", GetBookId(keyRaw), keyRaw.Length));
         }
 
-        static string GetBookId(byte[] key)
+        internal static string GetBookId(byte[] key)
         {
             try
             {
