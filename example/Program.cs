@@ -22,7 +22,7 @@ namespace Example
                 return 2;
             }
             TelraVo.Logger.SetLogger(message => Console.Error.WriteLine("[log] " + message));
-            Factory.LoadFactory(Path.GetDirectoryName(typeof(Factory).Assembly.Location), () => args[0], () => args[1]);
+            Factory.LoadFactory(Path.GetDirectoryName(typeof(Factory).Assembly.Location), () => Directory.CreateDirectory(args[0]).FullName, () => args[1]);
             if (args[2] == "download") return Download(args.Skip(3).ToArray(), Console.Out);
             if (args[2] == "ad") return Ad(args.Skip(3).ToArray(), Console.Out);
             if (args[2] == "dorretro") return DorreTroUse(Console.Out);
@@ -59,11 +59,7 @@ namespace Example
             output.WriteLine("Factory: " + factory.GetType().Name);
             using (var info = factory.CreateInstanceInfoOnly(file))
             {
-                if (!info.Available)
-                {
-                    output.WriteLine("Not a readable book: " + file);
-                    return 1;
-                }
+                if (!Readable(info, file, output)) return 1;
                 output.WriteLine("ID: " + info.ID);
                 output.WriteLine("Title: " + info.Name);
                 output.WriteLine("Writer: " + info.WriterName);
@@ -113,27 +109,13 @@ namespace Example
         }
 
         /// <summary>
-        /// Shows the detail dialog and prints its rows, then clicks its list button; the list dialog stays up two
-        /// seconds (time for a screenshot) and its CSV/clipboard text is printed before it closes.
+        /// Shows the detail dialog as the reader program does, until it is closed; its own list button opens the list
+        /// dialog.
         /// </summary>
         static int Detail(string file, TextWriter output)
         {
             using (var form = Factory.GetFactory(file).CreateDetailDialog(file))
-            using (var timer = new System.Windows.Forms.Timer { Interval = 2000 })
-            {
-                form.Show();
-                foreach (var row in form.Controls.Find("groupBox2", true)[0].Controls.OfType<System.Windows.Forms.TextBox>().GroupBy(t => t.Top))
-                    output.WriteLine(string.Join(": ", row.OrderBy(t => t.Left).Select(t => t.Text)));
-                timer.Tick += (s, e) =>
-                {
-                    timer.Stop();
-                    var list = System.Windows.Forms.Application.OpenForms.OfType<BookViewer.UrlListDialog>().Single();
-                    output.WriteLine(list.Controls["lbBookId"].Text + Environment.NewLine + typeof(BookViewer.UrlListDialog).GetMethod("createExportString", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(list, null));
-                    list.Close();
-                };
-                timer.Start();
-                ((System.Windows.Forms.Button)form.Controls.Find("btnList", true)[0]).PerformClick();
-            }
+                form.ShowDialog();
             return 0;
         }
 
@@ -157,6 +139,7 @@ namespace Example
         {
             using (var book = Factory.GetFactory(file).CreateInstanceInfoOnly(file))
             {
+                if (!Readable(book, file, output)) return 1;
                 var key = (BookViewer.HexKeyRepresentation)BookViewer.KeyStoreResolver.GetMasterStore(Path.GetExtension(file)).GetKey(new BookFramework.BookId(book.ID));
                 output.WriteLine(key.GetHexText() == null ? "No key stored for " + book.ID : "Key written: " + book.UpdateExpireDate(key.GetHexText()) + ", expires " + book.ExpireTime);
             }
@@ -171,7 +154,10 @@ namespace Example
             var factory = Factory.GetFactory(file);
             string id;
             using (var book = factory.CreateInstanceInfoOnly(file))
+            {
+                if (!Readable(book, file, output)) return 1;
                 id = book.ID;
+            }
             var structure = factory.IsXmdfBook ? Factory.GetFileStructure<BookViewer.ComponentFileStructure>() : Factory.GetFileStructure(file);
             structure.Destory(Path.GetDirectoryName(Path.GetFullPath(file)), Path.GetFileName(file), new BookFramework.BookId(id));
             output.WriteLine("Deleted " + file + " (" + structure.GetType().Name + "), book file left: " + File.Exists(file) + ", key " + id);
@@ -262,6 +248,15 @@ namespace Example
             readonly TextWriter output;
             internal SharedResource(TextWriter output) { this.output = output; }
             protected override void Disposed() { output.WriteLine("Disposed runs"); }
+        }
+
+        /// <summary>
+        /// False, with a line that says so, when the file is not a book the plug-in can read.
+        /// </summary>
+        static bool Readable(IBook book, string file, TextWriter output)
+        {
+            if (!book.Available) output.WriteLine("Not a readable book: " + file);
+            return book.Available;
         }
 
         /// <summary>
