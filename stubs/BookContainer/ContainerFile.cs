@@ -1,5 +1,6 @@
-// Shared by the two book-engine stand-ins (stubs/LorneRiaNative, stubs/ZalroTraNative) and compiled into each of their
-// parts: reading the plain container file whose layout each of them documents at its top. Nothing of a real engine.
+// Shared by the two book-engine stand-ins (stubs/LorneRiaNative, stubs/ZalroTraNative) and the renderer stand-in
+// (stubs/XmdfRenderer), compiled into each: reading the plain container file whose layout each engine documents at its
+// top, and the key rule they share. Nothing of a real engine.
 using System;
 using System.Globalization;
 using System.IO;
@@ -54,8 +55,32 @@ namespace BookContainerStandIn
 		/// <summary>The key slot is read from the file each time, so a key written while the book is open counts.</summary>
 		protected byte[] Key() => Read(keyOffset, 1120);
 
-		internal DateTime ExpireTime => DateTime.TryParseExact(Encoding.ASCII.GetString(Key(), 40, 14), "yyyyMMddHHmmss",
+		internal DateTime ExpireTime => Expiry(Key());
+
+		private static DateTime Expiry(byte[] key) => DateTime.TryParseExact(Encoding.ASCII.GetString(key, 40, 14), "yyyyMMddHHmmss",
 			CultureInfo.InvariantCulture, DateTimeStyles.None, out var expire) ? expire : default(DateTime);
+
+		/// <summary>
+		/// The key rule of the book engines: pages and text are served only under a key for this book that has not expired.
+		/// The slot's first 40 bytes are the book id as hex pairs, one character a pair (NUL padding ends it); a key for
+		/// another book, or with no id, counts as no key.
+		/// </summary>
+		internal void CheckKey(string bookId)
+		{
+			var key = Key();
+			var expire = Expiry(key);
+			var id = new StringBuilder();
+			try
+			{
+				for (int c = 0; c < 40; c += 2) id.Append((char)Convert.ToByte(Encoding.ASCII.GetString(key, c, 2), 16));
+			}
+			catch (FormatException)
+			{
+				id.Clear();
+			}
+			if (expire == default(DateTime) || id.ToString().TrimEnd('\0') != bookId) throw Refuse("no key for book " + bookId, false);
+			if (expire <= DateTime.Now) throw Refuse("key expired at " + expire, true);
+		}
 
 		internal void Detach()
 		{

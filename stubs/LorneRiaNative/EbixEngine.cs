@@ -37,15 +37,16 @@
 //       the bytes of the images and additional pages (their positions point here)
 //   Key block at A + H
 //     +0    4  1124 (length of the key block)
-//     +4 1120  key slot: +0 40 ASCII hex digits of the book id (not checked here), +40 expiry as 14 ASCII digits
-//              yyyyMMddHHmmss (local time; zero bytes = no key), +54 10 zero, +64 user id, ASCII, NUL-padded, 64 bytes,
-//              +128 zero
+//     +4 1120  key slot: +0 the book id as 20 pairs of ASCII hex digits, one character a pair ("4A50" is "JP"), NUL
+//              pairs ("00") padding it; +40 expiry as 14 ASCII digits yyyyMMddHHmmss (local time; zero bytes = no key),
+//              +54 10 zero, +64 user id, ASCII, NUL-padded, 64 bytes, +128 zero
 //   Timer block at T = A + H + 1124
 //     +0 "TIME", +4 u32 32 (its length), +8 20 zero bytes, +28 u32 C (length of the reserved block that follows; 0)
 //   Page images at E = T + 32 + C: back to back in page order, page 0 at E, the last page ending at the end of the file.
 //     (StreamingBook's chain from offset 100 - A, A+4, A+H, T+4, T+28 - ends exactly at E.)
 // The header part [0, E) must be whole to open; page bytes are read when extracted. Body and additional pages are served
-// only while the key slot's expiry is in the future (else JallelixExtractException, HasKey = a key is present).
+// only while the key slot holds this book's id and an expiry in the future (ContainerFile.CheckKey); else
+// JallelixExtractException, HasKey = an expired key for this book is present (another book's key counts as none).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -207,14 +208,10 @@ namespace LorneRia
 
 		internal string UserId => Encoding.ASCII.GetString(Key(), 64, 64).Split('\0')[0];
 
-		/// <summary>Body and additional pages need a key that has not expired.</summary>
+		/// <summary>Body and additional pages need this book's key, not expired.</summary>
 		internal byte[] ReadLicensed(uint position, uint length)
 		{
-			var expire = ExpireTime;
-			if (expire <= DateTime.Now)
-			{
-				throw new JallelixExtractException(expire == default(DateTime) ? "no key" : "key expired at " + expire, expire != default(DateTime));
-			}
+			CheckKey(Id);
 			return Read(position, length, true);
 		}
 

@@ -1,7 +1,9 @@
 // Stand-in for the XMDF layout engine (XmdfRenderer.dll, shown as "SharpLibrary"): a renderer that is not rebuilt, so
 // a plain stand-in with the members XmdfBook and BookPage2 call; nothing of the XMDF format is decoded.
-// - initWithReader takes the file's UTF-8 text after the last line "XMDFTEXT" (so it can follow a stand-in .ebix
-//   container), else the whole file; code_ -1 when it cannot be read. Lines that begin with "# " are headings.
+// - initWithReader reads the book, a stand-in .ebix container (stubs/LorneRiaNative/EbixEngine.cs), only under the
+//   .ebix engine's key rule (ContainerFile.CheckKey: this book's key, not expired); then it takes the UTF-8 text after
+//   the last line "XMDFTEXT", else the whole file; code_ -1 when it cannot be read or has no valid key. Lines that
+//   begin with "# " are headings.
 // - setPageSize cuts the text into pages of a grid of cells, 16 px x fontScale (x char/line pitch percent), inside the
 //   page less its margins: one character per cell, row by row. Character index = index in the text; page index from 0,
 //   nombre from 1. Page images are PNG bytes of that grid (background, markers, text), drawn with System.Drawing.
@@ -61,6 +63,9 @@ namespace XmdfRenderer
         {
             try
             {
+                var book = new KeyedBook(path);
+                try { book.CheckKey(book.Id); }
+                finally { book.Detach(); }
                 string all = File.ReadAllText(path, Encoding.UTF8);
                 int tag = all.LastIndexOf("XMDFTEXT\n", StringComparison.Ordinal);
                 text = all.Substring(tag < 0 ? 0 : tag + 9);
@@ -79,6 +84,16 @@ namespace XmdfRenderer
                 if (string.CompareOrdinal(text, pos, "# ", 0, 2) == 0) headings.Add(new KeyValuePair<long, string>(pos, text.Substring(pos + 2, end - pos - 2).Trim()));
             }
             Layout();
+        }
+
+        /// <summary>The .ebix container's key slot and ID (the first str after the info block's 5364-byte BOOK_INFO_EX).</summary>
+        private sealed class KeyedBook : BookContainerStandIn.ContainerFile
+        {
+            internal KeyedBook(string path) : base(path) { keyOffset = At(16); }
+
+            protected override Exception Refuse(string message, bool hasKey) => new IOException(message);
+
+            internal string Id => Encoding.Unicode.GetString(Read(At(100) + 5374, 2 * BitConverter.ToUInt16(Read(At(100) + 5372, 2), 0)));
         }
 
         public void close()

@@ -151,14 +151,14 @@ namespace Tests.BookViewerBooks
         public void KeyStoreKeepsCkxFilesByBookIdAndByUid()
         {
             var id = new BookId("KEY-0001-000-01");
-            var text = KeyText(id.ID, new DateTime(2030, 1, 2, 3, 4, 5));
+            var text = KeyText(id.ID, new DateTime(2020, 1, 2, 3, 4, 5));
             var file = Path.Combine(KeyFolder, id + ".ckx");
             var store = KeyStoreResolver.GetMasterStore(".ebix");
             store.StoreKey(id, new HexKeyRepresentation(text));
             Assert.Equal(text, File.ReadAllText(file));
             var key = store.GetKey(id);
             Assert.Equal(id.ID, key.BookId.ID);
-            Assert.Equal(Encoding.ASCII.GetBytes(RawKey(id.ID, new DateTime(2030, 1, 2, 3, 4, 5))).Concat(new byte[1120 - 54]), key.Raw);
+            Assert.Equal(Encoding.ASCII.GetBytes(RawKey(id.ID, new DateTime(2020, 1, 2, 3, 4, 5))).Concat(new byte[1120 - 54]), key.Raw);
             store.RemoveKey(id);
             Assert.False(File.Exists(file));
             Assert.Null(((HexKeyRepresentation)store.GetKey(id)).GetHexText());
@@ -176,7 +176,7 @@ namespace Tests.BookViewerBooks
         [Fact]
         public void KeyIsWrittenAtTheHeaderOffsetForTheFourTags()
         {
-            var key = new HexKeyRepresentation(KeyText("KEY-0002-000-01", new DateTime(2030, 1, 2, 3, 4, 5)));
+            var key = new HexKeyRepresentation(KeyText("KEY-0002-000-01", new DateTime(2020, 1, 2, 3, 4, 5)));
             foreach (var tag in new[] { "HVQBOOK4.00", "HVQBOOK4.10", "HVQBOOK4.20", "HVQBOOK5.00", "HVQBOOK3.00" })
             {
                 var bytes = Encoding.ASCII.GetBytes(tag.PadRight(16, '\0')).Concat(BitConverter.GetBytes(0x20)).Concat(new byte[1132]).ToArray();
@@ -193,7 +193,7 @@ namespace Tests.BookViewerBooks
             {
                 Assert.Equal(default(DateTime), book.ExpireTime);
                 Assert.True(book.UpdateExpireDate(key.GetHexText()));
-                Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 5), book.ExpireTime);
+                Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), book.ExpireTime);
                 File.Delete(path);
                 Assert.False(book.UpdateExpireDate(key.GetHexText()));
             }
@@ -206,7 +206,7 @@ namespace Tests.BookViewerBooks
             var keys = KeyStoreResolver.GetMasterStore(".ebix");
             string Key(string name)
             {
-                keys.StoreKey(new BookId(name), new HexKeyRepresentation(KeyText(name, DateTime.Now)));
+                keys.StoreKey(new BookId(name), new HexKeyRepresentation(KeyText(name, new DateTime(2020, 1, 2))));
                 return Path.Combine(KeyFolder, name + ".ckx");
             }
             var files = new[] { "P-1.ebipre", "P-1/font.ttf", "E-1.ebix", "C-1.ebix", "C-1.lvf", "C-1.zbf" }.Select(f => Path.Combine(folder, f)).ToArray();

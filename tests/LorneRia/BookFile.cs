@@ -58,8 +58,8 @@ namespace Tests
             info.Seek(0, SeekOrigin.End);
         }
 
-        /// <summary>Writes the file (ebix when the tag is HVQBOOK4.x) and returns its path.</summary>
-        internal string Save(string tag, DateTime? expiry = null, string userId = "")
+        /// <summary>Writes the file (ebix when the tag is HVQBOOK4.x), its key slot naming the book keyFor, and returns its path.</summary>
+        internal string Save(string tag, DateTime? expiry = null, string userId = "", string keyFor = "")
         {
             var pages = new MemoryStream();
             foreach (var b in blobs) if (!b.Item2.IsPage) { Put(b.Item1, 128 + info.Length, b.Item2.Data.Length); w.Write(b.Item2.Data); }
@@ -75,7 +75,7 @@ namespace Tests
             f.Write(new byte[24]);
             f.Write(info.ToArray());
             var slot = new byte[1120];
-            Encoding.ASCII.GetBytes(new string('0', 40) + expiry?.ToString("yyyyMMddHHmmss")).CopyTo(slot, 0);
+            Encoding.ASCII.GetBytes(BitConverter.ToString(Encoding.ASCII.GetBytes(keyFor.PadRight(20, '\0'))).Replace("-", "") + expiry?.ToString("yyyyMMddHHmmss")).CopyTo(slot, 0);
             Encoding.ASCII.GetBytes(userId).CopyTo(slot, 64);
             f.Write(1124u);
             f.Write(slot);

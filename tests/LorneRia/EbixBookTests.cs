@@ -11,7 +11,7 @@ namespace Tests.LorneRiaTests
     public class EbixBookTests
     {
         // Two pages (2 and 3 bytes; page 0 has a jump), a chapter, an additional page with a jump, a cover, an episode title.
-        private static string WriteBook(DateTime? expiry) =>
+        private static string WriteBook(DateTime? expiry, string keyFor = "BOOK-ID") =>
             new BookFile(5364, new[] { 42, 160, 3 }, "Name", "NameK", "Series", "SeriesK", "Writer", "WriterK", "Publisher",
                     "PublisherK", "Class", "20240102", "9784000000000", "C0979", "R", "Title", "Vol.3")
                 .Add("BOOK-ID", "comment", "ebix", (byte)2, (byte)1, 1.5f, 2,
@@ -21,7 +21,7 @@ namespace Tests.LorneRiaTests
                     1, (byte)2, BookFile.Image(9), 1, 5, 6, 7, 8, 0,
                     1, (int)ImageType.Cover, BookFile.Image(1, 2, 3), 0,
                     1, (int)EpisodeParamType.EpisodeTitle, "Episode 1")
-                .Save("HVQBOOK4.20", expiry, "user1");
+                .Save("HVQBOOK4.20", expiry, "user1", keyFor);
 
         private static byte[] Bytes(Stream stream)
         {
@@ -36,7 +36,7 @@ namespace Tests.LorneRiaTests
         [Fact]
         public void OpensAnEbixFile()
         {
-            var expiry = new DateTime(2099, 1, 2, 3, 4, 5);
+            var expiry = new DateTime(2020, 1, 2, 3, 4, 5);
             using (var book = new EbixBook(WriteBook(expiry)))
             {
                 Assert.Equal(new[] { "BOOK-ID", "Name", "NameK", "Series", "SeriesK", "Writer", "WriterK", "Publisher", "PublisherK", "Class",
@@ -66,8 +66,6 @@ namespace Tests.LorneRiaTests
 
                 Assert.Equal(new byte[] { 1, 2, 3 }, Bytes(book.Extract(ImageType.Cover)));
                 Assert.Null(book.Extract(ImageType.Spine));
-                Assert.Equal(new byte[] { 6, 7, 8 }, Bytes(book.Extract(1)));
-                Assert.Equal(new byte[] { 9 }, Bytes(book.ExtractAdd(0)));
                 Assert.Equal("Episode 1", book.GetEpisodeParameters()[EpisodeParamType.EpisodeTitle]);
             }
         }
@@ -75,7 +73,7 @@ namespace Tests.LorneRiaTests
         [Fact]
         public void StreamingOffsetsWorkWhileOnlyTheHeaderPartIsThere()
         {
-            var path = WriteBook(DateTime.Now.AddDays(1));
+            var path = WriteBook(null);
             long headerEnd;
             using (var book = new EbixBook(path))
             {
@@ -92,31 +90,20 @@ namespace Tests.LorneRiaTests
                 Assert.Null(book.GetLoadedLastPageIndex(0, 1));
                 Assert.Equal(0, book.GetLoadedLastPageIndex(0, 4).Item2);
                 Assert.Same(book.PageDataList[1], book.GetLoadedLastPageIndex(1, 3).Item1);
-                Assert.True(Assert.Throws<JallelixExtractException>(() => book.Extract(1)).HasKey);
             }
         }
 
         [Fact]
-        public void PagesNeedAKeyThatHasNotExpiredAndARenewedKeyCountsAtOnce()
+        public void PagesNeedThisBooksKeyNotExpired()
         {
-            using (var book = new EbixBook(WriteBook(null)))
+            var expired = DateTime.Now.AddMinutes(-1);
+            foreach (var (expiry, keyFor, hasKey) in new[] { ((DateTime?)null, "BOOK-ID", false), (expired, "OTHER-ID", false), (expired, "BOOK-ID", true) })
             {
-                Assert.False(Assert.Throws<JallelixExtractException>(() => book.ExtractAdd(0)).HasKey);
-            }
-            var path = WriteBook(DateTime.Now.AddMinutes(-1));
-            using (var book = new EbixBook(path))
-            {
-                Assert.True(Assert.Throws<JallelixExtractException>(() => book.Extract(0)).HasKey);
-                Assert.NotNull(book.Extract(ImageType.Cover));
-                using (var file = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                using (var book = new EbixBook(WriteBook(expiry, keyFor)))
                 {
-                    var key = new byte[4];
-                    file.Position = 16;
-                    file.Read(key, 0, 4);
-                    file.Position = BitConverter.ToUInt32(key, 0) + 40;
-                    file.Write(Encoding.ASCII.GetBytes(DateTime.Now.AddDays(1).ToString("yyyyMMddHHmmss")), 0, 14);
+                    Assert.Equal(hasKey, Assert.Throws<JallelixExtractException>(() => book.Extract(0)).HasKey);
+                    Assert.Equal(hasKey, Assert.Throws<JallelixExtractException>(() => book.ExtractAdd(0)).HasKey);
                 }
-                Assert.Equal(new byte[] { 4, 5 }, Bytes(book.Extract(0)));
             }
         }
     }

@@ -17,7 +17,7 @@ namespace Tests.ZalroTraTests
                     1, "AB123-01", "F1", "S1", "http://127.0.0.1/fonts/\0\0", 3u, "FONTBOOK",
                     1, "F1", "S1", "600,800,100", 4u,
                     1, (int)ImageType.Cover, BookFile.Image(1, 2, 3))
-                .Save("HVQBOOK5.00", new DateTime(2099, 1, 2, 3, 4, 5));
+                .Save("HVQBOOK5.00", new DateTime(2020, 1, 2, 3, 4, 5));
 
         [Fact]
         public void OpensAnEbipreFile()
@@ -29,7 +29,7 @@ namespace Tests.ZalroTraTests
                     new[] { book.ID, book.Name, book.NameK, book.SeriesName, book.SeriesNameK, book.WriterName, book.WriterNameK, book.PublisherName,
                         book.PublisherNameK, book.BookClassID, book.BookDate, book.ISBN, book.CCode, book.TitleWithoutVolumeLabel, book.VolumeLabel,
                         book.TitleId, book.JallelixContainerVersion, book.FormatExtention, book.Comment });
-                Assert.Equal(new object[] { 96, 1, true, (ushort)12, new DateTime(2099, 1, 2, 3, 4, 5) },
+                Assert.Equal(new object[] { 96, 1, true, (ushort)12, new DateTime(2020, 1, 2, 3, 4, 5) },
                     new object[] { book.Resolution, book.VolumeIndex, book.IsOpenRight, book.PageCount, book.ExpireTime });
                 var font = Assert.Single(book.FontDataList);
                 Assert.Equal(new object[] { "AB123-01", "F1", "S1", "http://127.0.0.1/fonts/\0\0", 3, "FONTBOOK" },
