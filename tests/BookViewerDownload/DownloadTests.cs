@@ -185,31 +185,40 @@ namespace Tests.BookViewerDownload
         }
 
         [Fact]
-        public void ProcessStreamingFeedsShadowCopy()
+        public void ProcessStreamingFeedsShadowCopyWithTheKeyWrittenMidStream()
         {
             using (var server = new Server())
             using (var shadow = new ShadowCopy())
             {
-                server.Files["/books/JPN-A-1.ja.ebix"] = Book;
+                // Large enough to arrive in several reads; the key is asked for once its slot is in, as StreamingBook does.
+                var served = Book.Concat(Enumerable.Range(0, 300000).Select(i => (byte)(i % 251))).ToArray();
+                server.Files["/books/JPN-A-1.ja.ebix"] = served;
                 var job = ListedJob(server, Folder());
                 job.TemporaryFilePath = "book.tmp";
                 byte[] copied = null;
-                long length = 0;
+                long length = 0, keyAskedAt = 0;
                 string opened = null;
                 string[] supplied = null;
                 shadow.SetFileLength += l => length = l;
                 shadow.Copy += (buffer, writeKey) =>
                 {
-                    if (buffer.Length < Book.Length) return false;
-                    writeKey();
+                    if (keyAskedAt == 0 && buffer.Length >= 0x14 + 1120)
+                    {
+                        keyAskedAt = buffer.Length;
+                        writeKey();
+                    }
                     copied = ((MemoryStream)buffer).ToArray();
                     return true;
                 };
                 job.ProcessStreaming("book.ebix", shadow, false, (a, b, c) => supplied = new[] { a, b, c }, p => opened = p);
 
                 Assert.True(shadow.Completed.IsSet);
-                Assert.Equal(Book.Length, length);
-                AssertKeyIn(copied, "JPN-A-1");
+                Assert.Equal(served.Length, length);
+                Assert.InRange(keyAskedAt, 1, served.Length - 1);
+                var raw = new byte[1120];
+                Key("JPN-A-1").CopyTo(raw, 0);
+                raw.CopyTo(served, 0x14);
+                Assert.Equal(served, copied);
                 Assert.Equal(new[] { "book.ebix", "JPN-A-1.JA", "/end" }, new[] { opened, shadow.BookId.ToString(), server.Requests.Last() });
                 Assert.Equal(new[] { "book.tmp", "book.ebix", "JPN-A-1.JA" }, supplied);
 

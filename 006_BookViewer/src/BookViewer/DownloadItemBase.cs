@@ -78,8 +78,9 @@ namespace BookViewer
 
 		/// <summary>
 		/// Reads the file from the server into the shadow copy (from StartPosition when resuming);
-		/// the key is written into its buffer when the copy asks for it. At the end the temporary
-		/// file is supplied to filePath. A failure goes to the shadow copy's OnError.
+		/// the key is written into its buffer when the copy asks for it, and the buffer's position
+		/// is put back, so that later chunks are appended. At the end the temporary file is
+		/// supplied to filePath. A failure goes to the shadow copy's OnError.
 		/// </summary>
 		public void ProcessStreaming(string filePath, ShadowCopy shadowCopy, bool resume,
 			Action<string, string, string> supply, Action<string> bookOpen)
@@ -96,7 +97,12 @@ namespace BookViewer
 				using (var response = request.GetResponse())
 				using (var stream = response.GetResponseStream())
 				{
-					shadowCopy.Open(filePath, this.BookId, this.Url, this.Title, start, this.Ext, this.LastModifiedDateTime, this.ProcessInfoStream, this.WriteKeyData);
+					shadowCopy.Open(filePath, this.BookId, this.Url, this.Title, start, this.Ext, this.LastModifiedDateTime, this.ProcessInfoStream, buffer =>
+					{
+						var position = buffer.Position;
+						this.WriteKeyData(buffer);
+						buffer.Position = position;
+					});
 					bookOpen(filePath);
 					shadowCopy.OnSetFileLength(start + response.ContentLength);
 					var buffer = new byte[0x10000];
