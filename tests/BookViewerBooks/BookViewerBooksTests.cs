@@ -96,6 +96,37 @@ namespace Tests.BookViewerBooks
         }
 
         [Fact]
+        public void XmdfStreamingBookTakesItsHeaderThenItsPages()
+        {
+            var folder = NewFolder();
+            var served = File.ReadAllBytes(new BookFile(5364, new[] { 0, 0, 0 }).Add("XMD-0004-000-01", "", "lvf", (byte)0, (byte)0, 1f, 2,
+                BookFile.Page(1, 2, 3), 600, 800, 0, 0, 600, 800, 1, 0, 0u, 0u, 0u, 0,
+                BookFile.Page(4, 5), 600, 800, 0, 0, 600, 800, 2, 0, 0u, 0u, 0u, 0, 0, 0, 0, 0).Save("HVQBOOK4.20"));
+            var temporary = Path.Combine(folder, "book.tmp");
+            File.WriteAllBytes(temporary, new byte[0]);
+            var path = Path.Combine(folder, "XMD-0004-000-01.ebix");
+            // In the order a reader program calls them while the book downloads.
+            using (var book = Factory.GetFactory(path, false, "lvf").CreateInstanceStreaming(path, new BookId("XMD-0004-000-01")))
+            {
+                book.SetFileStream(temporary);
+                book.OnSetFileLength(served.Length);
+                var buffer = new MemoryStream();
+                int keyAsked = 0;
+                do buffer.Write(served, (int)buffer.Length, Math.Min(1000, served.Length - 5 - (int)buffer.Length));
+                while (book.OnCopy(buffer, () => keyAsked++) && buffer.Length < served.Length - 5);
+                Assert.True(book.GetHeaderInitialized());
+                Assert.False(book.OnCopy(buffer, () => keyAsked++));
+                Assert.Equal(1, keyAsked);
+                book.OnInitialized(buffer, null);
+                book.OnBodyStreamActivate(0);
+                book.UpdateBodyStream(0, new MemoryStream(served.Skip(served.Length - 5).ToArray()), 0, true);
+                Assert.True(book.IsPageDownloadCompleted(0) && book.IsPageDownloadCompleted(1));
+                using (var file = new FileStream(temporary, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    Assert.Equal(served, new BinaryReader(file).ReadBytes(served.Length + 1));
+            }
+        }
+
+        [Fact]
         public void DetailDialogsShowTheBookAndOpenItsUrlList()
         {
             var folder = NewFolder();

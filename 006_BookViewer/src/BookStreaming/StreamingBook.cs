@@ -204,17 +204,7 @@ namespace BookStreaming
         /// </summary>
         public void SetFileStream(string temporaryFilePath)
         {
-            if (_tempFileStore.GetStream() != null) { return; }
-            if (File.Exists(temporaryFilePath))
-            {
-                _tempFileStore
-                    .AttachStream(new FileStream(temporaryFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read));
-            }
-            else
-            {
-                _tempFileStore
-                    .AttachStream(new FileStream(Path.GetTempFileName(), FileMode.Truncate, FileAccess.ReadWrite, FileShare.Read));
-            }
+            _tempFileStore.AttachFile(temporaryFilePath);
         }
 
         public FileStream GetFileStream()
@@ -591,7 +581,7 @@ namespace BookStreaming
         {
             lock (file)
             {
-                if (!WaitingForkeyWriteJallelixTimerDataBlock(file))
+                if (!WaitingForkeyWriteJallelixTimerDataBlock(file, out _jallelixTimerDataBlockOffset))
                 {
                     return false;
                 }
@@ -660,11 +650,13 @@ namespace BookStreaming
         }
 
         /// <summary>
-        /// Follows a chain of 32-bit fields to find where the header part ends. Any field beyond
-        /// the data received so far gives false.
+        /// Follows a chain of 32-bit fields to find where the header part ends (lastPosition: the
+        /// end position, not the local offset of the same name). Any field beyond the data received
+        /// so far gives false. StreamingBook2 uses it too.
         /// </summary>
-        private bool WaitingForkeyWriteJallelixTimerDataBlock(Stream sourceStream)
+        internal static bool WaitingForkeyWriteJallelixTimerDataBlock(Stream sourceStream, out uint lastPosition)
         {
+            lastPosition = 0;
             lock (sourceStream)
             {
                 using (var keySeverity = new HeaderReader(sourceStream))
@@ -700,14 +692,12 @@ namespace BookStreaming
                     {
                         return false;
                     }
-                    var lastPosition = jallelixTimerDataBlockOffset + dataBlockSize.Value + callExeOffset.Value;
+                    lastPosition = jallelixTimerDataBlockOffset + dataBlockSize.Value + callExeOffset.Value;
 
                     if (sourceStream.Length < lastPosition)
                     {
                         return false;
                     }
-                    // Stores the end position, not the local offset of the same name.
-                    _jallelixTimerDataBlockOffset = lastPosition;
                     return true;
                 }
             }
@@ -779,6 +769,22 @@ namespace BookStreaming
             {
                 _stream = stream;
                 SetPath(stream.Name);
+            }
+
+            /// <summary>
+            /// StreamingBook's and StreamingBook2's SetFileStream: see StreamingBook.SetFileStream.
+            /// </summary>
+            internal void AttachFile(string temporaryFilePath)
+            {
+                if (GetStream() != null) { return; }
+                if (File.Exists(temporaryFilePath))
+                {
+                    AttachStream(new FileStream(temporaryFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read));
+                }
+                else
+                {
+                    AttachStream(new FileStream(Path.GetTempFileName(), FileMode.Truncate, FileAccess.ReadWrite, FileShare.Read));
+                }
             }
 
             internal FileStream GetStream()

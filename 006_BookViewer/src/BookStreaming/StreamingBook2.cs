@@ -102,18 +102,48 @@ namespace BookStreaming
 			this.SetFileSize((uint)length);
 		}
 
+		/// <summary>
+		/// True while the header part is still arriving. Once it is whole, as in StreamingBook, the
+		/// key is asked for, the header part is copied into the file store and the book is opened
+		/// on it; from then on, false.
+		/// </summary>
 		public bool OnCopy(Stream buffer, Action onWriteKey)
 		{
-			return true;
+			if (this.r_init)
+			{
+				return false;
+			}
+			lock (buffer)
+			{
+				if (!StreamingBook.WaitingForkeyWriteJallelixTimerDataBlock(buffer, out var headerEnd))
+				{
+					return true;
+				}
+				onWriteKey();
+				this.file_store.WriteRange(buffer, headerEnd, this.fileSize);
+				this.OnFilePathChanged(this.file_store.GetPath());
+				this.r_init = true;
+			}
+			return false;
 		}
 
+		/// <summary>
+		/// Hands the body to UpdateBodyStream once the body stream is active; returns the bytes
+		/// it took, or 0.
+		/// </summary>
 		public int OnBodyCopy(Stream buffer, long position, Action onWriteKey)
 		{
-			return 0;
+			if (!this.BodyStreamActive)
+			{
+				return 0;
+			}
+			var next = this.UpdateBodyStream(this.DownloadStartPage, buffer, position, true);
+			return next == null ? 0 : next.Item1;
 		}
 
 		public void SetFileStream(string temporaryFilePath)
 		{
+			this.file_store.AttachFile(temporaryFilePath);
 		}
 
 		public FileStream GetFileStream()
