@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reactive;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -117,10 +118,17 @@ namespace Tests.BookViewerBooks
                 Assert.True(book.GetHeaderInitialized());
                 Assert.False(book.OnCopy(buffer, () => keyAsked++));
                 Assert.Equal(1, keyAsked);
+                int completed = 0;
+                book.Subscribe(Observer.Create<Tuple<int, long, int, int>>(_ => { }, () => completed++));
                 book.OnInitialized(buffer, null);
                 book.OnBodyStreamActivate(0);
-                book.UpdateBodyStream(0, new MemoryStream(served.Skip(served.Length - 5).ToArray()), 0, true);
+                var body = served.Skip(served.Length - 5).ToArray();
+                // The first page asks for the rest of the book, then the rest completes it.
+                Assert.Equal(Tuple.Create(served.Length - 2, 2L, 1, 2), book.UpdateBodyStream(0, new MemoryStream(body, 0, 3), 0, false));
+                Assert.Null(book.UpdateBodyStream(1, new MemoryStream(body, 3, 2), 0, false));
                 Assert.True(book.IsPageDownloadCompleted(0) && book.IsPageDownloadCompleted(1));
+                Assert.Equal(1, completed);
+                Assert.Equal(2, book.TotalSizeGetter());
                 using (var file = new FileStream(temporary, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     Assert.Equal(served, new BinaryReader(file).ReadBytes(served.Length + 1));
             }

@@ -158,12 +158,9 @@ namespace BookStreaming
 
 		public void OnInitialized(Stream buffer, bool[] downloadedPages)
 		{
-			lock (((ICollection)this.page_loaded).SyncRoot)
-			{
-				// Each call appends 4000 unloaded flags. The book is reported missing every page
-				// until UpdateBodyStream marks them.
-				this.page_loaded.AddRange(new bool[4000]);
-			}
+			// As in StreamingBook: the map of pages already downloaded when one is given, else one
+			// unloaded flag per page record of the book.
+			this.SetPageLoadMap(downloadedPages ?? new bool[this.GetPageRecordCount()]);
 			
 			// Set after the map is sized, so IsAvailable turns true only once pages can be looked
 			// up.

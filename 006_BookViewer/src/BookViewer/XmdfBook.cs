@@ -1492,6 +1492,11 @@ namespace BookViewer
 			return Tuple.Create<int, long, int, int>(this.ebixBook.GetPageOffset(page), this.ebixBook.GetPageRangeLength(page, count), page, count);
 		}
 
+		protected int GetPageRecordCount()
+		{
+			return this.ebixBook.PageCount;
+		}
+
 		/// <summary>
 		/// While a render is running, this only clears the flag and leaves resources in place.
 		/// Otherwise the engine is closed before the book handle is disposed.
