@@ -19,18 +19,18 @@ namespace TelraVo
                 return "{\"object\":\"" + @object + "\"}";
             }
 
-            return "{" + ToJsonObjectCore(@object) + "}";
+            return ToJsonObjectCore(@object);
         }
 
         private static string ToJsonObjectCore<T>(T boardObject)
         {
-            var properties = typeof(T).GetProperties();
+            // A nested value comes in as object: a class takes the properties of its own type.
+            var properties = (typeof(T) == typeof(object) && boardObject.GetType().IsClass ? boardObject.GetType() : typeof(T)).GetProperties();
             if (!properties.Any())
             {
                 return $"\"{boardObject}\"";
             }
 
-            // The output has no surrounding braces: ToJsonObject wraps it.
             var stringBuilder = new StringBuilder();
             for (var i = 0; i < properties.Length; i++)
             {
@@ -43,7 +43,7 @@ namespace TelraVo
                 stringBuilder.AppendFormat("\"{0}\":{1}", propertyInfo.Name, ToJsonValue(propertyInfo.GetValue(boardObject, null)));
             }
 
-            return stringBuilder.ToString();
+            return "{" + stringBuilder + "}";
         }
 
         private static string ToJsonValue(object value)
@@ -53,7 +53,7 @@ namespace TelraVo
                 return "null";
             }
 
-            if ((value is not string) && value.GetType() != typeof(object))
+            if ((value is not string) && (value is not char) && value.GetType() != typeof(object))
             {
                 if (value is bool)
                 {
@@ -64,11 +64,31 @@ namespace TelraVo
             }
             else
             {
-                // Strings are quoted without escaping, so quotes or backslashes in the value
-                // produce invalid JSON.
                 var text = "\"";
-                return text + value + text;
+                return text + Escape(value.ToString()) + text;
             }
+        }
+
+        private static string Escape(string text)
+        {
+            var stringBuilder = new StringBuilder();
+            foreach (var c in text)
+            {
+                if (c == '"' || c == '\\')
+                {
+                    stringBuilder.Append('\\').Append(c);
+                }
+                else if (c < ' ')
+                {
+                    stringBuilder.AppendFormat("\\u{0:x4}", (int)c);
+                }
+                else
+                {
+                    stringBuilder.Append(c);
+                }
+            }
+
+            return stringBuilder.ToString();
         }
 
         private static bool IsBuiltinType(object value)
@@ -99,8 +119,8 @@ namespace TelraVo
                 enumerable = enumerable2.Cast<object>().Take(10);
             }
 
-            // ToJsonObjectCore is called with T as object, which has no properties, so other
-            // objects come out as their quoted ToString text.
+            // Other classes come out as objects of their own properties; other values as their quoted
+            // ToString text.
             return enumerable == null ? ToJsonObjectCore(value) :
                 $"[{string.Join(",", enumerable.Select(ToJsonValue))}]";
         }

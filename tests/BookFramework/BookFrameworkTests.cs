@@ -154,6 +154,8 @@ namespace Tests.BookFrameworkTests
             var json = Json.ToJsonObject(new { Name = "a", Count = 2, Ok = true, List = new List<int> { 1, 2 }, None = (string)null });
             Assert.Equal("{\"Name\":\"a\",\"Count\":2,\"Ok\":true,\"List\":[1,2],\"None\":null}", json);
             Assert.Equal("{\"object\":\"5\"}", Json.ToJsonObject(5));
+            Assert.Equal("{\"Text\":\"say \\\"hi\\\"\\\\\\u000a\",\"Letter\":\"x\",\"Inner\":{\"Id\":1}}",
+                Json.ToJsonObject(new { Text = "say \"hi\"\\\n", Letter = 'x', Inner = new { Id = 1 } }));
         }
 
         [Fact]

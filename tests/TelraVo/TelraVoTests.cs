@@ -50,7 +50,7 @@ namespace Tests.TelraVoTests
                 Logger.WriteLine("one");
                 Logger.WriteLineIf(false, "two");
                 Logger.WriteAllBytes("cat", file, Encoding.UTF8);
-                Logger.WriteAllBytes("cat", Path.Combine(AppData, "missing.txt"), Encoding.UTF8);
+                Logger.WriteAllBytes("books\\\"new\"", Path.Combine(AppData, "missing.txt"), Encoding.UTF8);
             }
             finally
             {
@@ -69,7 +69,7 @@ namespace Tests.TelraVoTests
                 Assert.Equal(new string('a', 1000), inflate.ReadToEnd());
             }
 
-            Assert.Contains(log, x => x.Contains("missing.txt") && x.Contains("trace failed"));
+            Assert.Contains(log, x => x.StartsWith("{\"Category\":\"books\\\\\\\"new\\\"\",") && x.Contains("missing.txt\",") && x.Contains("} trace failed"));
         }
 
         [Fact]

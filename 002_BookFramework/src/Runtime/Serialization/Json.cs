@@ -10,13 +10,14 @@ namespace BookFramework.Runtime.Serialization
         public static string ToJsonObject<T>(T @object)
         {
             if (typeof(T).GetProperties().Any())
-                return "{" + ToJsonObjectCore(@object) + "}";
+                return ToJsonObjectCore(@object);
             return "{\"object\":\"" + @object + "\"}";
         }
 
         private static string ToJsonObjectCore<T>(T @object)
         {
-            var properties = typeof(T).GetProperties();
+            // A nested value comes in as object: a class takes the properties of its own type.
+            var properties = (typeof(T) == typeof(object) && @object.GetType().IsClass ? @object.GetType() : typeof(T)).GetProperties();
             if (!properties.Any()) return String.Format("\"{0}\"", @object);
             var jsonBuilder = new StringBuilder();
 
@@ -30,7 +31,7 @@ namespace BookFramework.Runtime.Serialization
                 jsonBuilder.AppendFormat("\"{0}\":{1}", property.Name, ToJsonValue(property.GetValue(@object, null)));
             }
 
-            return jsonBuilder.ToString();
+            return "{" + jsonBuilder + "}";
         }
 
         private static string ToJsonValue(object value)
@@ -40,9 +41,9 @@ namespace BookFramework.Runtime.Serialization
                 return "null";
             }
 
-            if (value is string || value.GetType() == typeof (object))
+            if (value is string || value is char || value.GetType() == typeof (object))
             {
-                return "\"" + value + "\"";
+                return "\"" + Escape(value.ToString()) + "\"";
             }
 
             if (value is bool)
@@ -56,6 +57,22 @@ namespace BookFramework.Runtime.Serialization
             }
 
             return value.ToString();
+        }
+
+        private static string Escape(string text)
+        {
+            var builder = new StringBuilder();
+            foreach (var c in text)
+            {
+                if (c == '"' || c == '\\')
+                    builder.Append('\\').Append(c);
+                else if (c < ' ')
+                    builder.AppendFormat("\\u{0:x4}", (int)c);
+                else
+                    builder.Append(c);
+            }
+
+            return builder.ToString();
         }
 
         private static bool IsBuiltinType(object value)
