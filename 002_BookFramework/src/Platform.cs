@@ -322,6 +322,7 @@ namespace BookFramework
             EnvIdChanged = true;
             var old = _envID;
             _envID = id;
+            _envIdVer = null;
 
             //新しいIDで二重登録させたくない時は save = false でコールする
             if (save && (NewEnvIdCreated || changed))

@@ -114,8 +114,8 @@ namespace TelraVo
                 version = readerAssembly.GetName().Version.ToString();
             }
 
-            // A null version makes array null, and the Length checks below then throw.
-            var array = version?.Split('.');
+            // A null version (no version resource) gives "00000000".
+            var array = version?.Split('.') ?? new string[0];
             var stringBuilder = new StringBuilder();
             stringBuilder.Append((array.Length > 0 ? array[0] : "0").PadLeft(2, '0').Substring(0, 2));
             stringBuilder.Append((array.Length > 1 ? array[1] : "0").PadLeft(2, '0').Substring(0, 2));

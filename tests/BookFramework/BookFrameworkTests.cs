@@ -349,6 +349,11 @@ namespace Tests.BookFrameworkTests
             Assert.Equal("02-BBBB", BookFramework.Platform.GetEnvIDFromFile(Path.Combine(AppData, "unknown.book")));
             Assert.Equal(TelraVo.Platform.GenerateDeviceID("02-BBBB"), BookFramework.Platform.GetDeviceID());
             Assert.Matches("^[0-9A-F]{64}$", BookFramework.Platform.GetDeviceID());
+
+            BookFramework.Platform.GetEnvID("01");
+            BookFramework.Platform.SetEnvID("02-DDDD", true);
+            Assert.Equal("02-DDDD", TelraVo.Platform.GenerateEnvId(null, out _));
+            Assert.Equal("02-DDDD", BookFramework.Platform.GetEnvID());
         }
     }
 }

@@ -114,15 +114,15 @@ public static class FileEncoding
         {
             var c1 = bytes[n];
             var c2 = bytes[n + 1];
-            // Counts two-byte JIS X 0208 pairs and 0x8E half-width kana as 2, and 0x8E followed by
-            // two high bytes as 3.
+            // Counts two-byte JIS X 0208 pairs and 0x8E half-width kana as 2, and 0x8F (JIS X 0212)
+            // followed by two high bytes as 3.
             if ((c1 is >= 0xa1 and <= 0xfe && c2 is >= 0xa1 and <= 0xfe) ||
                 (c1 == 0x8e && c2 is >= 0xa1 and <= 0xdf))
             {
                 count += 2;
                 n++;
             }
-            else if (bytes.Length - 2 > n && c1 == 0x8e && c2 is >= 0xa1 and <= 0xfe
+            else if (bytes.Length - 2 > n && c1 == 0x8f && c2 is >= 0xa1 and <= 0xfe
                                           && bytes[n + 2] is >= 0xa1 and <= 0xfe)
             {
                 count += 3;
