@@ -163,6 +163,10 @@ namespace Tests.BookViewerBooks
                     Assert.Equal(expected, list.Item2);
                 }
             }
+
+            var missing = new UrlListDialog();
+            missing.LoadList(Path.Combine(folder, "missing.ebix"));
+            Assert.True(missing.IsDisposed);
         }
 
         /// <summary>Clicks the list button; while the list dialog is up, takes its book-ID label and the text its CSV and copy buttons give out.</summary>

@@ -432,7 +432,7 @@ namespace BookStreaming
         /// </summary>
         private bool IsDownloadCancel
         {
-            get { return Interlocked.Exchange(ref _downloadCancelFlag, _downloadCancelFlag) != 0; }
+            get { return Interlocked.CompareExchange(ref _downloadCancelFlag, 0, 0) != 0; }
             set { Interlocked.Exchange(ref _downloadCancelFlag, (value ? 1 : 0)); }
         }
 

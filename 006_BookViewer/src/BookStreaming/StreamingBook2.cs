@@ -213,7 +213,7 @@ namespace BookStreaming
 				return null;
 			}
 
-			// True only when at least one page in start..end was newly marked. Data for pages
+			// True only when at least one page in start..end is not loaded yet. Data for pages
 			// already marked is not written again.
 			var ssp = false;
 			lock (((ICollection)this.page_loaded).SyncRoot)
@@ -223,7 +223,6 @@ namespace BookStreaming
 					if (!this.page_loaded[i])
 					{
 						ssp = true;
-						this.page_loaded[i] = true;
 					}
 				}
 			}
@@ -239,6 +238,15 @@ namespace BookStreaming
 						// The file offset is the local offset of the start page plus the body
 						// position in the buffer.
 						this.file_store.WriteFrom(buffer, this.GetLocalOffset(start) + position);
+					}
+				}
+
+				// The pages count as loaded only once their data is in the store.
+				lock (((ICollection)this.page_loaded).SyncRoot)
+				{
+					for (var i = start; i <= end; i++)
+					{
+						this.page_loaded[i] = true;
 					}
 				}
 

@@ -435,7 +435,7 @@ namespace BookViewer
             IntPtr lpDx          // 文字の文字の間隔
         );
 
-        [DllImport("gdi32.dll")]
+        [DllImport("gdi32.dll", CharSet = CharSet.Unicode)]
         static extern int GetTextExtentPoint32(
             IntPtr hdc,           // device context のハンドル
             String lpString,      // 文字列
@@ -507,7 +507,7 @@ namespace BookViewer
                 try
                 {
                     //色
-                    Int32 colorOfText = this.GetXmdfProperty().TextColor.ToArgb() & 0xFFFFFF;
+                    Int32 colorOfText = ColorTranslator.ToWin32(this.GetXmdfProperty().TextColor);
                     Color bgColor = bitmap.GetPixel(0, 0);
                     // GDI COLORREF order is 0x00BBGGRR. R=0x10, G=0x20, B=0x30 gives 0x302010.
                     Int32 colorOfPage = (bgColor.B << 16) | (bgColor.G << 8) | bgColor.R;
@@ -523,7 +523,7 @@ namespace BookViewer
                     if (this.GetShowPageNumber())
                     {
                         var ch = this.PagePresentNumber.ToString();
-                        GetTextExtentPoint32(graph, ch, ch.Length * 2, ref size);
+                        GetTextExtentPoint32(graph, ch, ch.Length, ref size);
 
                         // Centres the text in a Margin.Top-high band at the bottom. Height 1000,
                         // top margin 60 and text 12 give 1000-60+30-6=964.
@@ -543,11 +543,11 @@ namespace BookViewer
                         if (!taSet)
                         {
                             String hTxt = this.GetAddendumText();
-                            GetTextExtentPoint32(graph, hTxt, hTxt.Length * 2, ref size);
-                            if (this.Size.Width - marginX + size.Width + this.GetXmdfProperty().Margin.Left > this.Size.Width)
+                            GetTextExtentPoint32(graph, hTxt, hTxt.Length, ref size);
+                            if (size.Width + this.GetXmdfProperty().Margin.Left > this.Size.Width - marginX)
                             {
                                 hTxt = this.OmitString(graph, hTxt);
-                                GetTextExtentPoint32(graph, hTxt, hTxt.Length * 2, ref size);
+                                GetTextExtentPoint32(graph, hTxt, hTxt.Length, ref size);
                             }
 
                             var posX = !GetRightBound() ? this.Size.Width - size.Width - this.GetXmdfProperty().Margin.Width : this.GetXmdfProperty().Margin.Left;
@@ -582,7 +582,7 @@ namespace BookViewer
             while (m_text.Length != 0)
             {
                 m_text = m_text.Substring(0, m_text.Length - 1);
-                GetTextExtentPoint32(gHoujou, m_text, m_text.Length * 2, ref size);
+                GetTextExtentPoint32(gHoujou, m_text, m_text.Length, ref size);
                 if (!(size.Width + this.GetXmdfProperty().Margin.Left > (this.Size.Width - marginX)))
                 {
                     m_text = m_text + "…";

@@ -305,7 +305,7 @@ namespace BookViewer
 				}
 				else
 				{
-					ebf_page.BuildJumpRegions(theBook.GetAddJump((short)ebf_page.Page), theBook.AdjustScale);
+					ebf_page.BuildJumpRegions(theBook.GetAddJump((short)GetAddEntryIndex(ebf_page.Page)), theBook.AdjustScale);
 				}
 
 				ebf_page.PageLayer = GetPageLayers(page.Page);
@@ -318,8 +318,8 @@ namespace BookViewer
 						return HasKey ? PageState.Extractable : PageState.Unloadable;
 					}
 					var res = dec.TryLoad(ebf_page);
-					// Release receives TryLoad's result, so a stream that was not accepted is
-					// dropped without being disposed.
+					// TryLoad returns false when the page keeps the stream, as BookPage2.LoadImage
+					// does, so Release then drops it without disposing it.
 					dec.Release(res);
 
 					// The page is replaced only if watermarking returned a different stream.
@@ -378,9 +378,25 @@ namespace BookViewer
 			if (IsNaviDocument)
 			{
 				// page indexes the additional list while in navi mode, otherwise the main list.
-				return new EbixStreamLoader(theInnerBook.ExtractAdd(page));
+				return new EbixStreamLoader(theInnerBook.ExtractAdd(GetAddEntryIndex(page)));
 			}
 			return new EbixStreamLoader(theInnerBook.Extract(page));
+		}
+
+		/// <summary>
+		/// The navi pages are the format-2 additional entries only, so navi page n is the nth
+		/// format-2 entry.
+		/// </summary>
+		private int GetAddEntryIndex(int page)
+		{
+			for (int avx = 0, n = 0; avx < theInnerBook.GetAddCount(); avx++)
+			{
+				if ((int)theInnerBook.GetAddPageFormat(avx) == 2 && n++ == page)
+				{
+					return avx;
+				}
+			}
+			return page;
 		}
 
 		internal EbixBookModel(string filePath) : base(filePath) { }

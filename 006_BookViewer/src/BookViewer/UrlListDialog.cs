@@ -59,7 +59,7 @@ namespace BookViewer
 
         public void LoadUrlFile(string filename)
         {
-            if (!File.Exists(filename)) { this.Close(); }
+            if (!File.Exists(filename)) { this.Close(); return; }
             bookFilePath = filename;
             ShowItemInfo();
         }

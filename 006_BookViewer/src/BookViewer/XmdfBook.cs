@@ -925,14 +925,14 @@ namespace BookViewer
 		{
 			if (this.minchoFont == null)
 			{
-				Stream manifestResourceStream = this.GetType().Assembly.GetManifestResourceStream("LordaDor.res.YuMinPr6N-M-otf.ebifx");
+				using Stream manifestResourceStream = this.GetType().Assembly.GetManifestResourceStream("LordaDor.res.YuMinPr6N-M-otf.ebifx");
 				this.minchoFont = new byte[manifestResourceStream.Length];
 				manifestResourceStream.Read(this.minchoFont, 0, (int)manifestResourceStream.Length);
 				XmdfBook.DecryptFont(ref this.minchoFont);
 			}
 			if (this.gothicFont == null)
 			{
-				Stream manifestResourceStream2 = this.GetType().Assembly.GetManifestResourceStream("LordaDor.res.YuGoPr6N-M-otf.ebifx");
+				using Stream manifestResourceStream2 = this.GetType().Assembly.GetManifestResourceStream("LordaDor.res.YuGoPr6N-M-otf.ebifx");
 				this.gothicFont = new byte[manifestResourceStream2.Length];
 				manifestResourceStream2.Read(this.gothicFont, 0, (int)manifestResourceStream2.Length);
 				XmdfBook.DecryptFont(ref this.gothicFont);
@@ -974,7 +974,7 @@ namespace BookViewer
 			}
 			for (int i = 0; i < this.indexList.Count; i++)
 			{
-				if (this.indexList[i].title_ == "非表示")
+				if (this.indexList[i].index_ == page && this.indexList[i].title_ == "非表示")
 				{
 					return true;
 				}
@@ -1560,87 +1560,93 @@ namespace BookViewer
 		private unsafe UnmanagedMemoryStream RenderPageImage(int viewMode)
 		{
 			this.isRendering = true;
-			if (this.isBuilding)
+			try
 			{
-				return null;
-			}
-			if (this.isReleased)
-			{
-				return null;
-			}
-			if (this.renderer == null)
-			{
-				return null;
-			}
-			ReadOnlyUnmanagedMemoryStream imageStream = null;
-			if (viewMode == 0)
-			{
-				uint size = (uint)this.renderer.ebiwrap_getSinglePageImageSize();
-				// Both 0 and the all-ones value (a negative size cast to uint) mean no image.
-				if (size == 0U)
+				if (this.isBuilding)
 				{
 					return null;
 				}
-				if (size == uint.MaxValue)
+				if (this.isReleased)
 				{
 					return null;
 				}
-				lock (this.renderer)
+				if (this.renderer == null)
 				{
-					// The buffer is sized exactly to what the engine reports, and the engine
-					// writes straight to its pointer under the renderer lock.
-					imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size), (long)((ulong)size));
-					byte* positionPointer = imageStream.PositionPointer;
-					this.renderer.ebiwrap_getSinglePageImage(positionPointer, (int)size);
+					return null;
 				}
+				ReadOnlyUnmanagedMemoryStream imageStream = null;
+				if (viewMode == 0)
+				{
+					uint size = (uint)this.renderer.ebiwrap_getSinglePageImageSize();
+					// Both 0 and the all-ones value (a negative size cast to uint) mean no image.
+					if (size == 0U)
+					{
+						return null;
+					}
+					if (size == uint.MaxValue)
+					{
+						return null;
+					}
+					lock (this.renderer)
+					{
+						// The buffer is sized exactly to what the engine reports, and the engine
+						// writes straight to its pointer under the renderer lock.
+						imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size), (long)((ulong)size));
+						byte* positionPointer = imageStream.PositionPointer;
+						this.renderer.ebiwrap_getSinglePageImage(positionPointer, (int)size);
+					}
+				}
+				else if (viewMode == 1)
+				{
+					uint size2 = (uint)this.renderer.ebiwrap_getRightPageImageSize();
+					if (size2 == 0U)
+					{
+						return null;
+					}
+					if (size2 == uint.MaxValue)
+					{
+						return null;
+					}
+					lock (this.renderer)
+					{
+						imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size2), (long)((ulong)size2));
+						byte* positionPointer2 = imageStream.PositionPointer;
+						this.renderer.ebiwrap_getRightPageImage(positionPointer2, (int)size2);
+					}
+				}
+				else if (viewMode == 2)
+				{
+					uint size3 = (uint)this.renderer.ebiwrap_getLeftPageImageSize();
+					if (size3 == 0U)
+					{
+						return null;
+					}
+					if (size3 == uint.MaxValue)
+					{
+						return null;
+					}
+					lock (this.renderer)
+					{
+						imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size3), (long)((ulong)size3));
+						byte* positionPointer3 = imageStream.PositionPointer;
+						this.renderer.ebiwrap_getLeftPageImage(positionPointer3, (int)size3);
+					}
+				}
+				return imageStream;
 			}
-			else if (viewMode == 1)
+			finally
 			{
-				uint size2 = (uint)this.renderer.ebiwrap_getRightPageImageSize();
-				if (size2 == 0U)
+				// ReleaseResources called while rendering only clears isRendering. The release is then
+				// finished here when the render ends, whichever way it returns.
+				if (!this.isRendering)
 				{
-					return null;
+					this.ReleaseResources();
 				}
-				if (size2 == uint.MaxValue)
+				else
 				{
-					return null;
-				}
-				lock (this.renderer)
-				{
-					imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size2), (long)((ulong)size2));
-					byte* positionPointer2 = imageStream.PositionPointer;
-					this.renderer.ebiwrap_getRightPageImage(positionPointer2, (int)size2);
+					this.isRendering = false;
 				}
 			}
-			else if (viewMode == 2)
-			{
-				uint size3 = (uint)this.renderer.ebiwrap_getLeftPageImageSize();
-				if (size3 == 0U)
-				{
-					return null;
-				}
-				if (size3 == uint.MaxValue)
-				{
-					return null;
-				}
-				lock (this.renderer)
-				{
-					imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size3), (long)((ulong)size3));
-					byte* positionPointer3 = imageStream.PositionPointer;
-					this.renderer.ebiwrap_getLeftPageImage(positionPointer3, (int)size3);
-				}
-			}
-			// ReleaseResources called while rendering only clears isRendering. The release is then
-			// finished here once the image has been copied.
-			if (!this.isRendering)
-			{
-				this.ReleaseResources();
-			}
-			else
-			{
-				this.isRendering = false;
-			}
-			return imageStream;
 		}
 
 		public long XmdfMovePage(int viewMode, int moveFlag, int percent = 0, ulong offset = 0UL)

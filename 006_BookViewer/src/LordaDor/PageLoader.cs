@@ -179,6 +179,8 @@ namespace LordaDor
 				// marker.
 				while (!evt.WaitOne(10))
 					System.Windows.Forms.Application.DoEvents();
+				// The queue is clear, so busy pages are put back again from here on.
+				BreakRequested = false;
 			}
 		}
 
@@ -259,6 +261,7 @@ namespace LordaDor
 			// Leaves one core free. 8 cores give 7 workers, and a single core still gives 1.
 			int maxParallelism = Math.Max(1, Environment.ProcessorCount - 1);
 			var asyncList = new List<IAsyncResult>();
+			var exportErrors = new List<Exception>();
 			IAsyncResult PageLoadBackground(PageLoadOperation context, object image)
 			{
 				IAsyncResult ar;
@@ -325,11 +328,27 @@ namespace LordaDor
 			{
 				object image = null;
 				var page = context.Page.Page;
-				if (context.Loader.CanExportImage(page))
+				IAsyncResult ar = null;
+				var exported = true;
+				try
 				{
-					image = context.Book.ExportImage(page, 0);
+					if (context.Loader.CanExportImage(page))
+					{
+						image = context.Book.ExportImage(page, 0);
+					}
 				}
-				var ar = PageLoadBackground(context, image);
+				catch (Exception e)
+				{
+					// The page fails with its callback and the rest of the batch goes on. The
+					// failures are reported once the batch is done.
+					lock (exportErrors)
+						exportErrors.Add(e);
+					exported = false;
+					context.Page.State = PageState.Error;
+					ar = context.AsyncCallback?.Invoke(context.Page, context.AsyncState);
+				}
+				if (exported)
+					ar = PageLoadBackground(context, image);
 				if (ar != null)
 				{
 					lock (((ICollection)asyncList).SyncRoot)
@@ -427,6 +446,12 @@ namespace LordaDor
 									if (tasks.Any())
 									{
 										Parallel.ForEach(tasks, new ParallelOptions { MaxDegreeOfParallelism = maxParallelism }, t => SetImage(t));
+										if (exportErrors.Count > 0)
+										{
+											var errors = new AggregateException(exportErrors);
+											exportErrors.Clear();
+											throw errors;
+										}
 									}
 								}
 							}
