@@ -57,8 +57,8 @@ namespace ActiveDirectoryLibrary
                 // Exceptions from the domain lookup (unreachable domain, bad name) are caught
                 // below, so failures come back as false with sRet starting "Error: " rather than
                 // thrown.
-                var context = new PrincipalContext(ContextType.Domain, domainName);
-                var principal = UserPrincipal.FindByIdentity(context, userName);
+                using var context = new PrincipalContext(ContextType.Domain, domainName);
+                using var principal = UserPrincipal.FindByIdentity(context, userName);
                 if (principal != null)
                 {
                     displayName = principal.DisplayName;
@@ -86,10 +86,10 @@ namespace ActiveDirectoryLibrary
         {
             // Unlike IsDomainMember, nothing here is caught: a failed domain lookup or group check
             // throws to the caller.
-            var ctx = new PrincipalContext(ContextType.Domain, domainName);
+            using var ctx = new PrincipalContext(ContextType.Domain, domainName);
 
             // Find user account. 
-            var userPrincipal = UserPrincipal.FindByIdentity(ctx, WindowsIdentity.GetCurrent().Name);
+            using var userPrincipal = UserPrincipal.FindByIdentity(ctx, WindowsIdentity.GetCurrent().Name);
 
             if (userPrincipal != null)
             {

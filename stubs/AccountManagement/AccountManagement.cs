@@ -48,7 +48,7 @@ namespace System.DirectoryServices.AccountManagement
         public void Dispose() => _users = null;
     }
 
-    public class Principal
+    public class Principal : IDisposable
     {
         private readonly string[] _groups;
 
@@ -76,6 +76,9 @@ namespace System.DirectoryServices.AccountManagement
         }
 
         public override string ToString() => Name;
+
+        // Holds nothing to release here; the real principal releases its directory entry.
+        public void Dispose() { }
 
         internal static string[] Groups(string[] user) =>
             user[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(g => g.Trim()).ToArray();
