@@ -69,7 +69,10 @@ namespace TelraVo
             }
         }
 
-        private static string Escape(string text)
+        /// <summary>
+        /// Escapes quotes, backslashes and control characters for a JSON string; BookFramework's Json uses it too.
+        /// </summary>
+        internal static string Escape(string text)
         {
             var stringBuilder = new StringBuilder();
             foreach (var c in text)

@@ -43,7 +43,7 @@ namespace BookFramework.Runtime.Serialization
 
             if (value is string || value is char || value.GetType() == typeof (object))
             {
-                return "\"" + Escape(value.ToString()) + "\"";
+                return "\"" + TelraVo.Json.Escape(value.ToString()) + "\"";
             }
 
             if (value is bool)
@@ -57,22 +57,6 @@ namespace BookFramework.Runtime.Serialization
             }
 
             return value.ToString();
-        }
-
-        private static string Escape(string text)
-        {
-            var builder = new StringBuilder();
-            foreach (var c in text)
-            {
-                if (c == '"' || c == '\\')
-                    builder.Append('\\').Append(c);
-                else if (c < ' ')
-                    builder.AppendFormat("\\u{0:x4}", (int)c);
-                else
-                    builder.Append(c);
-            }
-
-            return builder.ToString();
         }
 
         private static bool IsBuiltinType(object value)
