@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 
 namespace DorreTro
 {
@@ -32,10 +30,10 @@ namespace DorreTro
                 this.m_unlocked = true;
             }
         }
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
             // Only an explicit Dispose leaves the lock; the false path does nothing.
-            if (A_0)
+            if (disposing)
             {
                 this.UnLock();
             }
@@ -86,10 +84,9 @@ namespace DorreTro
         {
             this.InternalDispose();
         }
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 this.InternalDispose();
             }
@@ -109,7 +106,6 @@ namespace DorreTro
         // Properties
         public bool IsDisposed
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return this._counter.IsDisposed;
@@ -140,7 +136,6 @@ namespace DorreTro
             // Properties
             public bool IsFree
             {
-                [return: MarshalAs(UnmanagedType.U1)]
                 get
                 {
                     // Free at zero or below. Example: the constructor makes the count 1 and one
@@ -150,12 +145,10 @@ namespace DorreTro
             }
             public bool IsDisposed
             {
-                [return: MarshalAs(UnmanagedType.U1)]
                 get
                 {
                     return this._isDisposed;
                 }
-                [param: MarshalAs(UnmanagedType.U1)]
                 set
                 {
                     this._isDisposed = value;
@@ -171,10 +164,9 @@ namespace DorreTro
         {
             this.InternalDispose();
         }
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 // Both paths release the native scaler the same way.
                 this.InternalDispose();
