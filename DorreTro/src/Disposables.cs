@@ -53,10 +53,9 @@ namespace DorreTro
         // Methods
         public RefCountDisposable()
         {
-            SharedCounter counter = new SharedCounter();
-            this._counter = counter;
+            this._counter = new SharedCounter();
             // The creator holds the first reference.
-            counter.Addref();
+            this._counter.Addref();
         }
         public RefCountDisposable GetDisposable()
         {
@@ -140,7 +139,7 @@ namespace DorreTro
                 {
                     // Free at zero or below. Example: the constructor makes the count 1 and one
                     // GetDisposable makes it 2, so two Dispose calls bring it to 0.
-                    return ((this._count <= 0) ? 1 : 0) != 0;
+                    return this._count <= 0;
                 }
             }
             public bool IsDisposed
