@@ -146,10 +146,8 @@ namespace ActiveDirectoryLibrary
 
                     // GetGroups is queried while the context is still open; the names must be
                     // copied out before the using block disposes it.
-                    var pgr = userPrincipal.GetGroups();
-
                     groupNames.AddRange(
-                        pgr.Select(groupPrincipal => groupPrincipal.ToString())
+                        userPrincipal.GetGroups().Select(groupPrincipal => groupPrincipal.ToString())
                     );
                 }
                 catch (Exception e)
