@@ -8,14 +8,14 @@ namespace TelraVo
     /// use the same "ErrorCode" key or deserialization fails.
     /// </summary>
     [Serializable]
-    public class SystemFileException : global::System.ApplicationException
+    public class SystemFileException : ApplicationException
     {
         protected SystemFileException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
             ErrorCode = info.GetInt32("ErrorCode");
         }
 
-        public SystemFileException(int errorCode, string message, global::System.Exception innerException) : base(message,
+        public SystemFileException(int errorCode, string message, Exception innerException) : base(message,
             innerException)
         {
             ErrorCode = errorCode;
