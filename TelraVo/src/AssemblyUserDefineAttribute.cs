@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Reflection;
 
 namespace TelraVo
@@ -39,18 +38,12 @@ namespace TelraVo
         /// </summary>
         internal static string GetValue(string name, Assembly assembly)
         {
-            var assembly2 = assembly == null ? ReaderAssembly.GetReaderAssembly() : assembly;
-            using (var enumerator =
-                   (from AssemblyUserDefineAttribute x in assembly2.GetCustomAttributes(typeof(AssemblyUserDefineAttribute), false)
-                    select x).GetEnumerator())
+            var searchedAssembly = assembly ?? ReaderAssembly.GetReaderAssembly();
+            foreach (AssemblyUserDefineAttribute item in searchedAssembly.GetCustomAttributes(typeof(AssemblyUserDefineAttribute), false))
             {
-                while (enumerator.MoveNext())
+                if (item.Name == name)
                 {
-                    var item = (AssemblyUserDefineAttribute)enumerator.Current;
-                    if (item.Name == name)
-                    {
-                        return item.Value;
-                    }
+                    return item.Value;
                 }
             }
 
