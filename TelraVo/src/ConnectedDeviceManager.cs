@@ -353,23 +353,18 @@ namespace TelraVo
             {
                 using (new CLILock(_syncObject))
                 {
-                    var deviceDatas = _deviceDatas;
-                    if (deviceDatas != null && deviceDatas.Count > 0)
+                    if (_deviceDatas != null && _deviceDatas.Count > 0)
                     {
-                        var list = new List<ConnectedDeviceData>();
-                        using (var enumerator = _deviceDatas.GetEnumerator())
+                        var matches = new List<ConnectedDeviceData>();
+                        foreach (var deviceData in _deviceDatas)
                         {
-                            while (enumerator.MoveNext())
+                            if (string.Equals(deviceData.Pcid, pcid, StringComparison.InvariantCultureIgnoreCase))
                             {
-                                var current = enumerator.Current;
-                                if (string.Equals(current.Pcid, pcid, StringComparison.InvariantCultureIgnoreCase))
-                                {
-                                    list.Add(current);
-                                }
+                                matches.Add(deviceData);
                             }
                         }
 
-                        result = list.Select(GetEnvIdFromConnectedDeviceData).FirstOrDefault();
+                        result = matches.Select(GetEnvIdFromConnectedDeviceData).FirstOrDefault();
                     }
                 }
             }
@@ -387,30 +382,24 @@ namespace TelraVo
             deviceNam = null;
             using (new CLILock(_syncObject))
             {
-                var deviceDatas = _deviceDatas;
-                if (deviceDatas != null && deviceDatas.Count > 0)
+                if (_deviceDatas != null && _deviceDatas.Count > 0)
                 {
-                    var num = 0;
-                    var text = Platform.GetEnvIdVersion(_deviceDatas[0].EnvId);
-                    var j = 1;
-                    if (1 < _deviceDatas.Count)
+                    var latestIndex = 0;
+                    var latestVersion = Platform.GetEnvIdVersion(_deviceDatas[0].EnvId);
+                    for (var j = 1; j < _deviceDatas.Count; j++)
                     {
-                        do
+                        var envIdVersion = Platform.GetEnvIdVersion(_deviceDatas[j].EnvId);
+                        if (string.CompareOrdinal(latestVersion, envIdVersion) < 0)
                         {
-                            var envIdVersion = Platform.GetEnvIdVersion(_deviceDatas[j].EnvId);
-                            if (string.CompareOrdinal(text, envIdVersion) < 0)
-                            {
-                                num = j;
-                                text = envIdVersion;
-                            }
-                            j++;
-                        } while (j < _deviceDatas.Count);
+                            latestIndex = j;
+                            latestVersion = envIdVersion;
+                        }
                     }
 
-                    if (string.CompareOrdinal(text, Platform.EnvIdVersion) >= 0)
+                    if (string.CompareOrdinal(latestVersion, Platform.EnvIdVersion) >= 0)
                     {
-                        result = _deviceDatas[num].EnvId;
-                        deviceNam = _deviceDatas[num].DeviceName;
+                        result = _deviceDatas[latestIndex].EnvId;
+                        deviceNam = _deviceDatas[latestIndex].DeviceName;
                         if (deviceNam != null)
                         {
                             // Strips a trailing " (n)" counter with n ≥ 1. For example, "Tablet
