@@ -121,8 +121,7 @@ namespace TelraVo
                 }
             }
 
-            var path2 = Path.Combine(directoryInfo.FullName, ChfFileName);
-            return new FileInfo(path2);
+            return new FileInfo(Path.Combine(directoryInfo.FullName, ChfFileName));
         }
 
         private static FileInfo GetChfFileInfo()
@@ -177,10 +176,9 @@ namespace TelraVo
             {
                 if (_deviceDatas == null)
                 {
-                    var temporaryEnvIds = _temporaryEnvIds;
-                    if (temporaryEnvIds != null)
+                    if (_temporaryEnvIds != null)
                     {
-                        return temporaryEnvIds;
+                        return _temporaryEnvIds;
                     }
 
                     return new List<string>(0);
@@ -203,10 +201,10 @@ namespace TelraVo
             if (!string.IsNullOrEmpty(fileName))
             {
                 // A root path makes GetDirectoryName return null, and this call then throws.
-                var num = Path.GetDirectoryName(fileName).GetHashCode();
-                var text = num.ToString("X");
-                text += Path.GetFileName(fileName);
-                result = string.IsNullOrEmpty(text) ? null : text.ToUpperInvariant();
+                var directoryHash = Path.GetDirectoryName(fileName).GetHashCode();
+                var key = directoryHash.ToString("X");
+                key += Path.GetFileName(fileName);
+                result = string.IsNullOrEmpty(key) ? null : key.ToUpperInvariant();
             }
 
             return result;
@@ -217,8 +215,8 @@ namespace TelraVo
         /// </summary>
         public string GetEnvId(string fileName)
         {
-            var text = CreateBookEnvIdMapKey(fileName);
-            if (string.IsNullOrEmpty(text))
+            var key = CreateBookEnvIdMapKey(fileName);
+            if (string.IsNullOrEmpty(key))
             {
                 return null;
             }
@@ -226,21 +224,20 @@ namespace TelraVo
             string result = null;
             using (new CLILock(_syncObject))
             {
-                if (_bookEnvIdMap.TryGetValue(text, out var num))
+                if (_bookEnvIdMap.TryGetValue(key, out var index))
                 {
                     if (_deviceDatas != null)
                     {
-                        if (num >= 0 && num < _deviceDatas.Count)
+                        if (index >= 0 && index < _deviceDatas.Count)
                         {
-                            result = _deviceDatas[num].EnvId;
+                            result = _deviceDatas[index].EnvId;
                         }
                     }
                     else
                     {
-                        var temporaryEnvIds = _temporaryEnvIds;
-                        if (temporaryEnvIds != null && num >= 0 && num < temporaryEnvIds.Count)
+                        if (_temporaryEnvIds != null && index >= 0 && index < _temporaryEnvIds.Count)
                         {
-                            result = _temporaryEnvIds[num];
+                            result = _temporaryEnvIds[index];
                         }
                     }
                 }
@@ -255,18 +252,18 @@ namespace TelraVo
         /// </summary>
         public void SetEnvId(string fileName, int envIdIndex)
         {
-            var text = CreateBookEnvIdMapKey(fileName);
-            if (!string.IsNullOrEmpty(text))
+            var key = CreateBookEnvIdMapKey(fileName);
+            if (!string.IsNullOrEmpty(key))
             {
                 using (new CLILock(_syncObject))
                 {
                     if (envIdIndex < 0)
                     {
-                        _bookEnvIdMap.Remove(text);
+                        _bookEnvIdMap.Remove(key);
                     }
                     else
                     {
-                        _bookEnvIdMap[text] = envIdIndex;
+                        _bookEnvIdMap[key] = envIdIndex;
                     }
                 }
             }
@@ -314,12 +311,12 @@ namespace TelraVo
             SetConnectedDeviceDatas(null);
             if (_speciallyDeviceData != null)
             {
-                var list = new List<string>();
+                var lines = new List<string>();
                 try
                 {
-                    list.Add("1");
-                    list.Add(string.Format("{0}\t{1}\t{2}", _speciallyDeviceData.Pcid, _speciallyDeviceData.EnvId, _speciallyDeviceData.DeviceName));
-                    EncodeConnectedDeviceData(list);
+                    lines.Add("1");
+                    lines.Add(string.Format("{0}\t{1}\t{2}", _speciallyDeviceData.Pcid, _speciallyDeviceData.EnvId, _speciallyDeviceData.DeviceName));
+                    EncodeConnectedDeviceData(lines);
                 }
                 catch (Exception ex)
                 {
@@ -333,11 +330,11 @@ namespace TelraVo
 
                 try
                 {
-                    WriteToFile(chfFileInfo, list);
+                    WriteToFile(chfFileInfo, lines);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Logger.WriteLine(string.Format("ConnectedDeviceManager.Delete: Exception Occurred at Save.\r\n{0}", ex2));
+                    Logger.WriteLine(string.Format("ConnectedDeviceManager.Delete: Exception Occurred at Save.\r\n{0}", ex));
                 }
             }
         }
