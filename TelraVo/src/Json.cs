@@ -22,13 +22,13 @@ namespace TelraVo
             return ToJsonObjectCore(@object);
         }
 
-        private static string ToJsonObjectCore<T>(T boardObject)
+        private static string ToJsonObjectCore<T>(T @object)
         {
             // A nested value comes in as object: a class takes the properties of its own type.
-            var properties = (typeof(T) == typeof(object) && boardObject.GetType().IsClass ? boardObject.GetType() : typeof(T)).GetProperties();
+            var properties = (typeof(T) == typeof(object) && @object.GetType().IsClass ? @object.GetType() : typeof(T)).GetProperties();
             if (!properties.Any())
             {
-                return $"\"{boardObject}\"";
+                return $"\"{@object}\"";
             }
 
             var stringBuilder = new StringBuilder();
@@ -40,7 +40,7 @@ namespace TelraVo
                     stringBuilder.Append(',');
                 }
 
-                stringBuilder.AppendFormat("\"{0}\":{1}", propertyInfo.Name, ToJsonValue(propertyInfo.GetValue(boardObject, null)));
+                stringBuilder.AppendFormat("\"{0}\":{1}", propertyInfo.Name, ToJsonValue(propertyInfo.GetValue(@object, null)));
             }
 
             return "{" + stringBuilder + "}";
@@ -64,8 +64,7 @@ namespace TelraVo
             }
             else
             {
-                var text = "\"";
-                return text + Escape(value.ToString()) + text;
+                return "\"" + Escape(value.ToString()) + "\"";
             }
         }
 
@@ -117,9 +116,9 @@ namespace TelraVo
             {
                 enumerable = collection.Cast<object>();
             }
-            else if (value is IEnumerable enumerable2)
+            else if (value is IEnumerable sequence)
             {
-                enumerable = enumerable2.Cast<object>().Take(10);
+                enumerable = sequence.Cast<object>().Take(10);
             }
 
             // Other classes come out as objects of their own properties; other values as their quoted
