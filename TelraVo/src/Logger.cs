@@ -36,36 +36,35 @@ namespace TelraVo
             try
             {
                 using var memoryStream = new MemoryStream();
-                var array = File.ReadAllBytes(filePath);
+                var bytes = File.ReadAllBytes(filePath);
                 using (var deflateStream = new DeflateStream(memoryStream, CompressionMode.Compress))
                 {
-                    deflateStream.Write(array, 0, array.Length);
+                    deflateStream.Write(bytes, 0, bytes.Length);
                 }
 
-                var array2 = memoryStream.ToArray();
-                var flag = array2.Length < array.Length;
-                var jsonObject = new LogObject
+                var deflatedBytes = memoryStream.ToArray();
+                var deflateIsSmaller = deflatedBytes.Length < bytes.Length;
+                var logObject = new LogObject
                 {
                     Category = category,
                     FilePath = filePath,
-                    Type = flag ? "Deflate" : "application/octet-stream",
-                    Value = Convert.ToBase64String(flag ? array2 : array),
+                    Type = deflateIsSmaller ? "Deflate" : "application/octet-stream",
+                    Value = Convert.ToBase64String(deflateIsSmaller ? deflatedBytes : bytes),
                     Encoding = encoding.EncodingName,
                     CreationTime = File.GetCreationTime(filePath),
                     LastWriteTime = File.GetLastWriteTime(filePath),
                     LastAccessTime = File.GetLastAccessTime(filePath)
                 };
-                var message = Json.ToJsonObject(jsonObject);
-                WriteLine(message);
+                WriteLine(Json.ToJsonObject(logObject));
             }
             catch (Exception ex)
             {
-                var j = new LogObject
+                var logObject = new LogObject
                 {
                     Category = category,
                     FilePath = filePath
                 };
-                WriteLine(Json.ToJsonObject(j) + " trace failed: " + ex);
+                WriteLine(Json.ToJsonObject(logObject) + " trace failed: " + ex);
             }
         }
     }
