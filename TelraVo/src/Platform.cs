@@ -105,22 +105,20 @@ namespace TelraVo
             string version;
             if (File.Exists(path))
             {
-                var versionInfo = FileVersionInfo.GetVersionInfo(path);
-                version = versionInfo.FileVersion;
+                version = FileVersionInfo.GetVersionInfo(path).FileVersion;
             }
             else
             {
-                var readerAssembly = ReaderAssembly.GetReaderAssembly();
-                version = readerAssembly.GetName().Version.ToString();
+                version = ReaderAssembly.GetReaderAssembly().GetName().Version.ToString();
             }
 
             // A null version (no version resource) gives "00000000".
-            var array = version?.Split('.') ?? new string[0];
+            var parts = version?.Split('.') ?? new string[0];
             var stringBuilder = new StringBuilder();
-            stringBuilder.Append((array.Length > 0 ? array[0] : "0").PadLeft(2, '0').Substring(0, 2));
-            stringBuilder.Append((array.Length > 1 ? array[1] : "0").PadLeft(2, '0').Substring(0, 2));
-            stringBuilder.Append((array.Length > 2 ? array[2] : "0").PadLeft(2, '0').Substring(0, 2));
-            stringBuilder.Append((array.Length > 3 ? array[3] : "0").PadLeft(2, '0').Substring(0, 2));
+            stringBuilder.Append((parts.Length > 0 ? parts[0] : "0").PadLeft(2, '0').Substring(0, 2));
+            stringBuilder.Append((parts.Length > 1 ? parts[1] : "0").PadLeft(2, '0').Substring(0, 2));
+            stringBuilder.Append((parts.Length > 2 ? parts[2] : "0").PadLeft(2, '0').Substring(0, 2));
+            stringBuilder.Append((parts.Length > 3 ? parts[3] : "0").PadLeft(2, '0').Substring(0, 2));
             return stringBuilder.ToString();
         }
     }
