@@ -27,19 +27,19 @@ namespace BookViewer
         }
 
         #region private fields
-        private PageLoadOperation.LoadState state;
+        private LoadState state;
         private System.Func<BookFramework.IPage, object, System.IAsyncResult> asyncCallback;
         private object asyncState;
         private BookFramework.IBook book;
         private BookFramework.IPage page;
         private Stopwatch timer;
-        private int pageIndex;
+        private int pageFlag;
         private LordaDor.PageLoader loader;
         private ManualResetEvent waitHandle;
         #endregion
 
         #region properties
-        internal PageLoadOperation.LoadState State
+        internal LoadState State
         {
             get
             {
@@ -111,15 +111,15 @@ namespace BookViewer
             }
         }
 
-        internal int PageIndex
+        internal int PageFlag
         {
             get
             {
-                return this.pageIndex;
+                return this.pageFlag;
             }
             private set
             {
-                this.pageIndex = value;
+                this.pageFlag = value;
             }
         }
 
@@ -149,31 +149,31 @@ namespace BookViewer
         #endregion
 
         /// <summary>
-        /// Builds a page request. The centre defaults to 0 and is kept as PageIndex.
+        /// Builds a page request. The page flag defaults to 0 and is kept as PageFlag.
         /// </summary>
-        internal PageLoadOperation(PageLoadOperation.LoadState type, LordaDor.PageLoader loader, IBook book, IPage page, Func<IPage, object, IAsyncResult> action, object arg, int center = 0)
+        internal PageLoadOperation(LoadState type, LordaDor.PageLoader loader, IBook book, IPage page, Func<IPage, object, IAsyncResult> callback, object asyncState, int pageFlag = 0)
         {
             this.State = type;
             this.Loader = loader;
             this.Book = book;
             this.Page = page;
-            this.AsyncCallback = action;
-            this.AsyncState = arg;
-            this.PageIndex = center;
+            this.AsyncCallback = callback;
+            this.AsyncState = asyncState;
+            this.PageFlag = pageFlag;
         }
 
         /// <summary>
         /// Builds a marker. Idle is rejected. Page, book and loader stay null, so IsPageTracked
         /// always returns false for a marker.
         /// </summary>
-        internal PageLoadOperation(PageLoadOperation.LoadState type, ManualResetEvent lockelement)
+        internal PageLoadOperation(LoadState type, ManualResetEvent waitHandle)
         {
-            if (type == PageLoadOperation.LoadState.Idle)
+            if (type == LoadState.Idle)
             {
                 throw new InvalidEnumArgumentException();
             }
             this.State = type;
-            this.WaitHandle = lockelement;
+            this.WaitHandle = waitHandle;
         }
 
         /// <summary>
@@ -181,17 +181,14 @@ namespace BookViewer
         /// dictionary. Anyone changing the dictionary must lock the dictionary itself, because that
         /// is the lock taken here.
         /// </summary>
-        internal bool IsPageTracked(Dictionary<IPage, bool> lockedpage)
+        internal bool IsPageTracked(Dictionary<IPage, bool> trackedPages)
         {
-            if (lockedpage != null && this.Page != null && this.Page.Image != null)
+            if (trackedPages != null && this.Page != null && this.Page.Image != null)
             {
-                Dictionary<IPage, bool> obj = lockedpage;
-                bool result;
-                lock (obj)
+                lock (trackedPages)
                 {
-                    result = lockedpage.ContainsKey(this.Page);
+                    return trackedPages.ContainsKey(this.Page);
                 }
-                return result;
             }
             // A null dictionary, page or image counts as not tracked.
             return false;

@@ -82,10 +82,10 @@ namespace LordaDor
 		/// <summary>
 		/// These calls are removed unless QUEUE_LOG is defined.
 		/// </summary>
-		[Conditional("QUEUE_LOG")] private static void Assert<T>(T message) { Console.WriteLine(message); }
-		[Conditional("QUEUE_LOG")] private static void Assert() { Console.WriteLine(); }
-		[Conditional("QUEUE_LOG")] private static void AssertWrite<T>(T message) { Console.Write(message); }
-		internal void QueuePages(Queue<BookContainer.PageLoadRequest> loadQueue, int startPage, int contributions, int maxPage, IBook book, int priority = 0)
+		[Conditional("QUEUE_LOG")] private static void Log<T>(T message) { Console.WriteLine(message); }
+		[Conditional("QUEUE_LOG")] private static void Log() { Console.WriteLine(); }
+		[Conditional("QUEUE_LOG")] private static void LogWrite<T>(T message) { Console.Write(message); }
+		internal void QueuePages(Queue<BookContainer.PageLoadRequest> loadQueue, int startPage, int contributions, int maxPage, IBook book, int pageFlag = 0)
 		{
 			lock (queue.SyncRoot)
 			{
@@ -114,11 +114,11 @@ namespace LordaDor
 				}
 			}
 			// Tiled books get no prefetch around the position. Only the requested pages, and the
-			// padding page when priority is 4, are loaded.
-			var IsTiled = IsTiledBook(book);
-			if (IsTiled && priority == 4)
+			// padding page when pageFlag is 4, are loaded.
+			var isTiled = IsTiledBook(book);
+			if (isTiled && pageFlag == 4)
 			{
-				LoadPage(book, ((IXmdfBook)book).XmdfGetPaddingPage(), null, null, priority);
+				LoadPage(book, ((IXmdfBook)book).XmdfGetPaddingPage(), null, null, pageFlag);
 			}
 
 			while (loadQueue.Count > 0)
@@ -126,23 +126,23 @@ namespace LordaDor
 				var item = loadQueue.Dequeue();
 				LoadPage(book, book.GetPage(item.GetPageNumber()), item.GetLoadCallback(), item.GetPageData(), item.GetPageFlag());
 			}
-			if (!IsTiled)
+			if (!isTiled)
 			{
 				// Forward prefetch. For startPage 10 and contributions 2, it loads pages 13 to 16,
 				// capped at maxPage - 1.
 				for (int i = startPage + contributions + 1; i <= Math.Min(maxPage - 1, startPage + contributions + PageLoader.MaxPreLoadPages); i++)
 				{
-					LoadPage(book, book.GetPage(i), null, null, priority);
+					LoadPage(book, book.GetPage(i), null, null, pageFlag);
 				}
 				// Backward prefetch, clamped at 0. For startPage 2 it loads pages 0 and 1.
 				for (int i = Math.Max(0, startPage - PageLoader.MaxPreLoadPages); i < startPage; i++)
 				{
-					LoadPage(book, book.GetPage(i), null, null, priority);
+					LoadPage(book, book.GetPage(i), null, null, pageFlag);
 				}
 			}
 			lock (queue.SyncRoot)
 			{
-				queue.ToList().ForEach(item => Assert(item));
+				queue.ToList().ForEach(item => Log(item));
 			}
 			AddPageCommitHook(Math.Max(0, startPage));
 		}
@@ -209,7 +209,7 @@ namespace LordaDor
 
 			loadingThread.Start();
 		}
-		private void LoadPage(IBook book, IPage page, Func<IPage, object, IAsyncResult> onLoadCompleted, object state, int priority = 0)
+		private void LoadPage(IBook book, IPage page, Func<IPage, object, IAsyncResult> onLoadCompleted, object state, int pageFlag = 0)
 		{
 			if (page == null)
 				return;
@@ -222,7 +222,7 @@ namespace LordaDor
 					if (decodedPageList.ContainsKey(page) && (page != null && page.Image != null))
 					{
 						if (onLoadCompleted != null)
-							queue.Add(new PageLoadOperation(LoadState.DelegateRequest, this, book, page, onLoadCompleted, state, priority));
+							queue.Add(new PageLoadOperation(LoadState.DelegateRequest, this, book, page, onLoadCompleted, state, pageFlag));
 						return;
 					}
 				}
@@ -231,19 +231,19 @@ namespace LordaDor
 			{
 				if (book is XmdfBook xmdfBook)
 				{
-					xmdfBook.UpdatePagePresentNumber(page, priority);
+					xmdfBook.UpdatePagePresentNumber(page, pageFlag);
 				}
 			}
 			lock (queue.SyncRoot)
 			{
-				// Each page has at most one pending load request. The newest callback and priority
+				// Each page has at most one pending load request. The newest callback and page flag
 				// replace the older one.
 				foreach (var item in queue.Items.Where(q => q.State == LoadState.LoadRequest).ToArray())
 				{
 					if (item.Page.Equals(page))
 						queue.Remove(item);
 				}
-				var request = new PageLoadOperation(LoadState.LoadRequest, this, book, page, onLoadCompleted, state, priority);
+				var request = new PageLoadOperation(LoadState.LoadRequest, this, book, page, onLoadCompleted, state, pageFlag);
 				queue.Add(request);
 			}
 		}
@@ -271,7 +271,7 @@ namespace LordaDor
 					{
 						// Exports run in parallel, but this lock lets only one PageLoadBackground
 						// call run at a time across the batch.
-						context.Page.State = context.Book.PageLoadBackground(context.Page, image, context.PageIndex);
+						context.Page.State = context.Book.PageLoadBackground(context.Page, image, context.PageFlag);
 					}
 				}
 				catch (Exception e)
