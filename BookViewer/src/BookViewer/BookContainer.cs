@@ -572,11 +572,11 @@ namespace BookViewer
                 // ページ画像ロード中のスレッドを終了させる
                 if (this.pageLoader != null)
                 {
-                    LordaDor.PageLoader x = this.pageLoader;
+                    LordaDor.PageLoader loader = this.pageLoader;
                     // The field is cleared before disposal, so code reached meanwhile finds no
                     // loader rather than a disposed one.
                     this.pageLoader = null;
-                    x.Dispose();
+                    loader.Dispose();
                 }
 
                 this.ReleaseResources();

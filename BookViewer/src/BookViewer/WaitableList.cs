@@ -9,15 +9,15 @@ namespace BookViewer
     /// A list guarded by SyncRoot. An event is set whenever an item is added, so TakeFirst blocks
     /// until one exists.
     /// </summary>
-    internal class WaitableList<T0> : IEnumerable<T0> where T0 : class
+    internal class WaitableList<T> : IEnumerable<T> where T : class
     {
-        private readonly List<T0> items;
+        private readonly List<T> items;
         private readonly ManualResetEventSlim itemAvailable;
         
         /// <summary>
         /// Returns the live list without a lock. Callers must lock SyncRoot around any use.
         /// </summary>
-        internal IList<T0> Items
+        internal IList<T> Items
         {
             get
             {
@@ -25,7 +25,7 @@ namespace BookViewer
             }
         }
 
-        public virtual void Add(T0 item)
+        public virtual void Add(T item)
         {
             lock (SyncRoot)
             {
@@ -37,7 +37,7 @@ namespace BookViewer
         /// <summary>
         /// Goes ahead of older entries, so the next TakeFirst returns it.
         /// </summary>
-        internal void PushFront(T0 item)
+        internal void PushFront(T item)
         {
             lock (SyncRoot)
             {
@@ -50,14 +50,14 @@ namespace BookViewer
         /// Can return null when the list is empty after waking, for example after Remove or
         /// RemoveAll. The event is then reset so the next call blocks again.
         /// </summary>
-        internal T0 TakeFirst()
+        internal T TakeFirst()
         {
             this.itemAvailable.Wait();
             lock (SyncRoot)
             {
                 if (this.items.Count > 0)
                 {
-                    T0 item = this.items[0];
+                    T item = this.items[0];
                     this.items.Remove(item);
                     // Reset after the last item is taken, so the next caller waits.
                     if(this.items.Count <= 0)
@@ -67,11 +67,11 @@ namespace BookViewer
                     return item;
                 }
                 this.itemAvailable.Reset();
-                return default(T0);
+                return default(T);
             }
         }
 
-        internal void Remove(T0 item)
+        internal void Remove(T item)
         {
             lock (SyncRoot)
             {
@@ -82,7 +82,7 @@ namespace BookViewer
             }
         }
 
-        internal void RemoveAll(Predicate<T0> match)
+        internal void RemoveAll(Predicate<T> match)
         {
             // A null predicate removes nothing.
             if (match == null)
@@ -112,9 +112,9 @@ namespace BookViewer
         /// <summary>
         /// Enumerates without a lock. Hold SyncRoot while iterating.
         /// </summary>
-        public IEnumerator<T0> GetEnumerator()
+        public IEnumerator<T> GetEnumerator()
         {
-            return this.items.Cast<T0>().GetEnumerator();
+            return this.items.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -126,7 +126,7 @@ namespace BookViewer
         #region ctor
         public WaitableList()
         {
-            this.items = new List<T0>();
+            this.items = new List<T>();
             this.itemAvailable = new ManualResetEventSlim(false);
         }
         #endregion
