@@ -50,11 +50,11 @@ namespace BookViewer
 			return new ZalroTra.EbipreBook(path);
 		}
 
-		internal int GetPageSizeIndex2(string hankaku, string amp, uint width, uint height, uint scale)
+		internal int GetPageSizeIndex2(string fontId, string fontSizeId, uint width, uint height, uint scale)
 		{
 			// The size key is "width,height,scale". For example, 600, 800 and 100 give
 			// "600,800,100".
-			return theInnerBook.GetPageSizeIndex(hankaku, amp, width + "," + height + "," + scale);
+			return theInnerBook.GetPageSizeIndex(fontId, fontSizeId, width + "," + height + "," + scale);
 		}
 
 		protected override void OnFilePathChanged(string path)

@@ -128,36 +128,36 @@ namespace BookViewer
 			{
 
 				var addcount = ebij.GetAddCount();
-				int nc = 0;
+				int tocCount = 0;
 				// The first pass counts format-2 entries so the array can be sized exactly.
-				for (int avx = 0; avx < addcount; avx++)
+				for (int entry = 0; entry < addcount; entry++)
 				{
-					if ((int)ebij.GetAddPageFormat(avx) == 2)
+					if ((AddImageType)ebij.GetAddPageFormat(entry) == AddImageType.TOC)
 					{
-						nc++;
+						tocCount++;
 					}
 				}
 				// With no format-2 entries, the list is null but AdditionalBlockValid stays 2.
 				// HasNaviDocument is still true in that case.
-				if (nc == 0)
+				if (tocCount == 0)
 				{
 					additionalHVQPages = null;
 					return ebij;
 				}
 
-				additionalHVQPages = new IPage[nc];
+				additionalHVQPages = new IPage[tocCount];
 				int i = 0;
 
-				// i counts only format-2 entries, so it can differ from avx. PagePresentNumber is
+				// i counts only format-2 entries, so it can differ from entry. PagePresentNumber is
 				// 1-based.
-				for (int avx = 0; avx < addcount; avx++)
+				for (int entry = 0; entry < addcount; entry++)
 				{
-					if ((int)ebij.GetAddPageFormat(avx) == 2)
+					if ((AddImageType)ebij.GetAddPageFormat(entry) == AddImageType.TOC)
 					{
 						UnmanagedMemoryStream substream = null;
 						try
 						{
-							substream = ebij.ExtractAdd(avx);
+							substream = ebij.ExtractAdd(entry);
 							using (var img = System.Drawing.Image.FromStream(substream))
 							{
 								// The decoded image is used only for its size and is then
@@ -166,9 +166,9 @@ namespace BookViewer
 								// compiles where BookPage cannot load (Mono: no PresentationCore).
 								IPage AdditionalPage()
 								{
-									var jpg = new BookPage(i, new System.Windows.Size(img.Width, img.Height), new System.Windows.Rect(0, 0, img.Width, img.Height), 0, 0, 0, 0);
-									jpg.PagePresentNumber = (ushort)(i + 1);
-									return jpg;
+									var page = new BookPage(i, new System.Windows.Size(img.Width, img.Height), new System.Windows.Rect(0, 0, img.Width, img.Height), 0, 0, 0, 0);
+									page.PagePresentNumber = (ushort)(i + 1);
+									return page;
 								}
 								additionalHVQPages[i] = AdditionalPage();
 								i++;
@@ -279,8 +279,8 @@ namespace BookViewer
 		/// </summary>
 		public override PageState PageLoadBackground(IPage page, object resource, int pageFlag = 0)
 		{
-			var ebf_page = page as BookPage;
-			if (ebf_page == null)
+			var bookPage = page as BookPage;
+			if (bookPage == null)
 			{
 				throw new InvalidCastException();
 			}
@@ -301,32 +301,32 @@ namespace BookViewer
 				// in use.
 				if (IsNaviDocument != true)
 				{
-					ebf_page.BuildJumpRegions(theBook.GetJump((short)ebf_page.Page), theBook.AdjustScale);
+					bookPage.BuildJumpRegions(theBook.GetJump((short)bookPage.Page), theBook.AdjustScale);
 				}
 				else
 				{
-					ebf_page.BuildJumpRegions(theBook.GetAddJump((short)GetAddEntryIndex(ebf_page.Page)), theBook.AdjustScale);
+					bookPage.BuildJumpRegions(theBook.GetAddJump((short)GetAddEntryIndex(bookPage.Page)), theBook.AdjustScale);
 				}
 
-				ebf_page.PageLayer = GetPageLayers(page.Page);
+				bookPage.PageLayer = GetPageLayers(page.Page);
 
 				try
 				{
-					var dec = resource as ICipherAdjust;
-					if (dec == null)
+					var loader = resource as ICipherAdjust;
+					if (loader == null)
 					{
 						return HasKey ? PageState.Extractable : PageState.Unloadable;
 					}
-					var res = dec.TryLoad(ebf_page);
+					var loaded = loader.TryLoad(bookPage);
 					// TryLoad returns false when the page keeps the stream, as BookPage2.LoadImage
 					// does, so Release then drops it without disposing it.
-					dec.Release(res);
+					loader.Release(loaded);
 
 					// The page is replaced only if watermarking returned a different stream.
-					var img = DrawUserIdWatermark(ebf_page.Image, theBook.GetUserIdString());
-					if (img != null && img != ebf_page.Image)
+					var img = DrawUserIdWatermark(bookPage.Image, theBook.GetUserIdString());
+					if (img != null && img != bookPage.Image)
 					{
-						ebf_page.Image = img;
+						bookPage.Image = img;
 					}
 
 					return PageState.Loaded;
@@ -389,11 +389,11 @@ namespace BookViewer
 		/// </summary>
 		private int GetAddEntryIndex(int page)
 		{
-			for (int avx = 0, n = 0; avx < theInnerBook.GetAddCount(); avx++)
+			for (int entry = 0, n = 0; entry < theInnerBook.GetAddCount(); entry++)
 			{
-				if ((int)theInnerBook.GetAddPageFormat(avx) == 2 && n++ == page)
+				if ((AddImageType)theInnerBook.GetAddPageFormat(entry) == AddImageType.TOC && n++ == page)
 				{
-					return avx;
+					return entry;
 				}
 			}
 			return page;
@@ -476,22 +476,22 @@ namespace BookViewer
 			// id returns the input unchanged.
 			userid = LordaDor.Factory.GetUserId() ?? userid;
 			if (original == null || string.IsNullOrEmpty(userid)) return original;
-			Bitmap first = null;
+			Bitmap canvas = null;
 			try
 			{
 				using (var orig = new Bitmap(original))
 				{
 					// The page is copied into 32bpp ARGB because Graphics.FromImage cannot draw on
 					// indexed pixel formats.
-					first = new Bitmap(orig.Width, orig.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-					using (var gfxImage = Graphics.FromImage(first))
+					canvas = new Bitmap(orig.Width, orig.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+					using (var gfxImage = Graphics.FromImage(canvas))
 					{
-						gfxImage.DrawImage(orig, 0, 0, first.Width, first.Height);
+						gfxImage.DrawImage(orig, 0, 0, canvas.Width, canvas.Height);
 					}
 				}
-				var rect = new Rectangle(new Point(), first.Size);
+				var rect = new Rectangle(new Point(), canvas.Size);
 				// Alpha 2 out of 255 makes the text almost invisible.
-				using (var gfxImage = Graphics.FromImage(first))
+				using (var gfxImage = Graphics.FromImage(canvas))
 				using (var thinBrush = new SolidBrush(Color.FromArgb(2, 0, 0, 255)))
 				using (var format = new StringFormat())
 				{
@@ -501,19 +501,19 @@ namespace BookViewer
 					format.LineAlignment = StringAlignment.Near;
 					format.FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip;
 					gfxImage.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-					var sz = 25f;
-					var currentFont = new Font("Verdana", sz, FontStyle.Regular, GraphicsUnit.Pixel);
+					var fontSize = 25f;
+					var currentFont = new Font("Verdana", fontSize, FontStyle.Regular, GraphicsUnit.Pixel);
 					try
 					{
-						var twiceSide = new SizeF(first.Width * 2, first.Height);
+						var twiceSide = new SizeF(canvas.Width * 2, canvas.Height);
 						twiceSide = gfxImage.MeasureString(userid, currentFont, twiceSide, format);
 						// The measuring font is disposed before being replaced, and finally
 						// disposes its replacement.
 						currentFont.Dispose();
 						// Scales the font so the text spans 65% of the shorter side. A page 800 by
 						// 1200 with a measured width of 300 gives 25 × 0.65 × 800 / 300 ≈ 43.3 px.
-						sz = sz * (0.65f * Math.Min(first.Width, first.Height) / twiceSide.Width);
-						currentFont = new Font("Verdana", sz, FontStyle.Regular, GraphicsUnit.Pixel);
+						fontSize = fontSize * (0.65f * Math.Min(canvas.Width, canvas.Height) / twiceSide.Width);
+						currentFont = new Font("Verdana", fontSize, FontStyle.Regular, GraphicsUnit.Pixel);
 						//上
 						gfxImage.DrawString(userid, currentFont, thinBrush, margined, format);
 						//下
@@ -521,14 +521,14 @@ namespace BookViewer
 						gfxImage.DrawString(userid, currentFont, thinBrush, margined, format);
 						//右
 						margined = new Rectangle(margined.X, margined.Y, margined.Height, margined.Width);
-						gfxImage.TranslateTransform(first.Width, 0);
+						gfxImage.TranslateTransform(canvas.Width, 0);
 						gfxImage.RotateTransform(90);
 						gfxImage.DrawString(userid, currentFont, thinBrush, margined, format);
 						// Resetting here keeps the left-side transform from stacking on the
 						// right-side one.
 						gfxImage.ResetTransform();
 						//左
-						gfxImage.TranslateTransform(0, first.Height);
+						gfxImage.TranslateTransform(0, canvas.Height);
 						gfxImage.RotateTransform(-90);
 						gfxImage.DrawString(userid, currentFont, thinBrush, margined, format);
 					}
@@ -539,7 +539,7 @@ namespace BookViewer
 				}
 				// The result is encoded as a BMP stream. On any failure, the original stream is
 				// returned.
-				original = CreateImageStream(first, System.Drawing.Imaging.ImageFormat.Bmp);
+				original = CreateImageStream(canvas, System.Drawing.Imaging.ImageFormat.Bmp);
 			}
 			catch (Exception e)
 			{
@@ -547,7 +547,7 @@ namespace BookViewer
 			}
 			finally
 			{
-				if (first != null) first.Dispose();
+				if (canvas != null) canvas.Dispose();
 			}
 			return original;
 		}

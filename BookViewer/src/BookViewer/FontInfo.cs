@@ -51,8 +51,8 @@ namespace BookViewer
         /// <summary>
         /// SetSizeLookup must run before GetPageSizeIndex, which dereferences the model.
         /// </summary>
-        internal EbipreBookModel GetSizeLookup() => he;
-        internal void SetSizeLookup(EbipreBookModel model) => he = model;
+        internal EbipreBookModel GetSizeLookup() => sizeLookup;
+        internal void SetSizeLookup(EbipreBookModel model) => sizeLookup = model;
 
         /// <summary>
         /// ページサイズインデックスを取得する

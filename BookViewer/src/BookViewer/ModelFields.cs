@@ -45,7 +45,7 @@ namespace BookViewer
 
     internal partial class FontInfo
     {
-        EbipreBookModel he;
+        EbipreBookModel sizeLookup;
     }
 
     internal partial class BookInfoDialog
