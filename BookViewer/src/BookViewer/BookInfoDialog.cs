@@ -137,11 +137,11 @@ namespace BookViewer
                     this.libVersionLabel.Text = "LorneRia Version : " + book.GetLibraryVersion();
                 }
                 this.Text = string.Format("Book Info - Detail - {0}", Path.GetFileName(book.FilePath));
-                float num;
+                float scale;
                 using (Graphics graphics = this.CreateGraphics())
                 {
                     // DPI scale factor relative to 96. At 144 dpi it is 1.5.
-                    num = (float)((double)graphics.DpiX / 96.0);
+                    scale = (float)(graphics.DpiX / 96.0);
                 }
                 try
                 {
@@ -158,7 +158,7 @@ namespace BookViewer
                         this.spinePictureBox.Image = new Bitmap(book.Spine);
                         // The box takes the image's pixel size times the scale. A 40×300 image at
                         // 1.5 gives 60×450.
-                        this.spinePictureBox.Size = new SizeF((float)this.spinePictureBox.Image.Size.Width * num, (float)this.spinePictureBox.Image.Size.Height * num).ToSize();
+                        this.spinePictureBox.Size = new SizeF(this.spinePictureBox.Image.Size.Width * scale, this.spinePictureBox.Image.Size.Height * scale).ToSize();
                     }
                 }
                 catch (Exception)
@@ -173,7 +173,7 @@ namespace BookViewer
                     if (book.Thumbnail != null)
                     {
                         this.thumbnailPictureBox.Image = new Bitmap(book.Thumbnail);
-                        this.thumbnailPictureBox.Size = new SizeF((float)this.thumbnailPictureBox.Image.Size.Width * num, (float)this.thumbnailPictureBox.Image.Size.Height * num).ToSize();
+                        this.thumbnailPictureBox.Size = new SizeF(this.thumbnailPictureBox.Image.Size.Width * scale, this.thumbnailPictureBox.Image.Size.Height * scale).ToSize();
                     }
                 }
                 catch (Exception)
@@ -183,34 +183,34 @@ namespace BookViewer
                 // Read through the same getter as the "書籍ID" row, so the stored ID matches what is
                 // shown.
                 this.bookId = this.fieldGetters["書籍ID"](book);
-                List<Control> list = new List<Control>();
-                List<Control> list2 = new List<Control>();
-                int num2 = 0;
-                foreach (KeyValuePair<string, Func<EbixBookModel, string>> keyValuePair in this.fieldGetters)
+                List<Control> labelBoxes = new List<Control>();
+                List<Control> valueBoxes = new List<Control>();
+                int row = 0;
+                foreach (KeyValuePair<string, Func<EbixBookModel, string>> field in this.fieldGetters)
                 {
                     // Labels sit at x=14 and values at x=194. Rows are 16 units apart starting at
                     // y=18, all times the scale, so the third row is at y=50×scale.
-                    TextBox textBox = new TextBox
+                    TextBox labelBox = new TextBox
                     {
-                        Location = Point.Round(new PointF(14f * num, (18 + 16 * num2) * num)),
-                        Size = new SizeF(179f * num, 19f * num).ToSize(),
+                        Location = Point.Round(new PointF(14f * scale, (18 + 16 * row) * scale)),
+                        Size = new SizeF(179f * scale, 19f * scale).ToSize(),
                         ReadOnly = true,
-                        Text = keyValuePair.Key
+                        Text = field.Key
                     };
-                    TextBox textBox2 = new TextBox
+                    TextBox valueBox = new TextBox
                     {
-                        Location = Point.Round(new PointF(194f * num, (18 + 16 * num2) * num)),
-                        Size = new SizeF(354f * num, 19f * num).ToSize(),
+                        Location = Point.Round(new PointF(194f * scale, (18 + 16 * row) * scale)),
+                        Size = new SizeF(354f * scale, 19f * scale).ToSize(),
                         ReadOnly = true,
-                        Text = keyValuePair.Value(book)
+                        Text = field.Value(book)
                     };
-                    list.Add(textBox);
-                    list2.Add(textBox2);
-                    num2++;
+                    labelBoxes.Add(labelBox);
+                    valueBoxes.Add(valueBox);
+                    row++;
                 }
                 // All labels are added first, then all values.
-                this.infoGroupBox.Controls.AddRange(list.ToArray());
-                this.infoGroupBox.Controls.AddRange(list2.ToArray());
+                this.infoGroupBox.Controls.AddRange(labelBoxes.ToArray());
+                this.infoGroupBox.Controls.AddRange(valueBoxes.ToArray());
             }
         }
 

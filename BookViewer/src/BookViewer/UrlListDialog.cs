@@ -13,14 +13,14 @@ using BookStreaming;
 namespace BookViewer
 {
     /// <summary>
-    /// ListBox1 is not created in InitializeComponent. SetUrlListBox must be called before
+    /// urlListBox is not created in InitializeComponent. SetUrlListBox must be called before
     /// LoadUrlFile, because ShowItemInfo reads its items.
     /// </summary>
     internal class UrlListDialog : Form
     {
         #region Fields
         private string bookFilePath;
-        private System.Windows.Forms.ListBox ListBox1;
+        private System.Windows.Forms.ListBox urlListBox;
         private System.ComponentModel.IContainer components; // 必要なデザイナ変数です。
         private Button btnClose;
         private ListView listViewURL;
@@ -38,12 +38,12 @@ namespace BookViewer
 
         public ListBox GetUrlListBox()
         {
-            return ListBox1;
+            return urlListBox;
         }
 
-        public void SetUrlListBox(ListBox listbox1)
+        public void SetUrlListBox(ListBox listBox)
         {
-            this.ListBox1 = listbox1;
+            this.urlListBox = listBox;
         }
         #endregion
 
@@ -98,9 +98,9 @@ namespace BookViewer
                 string[] row = GetUrlListBox().Items[i].ToString().Split(',');
                 if (row.Length < 3)
                 {
-                    string[] temp = new String[] { "", "", "" };
-                    for (int j = 0; j < row.Length; j++) temp[j] = row[j];
-                    row = temp;
+                    string[] padded = new String[] { "", "", "" };
+                    for (int j = 0; j < row.Length; j++) padded[j] = row[j];
+                    row = padded;
                 }
                 // The status must equal "OK" exactly, case included, or the row is drawn in red.
                 InsertListView(row, (row[1] == "OK"));
@@ -114,16 +114,16 @@ namespace BookViewer
 
         private void InsertListView(IList < string> row, bool statusFlag)
         {
-            var items = new ListViewItem(row[0]);
-            items.SubItems.Add(row[1]);
-            items.SubItems.Add(row[2]);
+            var item = new ListViewItem(row[0]);
+            item.SubItems.Add(row[1]);
+            item.SubItems.Add(row[2]);
 
             if (!statusFlag)
             {
-                items.ForeColor = Color.Red;
+                item.ForeColor = Color.Red;
             }
 
-            listViewURL.Items.Add(items);
+            listViewURL.Items.Add(item);
         }
 
         #endregion
@@ -156,7 +156,7 @@ namespace BookViewer
         {
             // The header comes from the column titles, giving "FONT,Status,Ebix Download URL".
             // With no rows, the result is empty rather than a header-only line.
-            var string_builder = listViewURL.Columns[0].Text + "," + listViewURL.Columns[1].Text + "," + listViewURL.Columns[2].Text + Environment.NewLine;
+            var exportString = listViewURL.Columns[0].Text + "," + listViewURL.Columns[1].Text + "," + listViewURL.Columns[2].Text + Environment.NewLine;
             if (listViewURL.Items.Count == 0) { return string.Empty; }
             foreach (ListViewItem item in listViewURL.Items)
             {
@@ -164,16 +164,16 @@ namespace BookViewer
                 {
                     // Values are trimmed but not quoted. A comma inside a value adds an extra
                     // field.
-                    string_builder += item.SubItems[i].Text.Trim();
-                    string_builder += ",";
+                    exportString += item.SubItems[i].Text.Trim();
+                    exportString += ",";
                 }
                 // TrimEnd removes every trailing comma, including those from empty last cells. For
                 // example, "F1,," becomes "F1", so such rows have fewer fields than the header.
-                string_builder = string_builder.TrimEnd(',');
-                string_builder += Environment.NewLine;
+                exportString = exportString.TrimEnd(',');
+                exportString += Environment.NewLine;
             }
 
-            return string_builder;
+            return exportString;
         }
         #endregion
 
