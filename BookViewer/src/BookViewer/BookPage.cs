@@ -22,8 +22,8 @@ namespace BookViewer
         private UnmanagedMemoryStream image;
         private Pen linePen = Pens.Yellow;
         private Brush lineBrush = Brushes.Yellow;
-        private Pen destroyPen;
-        private Brush destroyBrush;
+        private Pen savedLinePen;
+        private Brush savedLineBrush;
         private bool outlineVisible = true;
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace BookViewer
         {
             this.Size = size;
             this.bounds = bounds;
-            this.State = default(BookFramework.PageState);
+            this.State = BookFramework.PageState.Unloaded;
             // Page and PageNumber start with the same value.
             this.Page = this.PageNumber = page;
             this.Element = element;
@@ -136,9 +136,9 @@ namespace BookViewer
 
             if (this.PageLayer != null)
             {
-                foreach (var _ in this.PageLayer)
+                foreach (var layer in this.PageLayer)
                 {
-                    ((IDisposable)_).Dispose();
+                    ((IDisposable)layer).Dispose();
                 }
             }
             this.PageLayer = null;
@@ -177,9 +177,9 @@ namespace BookViewer
                 return null;
 
             // When areas overlap, the first one in array order wins.
-            foreach (var res in this.jumpInfos.Where(j => j.GetScaledBounds().Contains(mouse)))
+            foreach (var area in this.jumpInfos.Where(j => j.GetScaledBounds().Contains(mouse)))
             {
-                return (int)res.GetPageNumber();
+                return area.GetPageNumber();
             }
 
             return null;
@@ -274,16 +274,16 @@ namespace BookViewer
             // Showing restores the saved pair, so the colour chosen before hiding comes back.
             if (this.outlineVisible)
             {
-                destroyPen = linePen;
-                destroyBrush = lineBrush;
+                savedLinePen = linePen;
+                savedLineBrush = lineBrush;
                 this.linePen = Pens.Transparent;
                 this.lineBrush = Brushes.Transparent;
                 this.outlineVisible = false;
             }
             else
             {
-                this.linePen = destroyPen;
-                this.lineBrush = destroyBrush;
+                this.linePen = savedLinePen;
+                this.lineBrush = savedLineBrush;
                 this.outlineVisible = true;
             }
         }

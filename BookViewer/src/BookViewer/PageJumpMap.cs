@@ -23,7 +23,7 @@ namespace BookViewer
             /// </summary>
             public void Assign(LorneRia.JumpInfo jumpInfo, float scale)
             {
-                ushort num = jumpInfo.Top;
+                ushort top = jumpInfo.Top;
                 ushort left = jumpInfo.Left;
                 ushort bottom = jumpInfo.Bottom;
                 ushort right = jumpInfo.Right;
@@ -31,8 +31,8 @@ namespace BookViewer
                 SetPageNumber(jumpInfo.PageNumber);
                 // Ceiling acts on location and size separately. LTRB 10,20,30,50 at scale 0.5
                 // gives (5, 10, 10, 15).
-                SetScaledBounds(Rectangle.Ceiling(RectangleF.FromLTRB(left * scale, num * scale, right * scale, bottom * scale)));
-                SetBounds(Rectangle.FromLTRB(left, num, right, bottom));
+                SetScaledBounds(Rectangle.Ceiling(RectangleF.FromLTRB(left * scale, top * scale, right * scale, bottom * scale)));
+                SetBounds(Rectangle.FromLTRB(left, top, right, bottom));
             }
         }
     }
