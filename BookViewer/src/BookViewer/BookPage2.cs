@@ -98,8 +98,8 @@ namespace BookViewer
                 default:
                     if (m_xmdfJumpInfo != null)
                     {
-                        foreach (var item in m_xmdfJumpInfo.Where(_ => _.GetScaledBounds().Contains(mouse)))
-                            return (Int32)item.GetPageNumber();
+                        foreach (var item in m_xmdfJumpInfo.Where(area => area.GetScaledBounds().Contains(mouse)))
+                            return item.GetPageNumber();
                     }
                     return null;
                 case ImageType.Epub:
@@ -125,7 +125,7 @@ namespace BookViewer
                             // RetGetImage is still returned.
                             if (!(tapResult.imageBuff_.Length == 0))
                             {
-                                this.m_imageUri = tapResult.imageBuff_;
+                                this.m_clickImage = tapResult.imageBuff_;
                             }
                             return RetGetImage;
                         }
@@ -172,11 +172,11 @@ namespace BookViewer
         /// </summary>
         public byte[] GetClickImage()
         {
-            if (this.m_imageUri != null)
-                return this.m_imageUri;
+            if (this.m_clickImage != null)
+                return this.m_clickImage;
             return null;
         }
-        private byte[] m_imageUri;
+        private byte[] m_clickImage;
 
         public uint XmlNo { get; private set; }
         public uint NodeNo { get; private set; }
@@ -326,7 +326,7 @@ namespace BookViewer
                     {
                         // Pixel (0,0) is taken as the page background colour.
                         this.SetOutlineColor(pic.GetPixel(0, 0));
-                        if (this.IsDrawable() && this.YobousenMod(pic))
+                        if (this.IsDrawable() && this.DrawPageStamp(pic))
                         {
                             // Replacing Image here disposes the caller's stream.
                             this.Image = BookContainer.CreateImageStream(pic, ImageFormat.Bmp);
@@ -464,21 +464,21 @@ namespace BookViewer
         private const int marginX = 50;
         private Pen linePen = Pens.Yellow;
         private Brush lineBrush = Brushes.Yellow;
-        private Boolean active = true;
+        private Boolean outlineVisible = true;
 
-        private void CreateAndSelectFont(IntPtr graph, String faceName, int height, int weight, Boolean italic, Boolean underline, Boolean strikeOut)
+        private void CreateAndSelectFont(IntPtr hdc, String faceName, int height, int weight, Boolean italic, Boolean underline, Boolean strikeOut)
         {
             // GDI reads a negative height as the character height, not the cell height. SelectFont
             // passes -size for that.
             hFont = CreateFont(height, 0, 0, 0, weight, italic, underline, strikeOut,
                 DEFAULT_CHARSET, OUT_OUTLINE_PRECIS, 0, CLEARTYPE_QUALITY, 0, faceName);
             // The previous font is kept so it can be selected back before the new one is deleted.
-            hOldFont = SelectObject(graph, hFont);
+            hOldFont = SelectObject(hdc, hFont);
         }
 
-        private void SelectFont(IntPtr graph, String faceName, int size)
+        private void SelectFont(IntPtr hdc, String faceName, int size)
         {
-            this.CreateAndSelectFont(graph, faceName, size * -1, FW_NORMAL, false, false, false);
+            this.CreateAndSelectFont(hdc, faceName, size * -1, FW_NORMAL, false, false, false);
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace BookViewer
         /// onto the bitmap through GDI. Returns false with the bitmap untouched when there is no
         /// property, when the renderer says this line takes no number, or when both are off.
         /// </summary>
-        private unsafe Boolean YobousenMod(Bitmap bitmap)
+        private unsafe Boolean DrawPageStamp(Bitmap bitmap)
         {
             if (this.GetXmdfProperty() == null)
             {
@@ -500,10 +500,10 @@ namespace BookViewer
             {
                 return false;
             }
-            Graphics gHoujou = Graphics.FromImage(bitmap);
+            Graphics graphics = Graphics.FromImage(bitmap);
             try
             {
-                IntPtr graph = gHoujou.GetHdc();
+                IntPtr hdc = graphics.GetHdc();
                 try
                 {
                     //色
@@ -511,19 +511,19 @@ namespace BookViewer
                     Color bgColor = bitmap.GetPixel(0, 0);
                     // GDI COLORREF order is 0x00BBGGRR. R=0x10, G=0x20, B=0x30 gives 0x302010.
                     Int32 colorOfPage = (bgColor.B << 16) | (bgColor.G << 8) | bgColor.R;
-                    SetTextColor(graph, colorOfText);
-                    SetBkColor(graph, colorOfPage);
+                    SetTextColor(hdc, colorOfText);
+                    SetBkColor(hdc, colorOfPage);
                     // An opaque background in the page colour makes each text cell cover the
                     // pixels under it.
-                    SetBkMode(graph, OPAQUE);
-                    this.SelectFont(graph, fontName, fontSize);
+                    SetBkMode(hdc, OPAQUE);
+                    this.SelectFont(hdc, fontName, fontSize);
 
                     TextExtent size = new TextExtent();
                     
                     if (this.GetShowPageNumber())
                     {
-                        var ch = this.PagePresentNumber.ToString();
-                        GetTextExtentPoint32(graph, ch, ch.Length, ref size);
+                        var numberText = this.PagePresentNumber.ToString();
+                        GetTextExtentPoint32(hdc, numberText, numberText.Length, ref size);
 
                         // Centres the text in a Margin.Top-high band at the bottom. Height 1000,
                         // top margin 60 and text 12 give 1000-60+30-6=964.
@@ -532,43 +532,43 @@ namespace BookViewer
                         // right, or at Margin.Left when right-bound. Other styles centre it, so
                         // width 800 and text 20 give 390.
                         var poseX = this.GetXmdfProperty().PlaceStyle == 0 ? ((!GetRightBound() ? this.Size.Width - size.Width - this.GetXmdfProperty().Margin.Width : this.GetXmdfProperty().Margin.Left)) : (this.Size.Width / 2 - size.Width / 2);
-                        ExtTextOutW(graph, (int)poseX, (int)poseY, ETO_OPAQUE, null, this.PagePresentNumber.ToString(), (UInt32)this.PagePresentNumber.ToString().Length, IntPtr.Zero);
+                        ExtTextOutW(hdc, (int)poseX, (int)poseY, ETO_OPAQUE, null, this.PagePresentNumber.ToString(), (UInt32)this.PagePresentNumber.ToString().Length, IntPtr.Zero);
                     }
                     if (this.GetShowAddendum())
                     {
                         // The header is skipped only in PlaceStyle 0 when exactly one of Bind==0
                         // and right-bound holds.
-                        var taSet = this.GetXmdfProperty().PlaceStyle == 0 &&
+                        var skipHeader = this.GetXmdfProperty().PlaceStyle == 0 &&
                             ((this.GetXmdfProperty().Bind == 0) ^ this.GetRightBound());
-                        if (!taSet)
+                        if (!skipHeader)
                         {
                             String hTxt = this.GetAddendumText();
-                            GetTextExtentPoint32(graph, hTxt, hTxt.Length, ref size);
+                            GetTextExtentPoint32(hdc, hTxt, hTxt.Length, ref size);
                             if (size.Width + this.GetXmdfProperty().Margin.Left > this.Size.Width - marginX)
                             {
-                                hTxt = this.OmitString(graph, hTxt);
-                                GetTextExtentPoint32(graph, hTxt, hTxt.Length, ref size);
+                                hTxt = this.OmitString(hdc, hTxt);
+                                GetTextExtentPoint32(hdc, hTxt, hTxt.Length, ref size);
                             }
 
                             var posX = !GetRightBound() ? this.Size.Width - size.Width - this.GetXmdfProperty().Margin.Width : this.GetXmdfProperty().Margin.Left;
                             // Centres the header in the top margin. Margin 60 and text 12 give 24.
                             var posY = this.GetXmdfProperty().Margin.Top / 2 - size.Height / 2;
-                            ExtTextOutW(graph, (int)posX, posY, ETO_OPAQUE, null, hTxt, (UInt32)hTxt.Length, IntPtr.Zero);
+                            ExtTextOutW(hdc, (int)posX, posY, ETO_OPAQUE, null, hTxt, (UInt32)hTxt.Length, IntPtr.Zero);
                         }
                     }
 
                     // 描いたものをもとに戻す
-                    SelectObject(graph, hOldFont);
+                    SelectObject(hdc, hOldFont);
                     DeleteObject(hFont);
                 }
                 finally
                 {
                     // The HDC must be released before the Graphics is disposed and GDI+ uses the
                     // bitmap again.
-                    gHoujou.ReleaseHdc();
+                    graphics.ReleaseHdc();
                 }
             }
-            finally { if (gHoujou != null) ((IDisposable)gHoujou).Dispose(); }
+            finally { if (graphics != null) graphics.Dispose(); }
             return true;
         }
         /// <summary>
@@ -576,20 +576,20 @@ namespace BookViewer
         /// marginX, then appends an ellipsis whose width is not measured. If nothing fits, the
         /// result is empty with no ellipsis.
         /// </summary>
-        private String OmitString(IntPtr gHoujou, String m_text)
+        private String OmitString(IntPtr hdc, String text)
         {
             TextExtent size = new TextExtent();
-            while (m_text.Length != 0)
+            while (text.Length != 0)
             {
-                m_text = m_text.Substring(0, m_text.Length - 1);
-                GetTextExtentPoint32(gHoujou, m_text, m_text.Length, ref size);
+                text = text.Substring(0, text.Length - 1);
+                GetTextExtentPoint32(hdc, text, text.Length, ref size);
                 if (!(size.Width + this.GetXmdfProperty().Margin.Left > (this.Size.Width - marginX)))
                 {
-                    m_text = m_text + "…";
+                    text = text + "…";
                     break;
                 }
             }
-            return m_text;
+            return text;
         }
         
         /// <summary>
@@ -621,19 +621,19 @@ namespace BookViewer
         /// </summary>
         public void ChangeOutlineVisible()
         {
-            if (this.active)
+            if (this.outlineVisible)
             {
                 this.tmpLinePen = this.linePen;
                 this.tmpLineBrush = this.lineBrush;
                 this.linePen = Pens.Transparent;
                 this.lineBrush = Brushes.Transparent;
-                this.active = false;
+                this.outlineVisible = false;
             }
             else
             {
                 this.linePen = this.tmpLinePen;
                 this.lineBrush = this.tmpLineBrush;
-                this.active = true;
+                this.outlineVisible = true;
             }
         }
         private Pen tmpLinePen;
