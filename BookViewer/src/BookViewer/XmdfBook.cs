@@ -189,8 +189,8 @@ namespace BookViewer
 					{
 						using (Bitmap bitmap = new Bitmap(extract))
 						{
-							double num = height / (double)bitmap.Height;
-							result = (double)bitmap.Width * num;
+							double scale = height / (double)bitmap.Height;
+							result = (double)bitmap.Width * scale;
 						}
 					}
 				}
@@ -213,8 +213,8 @@ namespace BookViewer
 			{
 				using (Image image = Image.FromStream(unmanagedMemoryStream))
 				{
-					double num = height / (double)image.Height;
-					result = (double)image.Width * num;
+					double scale = height / (double)image.Height;
+					result = (double)image.Width * scale;
 				}
 			}
 			return result;
@@ -271,31 +271,31 @@ namespace BookViewer
 						else
 						{
 							AddImageType addImageType = (AddImageType)Enum.ToObject(typeof(AddImageType), int.Parse(xmdfParam.Tag1));
-							int tag = int.Parse(xmdfParam.Tag2);
-							xmdfParam.Tag2 = this.FindAddendumPage(addImageType, tag).ToString();
+							int addendumIndex = int.Parse(xmdfParam.Tag2);
+							xmdfParam.Tag2 = this.FindAddendumPage(addImageType, addendumIndex).ToString();
 						}
 					}
 					else
 					{
-						int num2 = int.Parse(xmdfParam.Tag1);
+						int page = int.Parse(xmdfParam.Tag1);
 						// A negative page is clamped to 0 only for package opening. Any other
 						// out-of-range index is logged and the exception is rethrown to the
 						// caller.
-						if (num2 < 0 && xmdfParam.XmdfOpenPageType == XmdfProperty.XmdfPageType.Package)
+						if (page < 0 && xmdfParam.XmdfOpenPageType == XmdfProperty.XmdfPageType.Package)
 						{
-							num2 = 0;
+							page = 0;
 						}
 						try
 						{
-							xmdfParam.Tag1 = ((int)this.virtualPages[num2].PageType).ToString();
-							xmdfParam.Tag2 = ((int)this.virtualPages[num2].AddendumAttribute).ToString();
-							xmdfParam.Tag3 = this.virtualPages[num2].AddendumIndex.ToString();
+							xmdfParam.Tag1 = ((int)this.virtualPages[page].PageType).ToString();
+							xmdfParam.Tag2 = ((int)this.virtualPages[page].AddendumAttribute).ToString();
+							xmdfParam.Tag3 = this.virtualPages[page].AddendumIndex.ToString();
 						}
 						catch (IndexOutOfRangeException)
 						{
 							Logger.WriteLine("XmdfProcessCommand(getPageAttribute) caused IndexOutOfRangeException.");
 							Logger.WriteLine("    ID is " + this.CurrentBook.ID);
-							Logger.WriteLine("    mPage is " + num2);
+							Logger.WriteLine("    mPage is " + page);
 							Logger.WriteLine("    xmdfParam.XmdfOpenPageType is " + xmdfParam.XmdfOpenPageType);
 							Logger.WriteLine("    _pages.Length is " + this.virtualPages.Length);
 							throw;
@@ -306,19 +306,19 @@ namespace BookViewer
 				{
 					// A character position becomes an engine page index, then a virtual page by
 					// adding pageOffset.
-					long content = long.Parse(xmdfParam.Tag1);
-					int num = this.renderer.getPageIndexAtCharactorIndex(content);
-					num += this.pageOffset;
-					xmdfParam.Tag2 = num.ToString();
+					long charIndex = long.Parse(xmdfParam.Tag1);
+					int pageIndex = this.renderer.getPageIndexAtCharactorIndex(charIndex);
+					pageIndex += this.pageOffset;
+					xmdfParam.Tag2 = pageIndex.ToString();
 				}
 			}
 			else
 			{
 				// A virtual page becomes an engine page by taking off pageOffset before the
 				// character position is looked up.
-				int num3 = int.Parse(xmdfParam.Tag1);
-				num3 -= this.pageOffset;
-				long charactorIndexAtPageIndex = this.renderer.getCharactorIndexAtPageIndex(num3);
+				int page = int.Parse(xmdfParam.Tag1);
+				page -= this.pageOffset;
+				long charactorIndexAtPageIndex = this.renderer.getCharactorIndexAtPageIndex(page);
 				xmdfParam.Tag2 = charactorIndexAtPageIndex.ToString();
 			}
 			// Resetting to Default lets the same property object start a normal build next time.
@@ -347,14 +347,14 @@ namespace BookViewer
 		/// </summary>
 		private int GetDefaultPage()
 		{
-			bool flag = false;
+			bool foundFirstBlank = false;
 			for (int i = 0; i < this.virtualPages.Length; i++)
 			{
 				if (ImageType.InsertPage == this.virtualPages[i].PageType && this.virtualPages[i].AddendumAttribute == AddImageType.None)
 				{
-					if (!flag)
+					if (!foundFirstBlank)
 					{
-						flag = true;
+						foundFirstBlank = true;
 					}
 					else
 					{
@@ -797,38 +797,38 @@ namespace BookViewer
 			byte result = 0;
 			using (FileStream fileStream = new FileStream(bookPath, FileMode.Open, FileAccess.Read))
 			{
-				byte[] array = new byte[128];
-				fileStream.Read(array, 0, 128);
+				byte[] header = new byte[128];
+				fileStream.Read(header, 0, 128);
 				fileStream.Close();
-				if (array[116] != 0)
+				if (header[116] != 0)
 				{
 					result |= 1;
 				}
-				if (array[117] != 0)
+				if (header[117] != 0)
 				{
 					result |= 2;
 				}
-				if (array[118] != 0)
+				if (header[118] != 0)
 				{
 					result |= 4;
 				}
-				if (array[119] != 0)
+				if (header[119] != 0)
 				{
 					result |= 8;
 				}
-				if (array[120] != 0)
+				if (header[120] != 0)
 				{
 					result |= 16;
 				}
-				if (array[121] != 0)
+				if (header[121] != 0)
 				{
 					result |= 32;
 				}
-				if (array[122] != 0)
+				if (header[122] != 0)
 				{
 					result |= 64;
 				}
-				if (array[123] != 0)
+				if (header[123] != 0)
 				{
 					result |= 128;
 				}
@@ -932,9 +932,9 @@ namespace BookViewer
 			}
 			if (this.gothicFont == null)
 			{
-				using Stream manifestResourceStream2 = this.GetType().Assembly.GetManifestResourceStream("LordaDor.res.YuGoPr6N-M-otf.ebifx");
-				this.gothicFont = new byte[manifestResourceStream2.Length];
-				manifestResourceStream2.Read(this.gothicFont, 0, (int)manifestResourceStream2.Length);
+				using Stream manifestResourceStream = this.GetType().Assembly.GetManifestResourceStream("LordaDor.res.YuGoPr6N-M-otf.ebifx");
+				this.gothicFont = new byte[manifestResourceStream.Length];
+				manifestResourceStream.Read(this.gothicFont, 0, (int)manifestResourceStream.Length);
 				XmdfBook.DecryptFont(ref this.gothicFont);
 			}
 		}
@@ -949,10 +949,10 @@ namespace BookViewer
 			byte[] key = Hash.MakeMD5(Encoding.ASCII.GetBytes("5f666f725f4d49445f323030395f4542490000486962691f696e74656c5f4d6f626c696e5f4c696e75785f44656d6f1f4c696e75782d65626930390000000000000000312e30301f6562692e7578426f6f6b52656164657200f0f0f0f0f0f01f"));
 			Array.Reverse(key);
 			Rc4 rc = new Rc4(key, true);
-			uint num = 0U;
-			while ((ulong)num < (ulong)((long)data.Length))
+			uint offset = 0U;
+			while ((ulong)offset < (ulong)((long)data.Length))
 			{
-				num += rc.Scramble(data, num, 32768U);
+				offset += rc.Scramble(data, offset, 32768U);
 			}
 		}
 
@@ -987,19 +987,19 @@ namespace BookViewer
 		/// </summary>
 		private int CountHiddenEntries()
 		{
-			int num = 0;
+			int count = 0;
 			if (this.indexList == null)
 			{
-				return num;
+				return count;
 			}
 			for (int i = 1; i < this.indexList.Count; i++)
 			{
 				if (this.indexList[i].title_ == "非表示")
 				{
-					num++;
+					count++;
 				}
 			}
-			return num;
+			return count;
 		}
 
 		/// <summary>
@@ -1009,8 +1009,8 @@ namespace BookViewer
 		/// </summary>
 		private void BuildChapters()
 		{
-			bool flag = false;
-			bool flag2 = false;
+			bool hasAppendixEntry = false;
+			bool hasColophonEntry = false;
 			this.chapters = new List<IChapter>();
 			if (this.indexList == null)
 			{
@@ -1045,24 +1045,24 @@ namespace BookViewer
 			{
 				for (int i = 0; i < this.indexList.Count; i++)
 				{
-					string text = this.indexList[i].title_;
-					if (!(text == "非表示"))
+					string title = this.indexList[i].title_;
+					if (!(title == "非表示"))
 					{
-						if (text.Trim() == "附録")
+						if (title.Trim() == "附録")
 						{
-							flag = true;
+							hasAppendixEntry = true;
 						}
-						if (text.Trim() == "奥付")
+						if (title.Trim() == "奥付")
 						{
-							flag2 = true;
+							hasColophonEntry = true;
 						}
 						// Titles longer than 38 characters are cut to 37 plus an ellipsis.
 						// Example: a 50-character title becomes 38 characters.
-						if (text.Length > 38)
+						if (title.Length > 38)
 						{
-							text = text.Substring(0, 37) + "…";
+							title = title.Substring(0, 37) + "…";
 						}
-						this.chapters.Add(new XmdfBook.ChapterEntry(text, this.ToVirtualPage(this.indexList[i].index_), this.indexList[i].offsetVal_));
+						this.chapters.Add(new XmdfBook.ChapterEntry(title, this.ToVirtualPage(this.indexList[i].index_), this.indexList[i].offsetVal_));
 					}
 				}
 			}
@@ -1070,8 +1070,8 @@ namespace BookViewer
 			{
 				// A suffix keeps the added appendix entry apart from an index entry that already
 				// has this name.
-				string name = flag ? "附録2" : "附録";
-				this.chapters.Add(new XmdfBook.ChapterEntry(name, this.appendixPage));
+				string appendixName = hasAppendixEntry ? "附録2" : "附録";
+				this.chapters.Add(new XmdfBook.ChapterEntry(appendixName, this.appendixPage));
 			}
 			if (this.hasSequelGuide)
 			{
@@ -1079,9 +1079,9 @@ namespace BookViewer
 			}
 			if (this.hasColophon)
 			{
-				string name2 = flag2 ? "奥付(normeVio)" : "奥付";
+				string colophonName = hasColophonEntry ? "奥付(normeVio)" : "奥付";
 				// The colophon is always placed in the last slot.
-				this.chapters.Add(new XmdfBook.ChapterEntry(name2, this.virtualPages.Length - 1));
+				this.chapters.Add(new XmdfBook.ChapterEntry(colophonName, this.virtualPages.Length - 1));
 			}
 		}
 
@@ -1240,15 +1240,15 @@ namespace BookViewer
 						{
 							return this.HasKey ? PageState.ExtractFailed : PageState.Failed;
 						}
-						bool flag = loadState.AssignToPage(bookPage);
+						bool disposeStream = loadState.AssignToPage(bookPage);
 						// With no stream left the page counts as canceled. The stream is disposed
 						// only when AssignToPage returned true.
 						if (!loadState.HasStream())
 						{
-							loadState.ReleaseStream(flag);
+							loadState.ReleaseStream(disposeStream);
 							return PageState.Canceled;
 						}
-						loadState.ReleaseStream(flag);
+						loadState.ReleaseStream(disposeStream);
 					}
 					else if (page.PageType == ImageType.InsertPage)
 					{
@@ -1277,10 +1277,10 @@ namespace BookViewer
 						page.Image = this.LoadImageStream(page.PageType);
 						if (page.Image != null)
 						{
-							using (Bitmap bitmap2 = new Bitmap(page.Image))
+							using (Bitmap bitmap = new Bitmap(page.Image))
 							{
-								float scale2 = this.GetImageScale(bitmap2);
-								bookPage.BuildHitRegions(this.currentBook.GetJump(page.PageType), scale2);
+								float scale = this.GetImageScale(bitmap);
+								bookPage.BuildHitRegions(this.currentBook.GetJump(page.PageType), scale);
 								bookPage.PageLayer = this.GetPageLayers(page.Page);
 							}
 						}
@@ -1598,38 +1598,38 @@ namespace BookViewer
 				}
 				else if (viewMode == 1)
 				{
-					uint size2 = (uint)this.renderer.ebiwrap_getRightPageImageSize();
-					if (size2 == 0U)
+					uint size = (uint)this.renderer.ebiwrap_getRightPageImageSize();
+					if (size == 0U)
 					{
 						return null;
 					}
-					if (size2 == uint.MaxValue)
+					if (size == uint.MaxValue)
 					{
 						return null;
 					}
 					lock (this.renderer)
 					{
-						imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size2), (long)((ulong)size2));
-						byte* positionPointer2 = imageStream.PositionPointer;
-						this.renderer.ebiwrap_getRightPageImage(positionPointer2, (int)size2);
+						imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size), (long)((ulong)size));
+						byte* positionPointer = imageStream.PositionPointer;
+						this.renderer.ebiwrap_getRightPageImage(positionPointer, (int)size);
 					}
 				}
 				else if (viewMode == 2)
 				{
-					uint size3 = (uint)this.renderer.ebiwrap_getLeftPageImageSize();
-					if (size3 == 0U)
+					uint size = (uint)this.renderer.ebiwrap_getLeftPageImageSize();
+					if (size == 0U)
 					{
 						return null;
 					}
-					if (size3 == uint.MaxValue)
+					if (size == uint.MaxValue)
 					{
 						return null;
 					}
 					lock (this.renderer)
 					{
-						imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size3), (long)((ulong)size3));
-						byte* positionPointer3 = imageStream.PositionPointer;
-						this.renderer.ebiwrap_getLeftPageImage(positionPointer3, (int)size3);
+						imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size), (long)((ulong)size));
+						byte* positionPointer = imageStream.PositionPointer;
+						this.renderer.ebiwrap_getLeftPageImage(positionPointer, (int)size);
 					}
 				}
 				return imageStream;
@@ -1689,35 +1689,35 @@ namespace BookViewer
 		/// </summary>
 		public unsafe ulong XmdfGetLinkInfoOffset_Win(double posX, double posY)
 		{
-			int num = 0;
-			XDTapResult xdtapResult = this.renderer.ebiwrap_getLinkInfo_Win((int)posX, (int)posY, 1, &num);
-			if (xdtapResult == null)
+			int linkType = 0;
+			XDTapResult tapResult = this.renderer.ebiwrap_getLinkInfo_Win((int)posX, (int)posY, 1, &linkType);
+			if (tapResult == null)
 			{
 				return 0UL;
 			}
-			return xdtapResult.offsetVal_;
+			return tapResult.offsetVal_;
 		}
 
 		public unsafe string XmdfGetLinkInfoURL_Win(int posX, int posY)
 		{
-			int num = 0;
-			XDTapResult xdtapResult = this.renderer.ebiwrap_getLinkInfo_Win(posX, posY, 1, &num);
-			if (xdtapResult == null)
+			int linkType = 0;
+			XDTapResult tapResult = this.renderer.ebiwrap_getLinkInfo_Win(posX, posY, 1, &linkType);
+			if (tapResult == null)
 			{
 				return string.Empty;
 			}
-			return xdtapResult.url_;
+			return tapResult.url_;
 		}
 
 		public unsafe byte[] XmdfGetLinkInfoImage_Win(int posX, int posY)
 		{
-			int num = 0;
-			XDTapResult xdtapResult = this.renderer.ebiwrap_getLinkInfo_Win(posX, posY, 1, &num);
-			if (xdtapResult == null)
+			int linkType = 0;
+			XDTapResult tapResult = this.renderer.ebiwrap_getLinkInfo_Win(posX, posY, 1, &linkType);
+			if (tapResult == null)
 			{
 				return null;
 			}
-			return xdtapResult.imageBuff_;
+			return tapResult.imageBuff_;
 		}
 
 		public long XmdfGetBookMarkNombre(ulong offset)
@@ -1728,24 +1728,24 @@ namespace BookViewer
 		public unsafe void XmdfSetHashiraText(IPage page, int type)
 		{
 			BookPage2 bookPage = (BookPage2)page;
-			char* singlePageHashira;
+			char* hashira;
 			if (type == 0)
 			{
-				singlePageHashira = this.renderer.ebiwrap_getSinglePageHashira();
+				hashira = this.renderer.ebiwrap_getSinglePageHashira();
 			}
 			else if (type == 1)
 			{
-				singlePageHashira = this.renderer.ebiwrap_getRightPageHashira();
+				hashira = this.renderer.ebiwrap_getRightPageHashira();
 			}
 			else if (type == 2)
 			{
-				singlePageHashira = this.renderer.ebiwrap_getLeftPageHashira();
+				hashira = this.renderer.ebiwrap_getLeftPageHashira();
 			}
 			else
 			{
-				singlePageHashira = this.renderer.ebiwrap_getSinglePageHashira();
+				hashira = this.renderer.ebiwrap_getSinglePageHashira();
 			}
-			string text = new string(singlePageHashira);
+			string text = new string(hashira);
 			bookPage.SetAddendumText(this.ResolveHashiraText(text));
 		}
 
@@ -1773,8 +1773,8 @@ namespace BookViewer
 			}
 			while (page > 0)
 			{
-				IPage page2 = this.virtualPages[page];
-				if (page2.PageType != ImageType.InsertPage || page2.AddendumAttribute != AddImageType.None)
+				IPage current = this.virtualPages[page];
+				if (current.PageType != ImageType.InsertPage || current.AddendumAttribute != AddImageType.None)
 				{
 					break;
 				}
@@ -1830,9 +1830,9 @@ namespace BookViewer
 
 		public unsafe List<Rect> XmdfGetSelectRectangleInfo(double sx, double sy, double ex, double ey, int maginification, out int errorFlag)
 		{
-			int num = 0;
-			List<CGRect> source = this.renderer.ebiwrap_getSelectRectangleInfo_Win((int)sx, (int)sy, (int)ex, (int)ey, maginification, &num);
-			errorFlag = num;
+			int error = 0;
+			List<CGRect> source = this.renderer.ebiwrap_getSelectRectangleInfo_Win((int)sx, (int)sy, (int)ex, (int)ey, maginification, &error);
+			errorFlag = error;
 			// A nonzero error flag gives null even when rectangles came back.
 			if (errorFlag == 0 && source != null)
 			{
@@ -1843,17 +1843,17 @@ namespace BookViewer
 
 		public unsafe string XmdfGetStringUseLatestSelectRectangle(out int errorFlag)
 		{
-			int num = 0;
-			string result = this.renderer.ebiwrap_getStringUseLatestSelectRectangle_Win(&num);
-			errorFlag = num;
+			int error = 0;
+			string result = this.renderer.ebiwrap_getStringUseLatestSelectRectangle_Win(&error);
+			errorFlag = error;
 			return result;
 		}
 
 		public unsafe int XmdfMakeMarkerUseLatestSelectRectangle(out int aroundMarkerInfo)
 		{
-			ushort num = 0;
-			int result = this.renderer.ebiwrap_makeMarkerUseLatestSelectRectangle(&num);
-			aroundMarkerInfo = (int)num;
+			ushort around = 0;
+			int result = this.renderer.ebiwrap_makeMarkerUseLatestSelectRectangle(&around);
+			aroundMarkerInfo = (int)around;
 			return result;
 		}
 
@@ -1892,10 +1892,10 @@ namespace BookViewer
 
 		public unsafe BookFramework.MarkInfo XmdfIsCoordinatesInfoMarker(ushort usCoordinatesType, Point pos)
 		{
-			ulong num = 0UL;
-			XmdfRenderer.MarkInfo markInfo = this.renderer.isCoordinatesInfoMarker(usCoordinatesType, new CGPoint((float)pos.X, (float)pos.Y), &num);
+			ulong count = 0UL;
+			XmdfRenderer.MarkInfo markInfo = this.renderer.isCoordinatesInfoMarker(usCoordinatesType, new CGPoint((float)pos.X, (float)pos.Y), &count);
 			// A match counts only when the engine also reports a nonzero value.
-			if (markInfo == null || num <= 0UL)
+			if (markInfo == null || count <= 0UL)
 			{
 				return null;
 			}
@@ -1950,14 +1950,14 @@ namespace BookViewer
 				list = new List<PageMarkInfo>();
 				foreach (pageMarkInfo entry in markerListPageMetaAtPageIndex)
 				{
-					PageMarkInfo pageMarkInfo2 = new PageMarkInfo();
-					pageMarkInfo2.Mark = XmdfBook.ToMarkInfo(entry.mark);
-					pageMarkInfo2.MarkRectList = new List<Rect>();
+					PageMarkInfo pageMark = new PageMarkInfo();
+					pageMark.Mark = XmdfBook.ToMarkInfo(entry.mark);
+					pageMark.MarkRectList = new List<Rect>();
 					foreach (CGRect cgrect in entry._markRectList)
 					{
-						pageMarkInfo2.MarkRectList.Add(new Rect((double)cgrect.x, (double)cgrect.y, (double)cgrect.width, (double)cgrect.height));
+						pageMark.MarkRectList.Add(new Rect((double)cgrect.x, (double)cgrect.y, (double)cgrect.width, (double)cgrect.height));
 					}
-					list.Add(pageMarkInfo2);
+					list.Add(pageMark);
 				}
 			}
 			if (fDual)
@@ -1970,17 +1970,17 @@ namespace BookViewer
 					{
 						list = new List<PageMarkInfo>();
 					}
-					foreach (pageMarkInfo entry2 in markerListPageMetaAtPageIndex)
+					foreach (pageMarkInfo entry in markerListPageMetaAtPageIndex)
 					{
-						PageMarkInfo pageMarkInfo4 = new PageMarkInfo();
-						pageMarkInfo4.InLeftPage = true;
-						pageMarkInfo4.Mark = XmdfBook.ToMarkInfo(entry2.mark);
-						pageMarkInfo4.MarkRectList = new List<Rect>();
-						foreach (CGRect cgrect2 in entry2._markRectList)
+						PageMarkInfo pageMark = new PageMarkInfo();
+						pageMark.InLeftPage = true;
+						pageMark.Mark = XmdfBook.ToMarkInfo(entry.mark);
+						pageMark.MarkRectList = new List<Rect>();
+						foreach (CGRect cgrect in entry._markRectList)
 						{
-							pageMarkInfo4.MarkRectList.Add(new Rect((double)cgrect2.x, (double)cgrect2.y, (double)cgrect2.width, (double)cgrect2.height));
+							pageMark.MarkRectList.Add(new Rect((double)cgrect.x, (double)cgrect.y, (double)cgrect.width, (double)cgrect.height));
 						}
-						list.Add(pageMarkInfo4);
+						list.Add(pageMark);
 					}
 				}
 			}
@@ -1993,8 +1993,8 @@ namespace BookViewer
 			{
 				return;
 			}
-			List<XmdfRenderer.MarkInfo> markList2 = Enumerable.ToList<XmdfRenderer.MarkInfo>(Enumerable.Select<BookFramework.MarkInfo, XmdfRenderer.MarkInfo>(markList, new Func<BookFramework.MarkInfo, XmdfRenderer.MarkInfo>(XmdfBook.ToRendererMarkInfo)));
-			this.renderer.SetMarkerInfoList(markList2);
+			List<XmdfRenderer.MarkInfo> rendererMarks = Enumerable.ToList<XmdfRenderer.MarkInfo>(Enumerable.Select<BookFramework.MarkInfo, XmdfRenderer.MarkInfo>(markList, new Func<BookFramework.MarkInfo, XmdfRenderer.MarkInfo>(XmdfBook.ToRendererMarkInfo)));
+			this.renderer.SetMarkerInfoList(rendererMarks);
 		}
 
 		public int XmdfDeleteMarkerInfo(BookFramework.MarkInfo m)
@@ -2004,17 +2004,17 @@ namespace BookViewer
 
 		public unsafe int XmdfStartEditMarker(ushort usCoordinatesType, Point startPos, ushort startMode, out int startFlag)
 		{
-			ushort num = 0;
-			int result = this.renderer.startEditMarker(usCoordinatesType, new CGPoint((float)startPos.X, (float)startPos.Y), startMode, &num);
-			startFlag = (int)num;
+			ushort flag = 0;
+			int result = this.renderer.startEditMarker(usCoordinatesType, new CGPoint((float)startPos.X, (float)startPos.Y), startMode, &flag);
+			startFlag = (int)flag;
 			return result;
 		}
 
 		public unsafe int XmdfGetEditMarker(ushort usRectangleType, Point nowPos, out int aroundMarkerInfo)
 		{
-			ushort num = 0;
-			int result = this.renderer.getEditMarker(usRectangleType, new CGPoint((float)nowPos.X, (float)nowPos.Y), &num);
-			aroundMarkerInfo = (int)num;
+			ushort around = 0;
+			int result = this.renderer.getEditMarker(usRectangleType, new CGPoint((float)nowPos.X, (float)nowPos.Y), &around);
+			aroundMarkerInfo = (int)around;
 			return result;
 		}
 
@@ -2123,28 +2123,28 @@ namespace BookViewer
 			{
 				return;
 			}
-			int num = -1;
+			int nombre = -1;
 			if (viewMode != 0)
 			{
 				if (viewMode != 1)
 				{
 					if (viewMode == 2)
 					{
-						num = this.XmdfGetLeftPageNombre();
+						nombre = this.XmdfGetLeftPageNombre();
 					}
 				}
 				else
 				{
-					num = this.XmdfGetRightPageNombre();
+					nombre = this.XmdfGetRightPageNombre();
 				}
 			}
 			else
 			{
-				num = this.XmdfGetSinglePageNombre();
+				nombre = this.XmdfGetSinglePageNombre();
 			}
-			if (num >= 0)
+			if (nombre >= 0)
 			{
-				bookPage.PagePresentNumber = (ushort)this.ToVirtualPage(num);
+				bookPage.PagePresentNumber = (ushort)this.ToVirtualPage(nombre);
 			}
 		}
 
