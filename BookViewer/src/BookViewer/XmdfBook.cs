@@ -161,7 +161,7 @@ namespace BookViewer
 			int addCount = this.ebixBook.GetAddCount();
 			for (int i = 0; i < addCount; i++)
 			{
-				if ((AddImageType)Enum.ToObject(typeof(AddImageType), this.ebixBook.GetAddPageFormat(i)) == addImageType)
+				if ((AddImageType)this.ebixBook.GetAddPageFormat(i) == addImageType)
 				{
 					return i;
 				}
@@ -189,8 +189,8 @@ namespace BookViewer
 					{
 						using (Bitmap bitmap = new Bitmap(extract))
 						{
-							double scale = height / (double)bitmap.Height;
-							result = (double)bitmap.Width * scale;
+							double scale = height / bitmap.Height;
+							result = bitmap.Width * scale;
 						}
 					}
 				}
@@ -213,8 +213,8 @@ namespace BookViewer
 			{
 				using (Image image = Image.FromStream(unmanagedMemoryStream))
 				{
-					double scale = height / (double)image.Height;
-					result = (double)image.Width * scale;
+					double scale = height / image.Height;
+					result = image.Width * scale;
 				}
 			}
 			return result;
@@ -250,7 +250,7 @@ namespace BookViewer
 								{
 									// Tag2 gets the first slot whose page type matches, and is
 									// left unchanged when none matches.
-									ImageType pageType = (ImageType)Enum.ToObject(typeof(ImageType), int.Parse(xmdfParam.Tag1));
+									ImageType pageType = (ImageType)int.Parse(xmdfParam.Tag1);
 									int i = 0;
 									while (i < this.virtualPages.Length)
 									{
@@ -270,7 +270,7 @@ namespace BookViewer
 						}
 						else
 						{
-							AddImageType addImageType = (AddImageType)Enum.ToObject(typeof(AddImageType), int.Parse(xmdfParam.Tag1));
+							AddImageType addImageType = (AddImageType)int.Parse(xmdfParam.Tag1);
 							int addendumIndex = int.Parse(xmdfParam.Tag2);
 							xmdfParam.Tag2 = this.FindAddendumPage(addImageType, addendumIndex).ToString();
 						}
@@ -480,7 +480,7 @@ namespace BookViewer
 					{
 						for (int addIndex = 0; addIndex < addCount; addIndex++)
 						{
-							AddImageType addImageType = (AddImageType)Enum.ToObject(typeof(AddImageType), this.ebixBook.GetAddPageFormat(addIndex));
+							AddImageType addImageType = (AddImageType)this.ebixBook.GetAddPageFormat(addIndex);
 							if (addImageType != AddImageType.CoverImage && addImageType != AddImageType.OnePageWideImage)
 							{
 								insertCount++;
@@ -657,7 +657,7 @@ namespace BookViewer
 					{
 						for (int j = 0; j < addCount; j++)
 						{
-							AddImageType addImageType2 = (AddImageType)Enum.ToObject(typeof(AddImageType), this.ebixBook.GetAddPageFormat(j));
+							AddImageType addImageType2 = (AddImageType)this.ebixBook.GetAddPageFormat(j);
 							if (addImageType2 != AddImageType.None && addImageType2 != AddImageType.CoverImage && addImageType2 != AddImageType.OnePageWideImage)
 							{
 								double addWidth = this.GetScaledAddImageWidth(j, this.viewHeight);
@@ -779,7 +779,7 @@ namespace BookViewer
 		{
 			for (int i = this.chapters.Count - 1; i > 0; i--)
 			{
-				if ((long)page >= (long)((ulong)this.chapters[i].Page))
+				if (page >= this.chapters[i].Page)
 				{
 					return i;
 				}
@@ -950,7 +950,7 @@ namespace BookViewer
 			Array.Reverse(key);
 			Rc4 rc = new Rc4(key, true);
 			uint offset = 0U;
-			while ((ulong)offset < (ulong)((long)data.Length))
+			while (offset < data.Length)
 			{
 				offset += rc.Scramble(data, offset, 32768U);
 			}
@@ -1477,9 +1477,9 @@ namespace BookViewer
 			Tuple<EbixPage, int> loadedLastPageIndex = this.ebixBook.GetLoadedLastPageIndex(page, position);
 			if (loadedLastPageIndex == null)
 			{
-				return default(int?);
+				return null;
 			}
-			return new int?(loadedLastPageIndex.Item2);
+			return loadedLastPageIndex.Item2;
 		}
 
 		protected int GetLocalOffset(int page)
@@ -1591,7 +1591,7 @@ namespace BookViewer
 					{
 						// The buffer is sized exactly to what the engine reports, and the engine
 						// writes straight to its pointer under the renderer lock.
-						imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size), (long)((ulong)size));
+						imageStream = new ReadWriteUnmanagedMemoryStream(size, size);
 						byte* positionPointer = imageStream.PositionPointer;
 						this.renderer.ebiwrap_getSinglePageImage(positionPointer, (int)size);
 					}
@@ -1609,7 +1609,7 @@ namespace BookViewer
 					}
 					lock (this.renderer)
 					{
-						imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size), (long)((ulong)size));
+						imageStream = new ReadWriteUnmanagedMemoryStream(size, size);
 						byte* positionPointer = imageStream.PositionPointer;
 						this.renderer.ebiwrap_getRightPageImage(positionPointer, (int)size);
 					}
@@ -1627,7 +1627,7 @@ namespace BookViewer
 					}
 					lock (this.renderer)
 					{
-						imageStream = new ReadWriteUnmanagedMemoryStream((long)((ulong)size), (long)((ulong)size));
+						imageStream = new ReadWriteUnmanagedMemoryStream(size, size);
 						byte* positionPointer = imageStream.PositionPointer;
 						this.renderer.ebiwrap_getLeftPageImage(positionPointer, (int)size);
 					}
@@ -1790,7 +1790,7 @@ namespace BookViewer
 				return -1;
 			}
 			page -= this.pageOffset;
-			return Math.Min((int)((double)page / (double)this.xmdfPageCount * 100.0), 100);
+			return Math.Min((int)((double)page / this.xmdfPageCount * 100.0), 100);
 		}
 
 		public int XmdfGetSinglePageNombre()
@@ -1836,7 +1836,7 @@ namespace BookViewer
 			// A nonzero error flag gives null even when rectangles came back.
 			if (errorFlag == 0 && source != null)
 			{
-				return Enumerable.ToList<Rect>(Enumerable.Select<CGRect, Rect>(source, (CGRect rect) => new Rect((double)rect.x, (double)rect.y, (double)rect.width, (double)rect.height)));
+				return source.Select(rect => new Rect(rect.x, rect.y, rect.width, rect.height)).ToList();
 			}
 			return null;
 		}
@@ -1853,7 +1853,7 @@ namespace BookViewer
 		{
 			ushort around = 0;
 			int result = this.renderer.ebiwrap_makeMarkerUseLatestSelectRectangle(&around);
-			aroundMarkerInfo = (int)around;
+			aroundMarkerInfo = around;
 			return result;
 		}
 
@@ -1874,7 +1874,7 @@ namespace BookViewer
 			byte green;
 			byte blue;
 			this.renderer.getMarkerColor(&alpha, &red, &green, &blue);
-			return Color.FromArgb((int)alpha, (int)red, (int)green, (int)blue);
+			return Color.FromArgb(alpha, red, green, blue);
 		}
 
 		/// <summary>
@@ -1887,7 +1887,7 @@ namespace BookViewer
 			{
 				return null;
 			}
-			return Enumerable.ToList<BookFramework.MarkInfo>(Enumerable.Select<XmdfRenderer.MarkInfo, BookFramework.MarkInfo>(list, new Func<XmdfRenderer.MarkInfo, BookFramework.MarkInfo>(XmdfBook.ToMarkInfo)));
+			return list.Select(XmdfBook.ToMarkInfo).ToList();
 		}
 
 		public unsafe BookFramework.MarkInfo XmdfIsCoordinatesInfoMarker(ushort usCoordinatesType, Point pos)
@@ -1955,7 +1955,7 @@ namespace BookViewer
 					pageMark.MarkRectList = new List<Rect>();
 					foreach (CGRect cgrect in entry._markRectList)
 					{
-						pageMark.MarkRectList.Add(new Rect((double)cgrect.x, (double)cgrect.y, (double)cgrect.width, (double)cgrect.height));
+						pageMark.MarkRectList.Add(new Rect(cgrect.x, cgrect.y, cgrect.width, cgrect.height));
 					}
 					list.Add(pageMark);
 				}
@@ -1978,7 +1978,7 @@ namespace BookViewer
 						pageMark.MarkRectList = new List<Rect>();
 						foreach (CGRect cgrect in entry._markRectList)
 						{
-							pageMark.MarkRectList.Add(new Rect((double)cgrect.x, (double)cgrect.y, (double)cgrect.width, (double)cgrect.height));
+							pageMark.MarkRectList.Add(new Rect(cgrect.x, cgrect.y, cgrect.width, cgrect.height));
 						}
 						list.Add(pageMark);
 					}
@@ -1993,7 +1993,7 @@ namespace BookViewer
 			{
 				return;
 			}
-			List<XmdfRenderer.MarkInfo> rendererMarks = Enumerable.ToList<XmdfRenderer.MarkInfo>(Enumerable.Select<BookFramework.MarkInfo, XmdfRenderer.MarkInfo>(markList, new Func<BookFramework.MarkInfo, XmdfRenderer.MarkInfo>(XmdfBook.ToRendererMarkInfo)));
+			List<XmdfRenderer.MarkInfo> rendererMarks = markList.Select(XmdfBook.ToRendererMarkInfo).ToList();
 			this.renderer.SetMarkerInfoList(rendererMarks);
 		}
 
@@ -2006,7 +2006,7 @@ namespace BookViewer
 		{
 			ushort flag = 0;
 			int result = this.renderer.startEditMarker(usCoordinatesType, new CGPoint((float)startPos.X, (float)startPos.Y), startMode, &flag);
-			startFlag = (int)flag;
+			startFlag = flag;
 			return result;
 		}
 
@@ -2014,7 +2014,7 @@ namespace BookViewer
 		{
 			ushort around = 0;
 			int result = this.renderer.getEditMarker(usRectangleType, new CGPoint((float)nowPos.X, (float)nowPos.Y), &around);
-			aroundMarkerInfo = (int)around;
+			aroundMarkerInfo = around;
 			return result;
 		}
 
