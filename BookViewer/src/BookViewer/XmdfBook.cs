@@ -902,8 +902,7 @@ namespace BookViewer
 				this.pageMargin._top = (uint)property.Margin.Top;
 				this.pageMargin._right = (uint)property.Margin.Width;
 				this.pageMargin._bottom = (uint)property.Margin.Height;
-				int bind = property.Bind;
-				this.renderer.setPageSize(this.pageSize, "YuMinPr6N-Medium", "YuGoPr6N-Medium", fontScale, bind, 0, this.pageMargin, ref resultCode, 1);
+				this.renderer.setPageSize(this.pageSize, "YuMinPr6N-Medium", "YuGoPr6N-Medium", fontScale, property.Bind, 0, this.pageMargin, ref resultCode, 1);
 				this.renderer.getTotalPage(this.pageInfoList);
 				XDPageCompulsionInfo pageCompulsionInfo = this.renderer.getPageCompulsionInfo(0);
 				// When engine page 0 does not allow the baseline to change, binding is forced
@@ -2168,7 +2167,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).ID;
+					return this.book.ID;
 				}
 			}
 
@@ -2176,7 +2175,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).Name;
+					return this.book.Name;
 				}
 			}
 
@@ -2184,7 +2183,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).NameK;
+					return this.book.NameK;
 				}
 			}
 
@@ -2192,7 +2191,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).SeriesName;
+					return this.book.SeriesName;
 				}
 			}
 
@@ -2200,7 +2199,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).SeriesNameK;
+					return this.book.SeriesNameK;
 				}
 			}
 
@@ -2208,7 +2207,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).WriterName;
+					return this.book.WriterName;
 				}
 			}
 
@@ -2216,7 +2215,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).WriterNameK;
+					return this.book.WriterNameK;
 				}
 			}
 
@@ -2224,7 +2223,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).PublisherName;
+					return this.book.PublisherName;
 				}
 			}
 
@@ -2232,7 +2231,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).PublisherNameK;
+					return this.book.PublisherNameK;
 				}
 			}
 
@@ -2240,7 +2239,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).BookClassID;
+					return this.book.BookClassID;
 				}
 			}
 
@@ -2248,7 +2247,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).BookDate;
+					return this.book.BookDate;
 				}
 			}
 
@@ -2256,7 +2255,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).ISBN;
+					return this.book.ISBN;
 				}
 			}
 
@@ -2264,7 +2263,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).CCode;
+					return this.book.CCode;
 				}
 			}
 
@@ -2272,7 +2271,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).Comment;
+					return this.book.Comment;
 				}
 			}
 
@@ -2288,11 +2287,11 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).PageCount;
+					return this.book.PageCount;
 				}
 				set
 				{
-					((IBookInfo)this.book).PageCount = value;
+					this.book.PageCount = value;
 				}
 			}
 
@@ -2324,7 +2323,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).TitleWithoutVolumeLabel;
+					return this.book.TitleWithoutVolumeLabel;
 				}
 			}
 
@@ -2332,7 +2331,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).VolumeLabel;
+					return this.book.VolumeLabel;
 				}
 			}
 
@@ -2340,7 +2339,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).TitleId;
+					return this.book.TitleId;
 				}
 			}
 
@@ -2348,7 +2347,7 @@ namespace BookViewer
 			{
 				get
 				{
-					return ((IBookInfo)this.book).VolumeIndex;
+					return this.book.VolumeIndex;
 				}
 			}
 		}
