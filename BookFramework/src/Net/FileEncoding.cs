@@ -21,7 +21,7 @@ public static class FileEncoding
         return firstLine.Length == 0 ? ShiftJIS : (GetEncoding(firstLine) ?? ShiftJIS);
     }
 
-    private static Encoding? GetEncoding(byte[] bytes)
+    private static Encoding GetEncoding(byte[] bytes)
     {
         var controllCode = 0;
         var nulls = 0;
