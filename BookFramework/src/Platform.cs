@@ -150,9 +150,8 @@ namespace BookFramework
             {
                 GetVersionFromWMI(ref osvi);
             }
-            string version = string.Format("{0:X8},{1}.{2:00}.{3:0000}",
+            return string.Format("{0:X8},{1}.{2:00}.{3:0000}",
                 osvi.dwPlatformId, osvi.dwMajorVersion, osvi.dwMinorVersion, osvi.dwBuildNumber);
-            return version;
         }
 
         public static string GetOSDisplayString(bool displayCompany = false, bool displayOSName = true,
