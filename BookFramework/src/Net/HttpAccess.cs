@@ -30,7 +30,7 @@ public static class HttpAccess
     public static HttpWebRequest CreateHttpWebRequest(Uri uri, int start, long length, int timeOut, Func<Exception, string> onErrorLogText)
     {
         var req = CreateHttpWebRequest(uri, timeOut, onErrorLogText);
-        req?.AddRange((long)start, start + length - 1);
+        req?.AddRange(start, start + length - 1);
         return req;
     }
 
