@@ -7,8 +7,8 @@ namespace LorneRia
 	/// </summary>
 	internal static partial class Module1
 	{
-		internal static Tuple<EbixPage, int> aku(EbixPage page, int index) => Tuple.Create(page, index);
+		internal static Tuple<EbixPage, int> PageWithIndex(EbixPage page, int index) => Tuple.Create(page, index);
 
-		internal static long akv(long sum, EbixPage page) => sum + page.Length;
+		internal static long AddPageLength(long sum, EbixPage page) => sum + page.Length;
 	}
 }

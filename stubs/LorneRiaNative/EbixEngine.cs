@@ -86,7 +86,7 @@ namespace LorneRia
 	{
 		internal const string Version = "HVQBOOK engine stand-in 1.0";
 
-		/// <summary>Sets up the module: its version string in native memory, for blc.</summary>
+		/// <summary>Sets up the module: its version string in native memory, for GetLibraryVersion.</summary>
 		internal static object Initialize()
 		{
 			Module1.version = (char*)Marshal.StringToHGlobalUni(Version);
@@ -239,7 +239,7 @@ namespace LorneRia
 		internal static EbixEngine Engine(CEbookBookJA* h) => (EbixEngine)GCHandle.FromIntPtr(h->engine).Target;
 
 		/// <summary>Destroys the engine: frees its tables and handle.</summary>
-		internal static void blg(CEbookBookJA* h)
+		internal static void DestroyBook(CEbookBookJA* h)
 		{
 			var handle = GCHandle.FromIntPtr(h->engine);
 			((EbixEngine)handle.Target).Free();
@@ -247,24 +247,24 @@ namespace LorneRia
 		}
 
 		/// <summary>Detaches the book from its file.</summary>
-		internal static void blf(CEbookBookJA* h) => Engine(h).Detach();
+		internal static void DetachBook(CEbookBookJA* h) => Engine(h).Detach();
 
 		internal static void delete(void* p, uint size)
 		{
 			if (p != null) Marshal.FreeHGlobal((IntPtr)p);
 		}
 
-		internal static sbyte bla(CEbookBookJA* h) => Engine(h).Centerfold;
+		internal static sbyte GetStartsAtCenterfold(CEbookBookJA* h) => Engine(h).Centerfold;
 
-		internal static char* blc() => version;
+		internal static char* GetLibraryVersion() => version;
 
-		internal static dx* bkw(CEbookBookJA* h, int page) => Engine(h).Pages[page].jumps;
+		internal static dx* GetPageJumps(CEbookBookJA* h, int page) => Engine(h).Pages[page].jumps;
 
-		internal static dx* bkv(CEbookBookJA* h, int index) => Engine(h).Adds[index].jumps;
+		internal static dx* GetAddJumps(CEbookBookJA* h, int index) => Engine(h).Adds[index].jumps;
 
-		internal static int bkx(CEbookBookJA* h, int page) => Engine(h).Pages[page].jumps->count;
+		internal static int GetPageJumpCount(CEbookBookJA* h, int page) => Engine(h).Pages[page].jumps->count;
 
-		internal static int bkr(CEbookBookJA* h, int index) => Engine(h).Adds[index].format;
+		internal static int GetAddPageFormat(CEbookBookJA* h, int index) => Engine(h).Adds[index].format;
 
 		internal static dx* ImageJumps(CEbookBookJA* h, int imageType) =>
 			Engine(h).Images.TryGetValue(imageType, out var image) ? image.jumps : Engine(h).NoJumps;
