@@ -1,7 +1,7 @@
 // STAND-IN for the native half of LorneRia (the C++/CLI "ebix"/HVQBOOK engine): CEbookBookJA with BOOK_INFO_EX,
-// EBOOK_BOOK_JUMP, dx, bv and Module1's native functions. The real book format is not rebuilt: this plain engine reads a
-// plain container of its own, described below byte by byte, so that a book file can be written by hand. Nothing is
-// decoded or decrypted; images are stored as plain image bytes (PNG, JPEG, BMP...).
+// EBOOK_BOOK_JUMP, JumpTable, EbixModuleInitializer and EbixModule's native functions. The real book format is not
+// rebuilt: this plain engine reads a plain container of its own, described below byte by byte, so that a book file can
+// be written by hand. Nothing is decoded or decrypted; images are stored as plain image bytes (PNG, JPEG, BMP...).
 //
 // .ebix container. Integers little-endian. "str" = u16 n, then n UTF-16LE chars. "jumps" = u16 n, then n 10-byte entries
 // (u16 top, left, bottom, right, target page). Every position is absolute from the start of the file.
@@ -75,21 +75,21 @@ namespace LorneRia
 
 	/// <summary>A jump table: entry count, byte length, entries.</summary>
 	[StructLayout(LayoutKind.Explicit)]
-	internal unsafe struct dx
+	internal unsafe struct JumpTable
 	{
 		[FieldOffset(0)] internal int count;
 		[FieldOffset(4)] internal int length;
 		[FieldOffset(8)] internal byte* data;
 	}
 
-	internal static unsafe class bv
+	internal static unsafe class EbixModuleInitializer
 	{
 		internal const string Version = "HVQBOOK engine stand-in 1.0";
 
 		/// <summary>Sets up the module: its version string in native memory, for GetLibraryVersion.</summary>
 		internal static object Initialize()
 		{
-			Module1.version = (char*)Marshal.StringToHGlobalUni(Version);
+			EbixModule.version = (char*)Marshal.StringToHGlobalUni(Version);
 			return Version;
 		}
 	}
@@ -98,14 +98,14 @@ namespace LorneRia
 	{
 		internal uint position, length, xmlNo, nodeNo, charNo;
 		internal ushort width, height, x, y, boundsWidth, boundsHeight, number, element;
-		internal dx* jumps;
+		internal JumpTable* jumps;
 	}
 
 	internal unsafe struct EbixEntry
 	{
 		internal byte format;
 		internal uint position, length;
-		internal dx* jumps;
+		internal JumpTable* jumps;
 	}
 
 	internal sealed unsafe class EbixEngine : ContainerFile
@@ -121,12 +121,12 @@ namespace LorneRia
 		internal Dictionary<EpisodeParamType, string> Episodes = new Dictionary<EpisodeParamType, string>();
 		private readonly List<IntPtr> blocks = new List<IntPtr>();
 		private byte[] info;
-		internal readonly dx* NoJumps;
+		internal readonly JumpTable* NoJumps;
 
 		internal EbixEngine(string path) : base(path)
 		{
-			NoJumps = (dx*)Alloc(sizeof(dx));
-			*NoJumps = default(dx);
+			NoJumps = (JumpTable*)Alloc(sizeof(JumpTable));
+			*NoJumps = default(JumpTable);
 			try
 			{
 				Version = Encoding.ASCII.GetString(Read(0, 16)).TrimEnd('\0');
@@ -185,11 +185,11 @@ namespace LorneRia
 			return p;
 		}
 
-		private dx* Jumps(BinaryReader r)
+		private JumpTable* Jumps(BinaryReader r)
 		{
 			int n = r.ReadUInt16();
 			var bytes = Bytes(r, n * sizeof(EBOOK_BOOK_JUMP));
-			var table = (dx*)Alloc(sizeof(dx) + bytes.Length);
+			var table = (JumpTable*)Alloc(sizeof(JumpTable) + bytes.Length);
 			table->count = n;
 			table->length = bytes.Length;
 			table->data = (byte*)(table + 1);
@@ -222,11 +222,11 @@ namespace LorneRia
 		}
 	}
 
-	internal static unsafe partial class Module1
+	internal static unsafe partial class EbixModule
 	{
 		internal static char* version;
 
-		private static readonly byte[] VersionBytes = Encoding.ASCII.GetBytes(bv.Version);
+		private static readonly byte[] VersionBytes = Encoding.ASCII.GetBytes(EbixModuleInitializer.Version);
 
 		internal static CEbookBookJA* Open(string path)
 		{
@@ -258,15 +258,15 @@ namespace LorneRia
 
 		internal static char* GetLibraryVersion() => version;
 
-		internal static dx* GetPageJumps(CEbookBookJA* h, int page) => Engine(h).Pages[page].jumps;
+		internal static JumpTable* GetPageJumps(CEbookBookJA* h, int page) => Engine(h).Pages[page].jumps;
 
-		internal static dx* GetAddJumps(CEbookBookJA* h, int index) => Engine(h).Adds[index].jumps;
+		internal static JumpTable* GetAddJumps(CEbookBookJA* h, int index) => Engine(h).Adds[index].jumps;
 
 		internal static int GetPageJumpCount(CEbookBookJA* h, int page) => Engine(h).Pages[page].jumps->count;
 
 		internal static int GetAddPageFormat(CEbookBookJA* h, int index) => Engine(h).Adds[index].format;
 
-		internal static dx* ImageJumps(CEbookBookJA* h, int imageType) =>
+		internal static JumpTable* ImageJumps(CEbookBookJA* h, int imageType) =>
 			Engine(h).Images.TryGetValue(imageType, out var image) ? image.jumps : Engine(h).NoJumps;
 
 		/// <summary>

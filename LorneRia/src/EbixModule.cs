@@ -5,7 +5,7 @@ namespace LorneRia
 	/// <summary>
 	/// The managed part of the wrapper's global functions: the two lambdas of EbixBook.
 	/// </summary>
-	internal static partial class Module1
+	internal static partial class EbixModule
 	{
 		internal static Tuple<EbixPage, int> PageWithIndex(EbixPage page, int index) => Tuple.Create(page, index);
 
