@@ -40,7 +40,7 @@ namespace ZalroTra
 		/// </summary>
 		static unsafe EbipreBook()
 		{
-			holder = ae.Initialize();
+			holder = EbipreModuleInitializer.Initialize();
 		}
 
 		/// <summary>
@@ -48,9 +48,9 @@ namespace ZalroTra
 		/// </summary>
 		public unsafe EbipreBook(string path)
 		{
-			book_ptr_pre = Module1.Open(path);
-			EbipreEngine engine = Module1.Engine(book_ptr_pre);
-			book_info_pre_ptr = Module1.CopyInfo(book_ptr_pre);
+			book_ptr_pre = EbipreModule.Open(path);
+			EbipreEngine engine = EbipreModule.Engine(book_ptr_pre);
+			book_info_pre_ptr = EbipreModule.CopyInfo(book_ptr_pre);
 			_id = engine.Id;
 			_comment = engine.Comment;
 			_container_vertion = engine.Version;
@@ -72,13 +72,13 @@ namespace ZalroTra
 			CEbookBookJallelixPre* ptr = book_ptr_pre;
 			if (ptr != null)
 			{
-				Module1.wk(ptr);
-				Module1.delete(ptr, 1120u);
+				EbipreModule.DestroyBook(ptr);
+				EbipreModule.delete(ptr, 1120u);
 			}
 			// Nulling both pointers means a repeated release skips the detach call and the book
 			// block.
 			book_ptr_pre = null;
-			Module1.delete(book_info_pre_ptr, 5396u);
+			EbipreModule.delete(book_info_pre_ptr, 5396u);
 			book_info_pre_ptr = null;
 		}
 
@@ -92,7 +92,7 @@ namespace ZalroTra
 			if (book_ptr_pre != null)
 			{
 				Debug.WriteLine("DetachPre***********************************************************");
-				Module1.wl(book_ptr_pre);
+				EbipreModule.DetachBook(book_ptr_pre);
 			}
 		}
 
@@ -148,17 +148,17 @@ namespace ZalroTra
 		/// <summary>
 		/// The expiry of the book's key; default(DateTime) when it holds none.
 		/// </summary>
-		public virtual unsafe DateTime ExpireTime => Module1.Engine(book_ptr_pre).ExpireTime;
+		public virtual unsafe DateTime ExpireTime => EbipreModule.Engine(book_ptr_pre).ExpireTime;
 
 		/// <summary>
 		/// A non-page image (cover...), or null when the book has none of that type.
 		/// </summary>
-		public virtual unsafe UnmanagedMemoryStream Extract(ImageType imageType) => Module1.Engine(book_ptr_pre).Image((int)imageType);
+		public virtual unsafe UnmanagedMemoryStream Extract(ImageType imageType) => EbipreModule.Engine(book_ptr_pre).Image((int)imageType);
 
 		/// <summary>
 		/// The page-size index for a font, its size and a "width,height,scale" key; -1 when the book has none.
 		/// </summary>
-		public virtual unsafe int GetPageSizeIndex(string fontId, string fontSizeId, string key) => Module1.Engine(book_ptr_pre).PageSizeIndex(fontId, fontSizeId, key);
+		public virtual unsafe int GetPageSizeIndex(string fontId, string fontSizeId, string key) => EbipreModule.Engine(book_ptr_pre).PageSizeIndex(fontId, fontSizeId, key);
 
 		public virtual ushort PageCount
 		{
@@ -230,7 +230,7 @@ namespace ZalroTra
 			{
 				// Takes no book argument, so every instance gets the same value; null when the
 				// native call returns null.
-				char* str = Module1.wi();
+				char* str = EbipreModule.GetLibraryVersion();
 				return str == null ? null : new string(str);
 			}
 		}

@@ -1,7 +1,7 @@
 // STAND-IN for the native half of ZalroTra (the C++/CLI "ebipre" preview-book engine): CEbookBookJallelixPre with
-// BOOK_INFO_PRE, ae and Module1's native functions. The real format is not rebuilt: this plain engine reads a plain
-// container of its own, described below byte by byte, so that a book file can be written by hand. Nothing is decoded or
-// decrypted; images are stored as plain image bytes.
+// BOOK_INFO_PRE, EbipreModuleInitializer and EbipreModule's native functions. The real format is not rebuilt: this
+// plain engine reads a plain container of its own, described below byte by byte, so that a book file can be written by
+// hand. Nothing is decoded or decrypted; images are stored as plain image bytes.
 //
 // .ebipre container. Integers little-endian. "str" = u16 n, then n UTF-16LE chars. Positions are absolute from the start.
 //   File header (128 bytes): the same as the .ebix header (stubs/LorneRiaNative/EbixEngine.cs):
@@ -47,14 +47,14 @@ namespace ZalroTra
 		}
 	}
 
-	internal static unsafe class ae
+	internal static unsafe class EbipreModuleInitializer
 	{
 		internal const string Version = "ebipre engine stand-in 1.0";
 
-		/// <summary>Sets up the module: its version string in native memory, for wi.</summary>
+		/// <summary>Sets up the module: its version string in native memory, for GetLibraryVersion.</summary>
 		internal static object Initialize()
 		{
-			Module1.version = (char*)Marshal.StringToHGlobalUni(Version);
+			EbipreModule.version = (char*)Marshal.StringToHGlobalUni(Version);
 			return Version;
 		}
 	}
@@ -143,7 +143,7 @@ namespace ZalroTra
 		}
 	}
 
-	internal static unsafe class Module1
+	internal static unsafe class EbipreModule
 	{
 		internal static char* version;
 
@@ -166,16 +166,16 @@ namespace ZalroTra
 		}
 
 		/// <summary>Destroys the engine's handle.</summary>
-		internal static void wk(CEbookBookJallelixPre* h) => GCHandle.FromIntPtr(h->engine).Free();
+		internal static void DestroyBook(CEbookBookJallelixPre* h) => GCHandle.FromIntPtr(h->engine).Free();
 
 		/// <summary>Detaches the book from its file.</summary>
-		internal static void wl(CEbookBookJallelixPre* h) => Engine(h).Detach();
+		internal static void DetachBook(CEbookBookJallelixPre* h) => Engine(h).Detach();
 
 		internal static void delete(void* p, uint size)
 		{
 			if (p != null) Marshal.FreeHGlobal((IntPtr)p);
 		}
 
-		internal static char* wi() => version;
+		internal static char* GetLibraryVersion() => version;
 	}
 }
