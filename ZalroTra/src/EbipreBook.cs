@@ -190,7 +190,6 @@ namespace ZalroTra
 
 		public virtual bool HasTranslateBalloon
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
 				throw new InvalidOperationException();
@@ -199,7 +198,6 @@ namespace ZalroTra
 
 		public virtual bool Available
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
 				throw new InvalidOperationException();
@@ -208,7 +206,6 @@ namespace ZalroTra
 
 		public virtual bool HasKey
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
 				throw new InvalidOperationException();
@@ -252,7 +249,7 @@ namespace ZalroTra
 		public virtual string FormatExtention => _formatExtention;
 
 		[HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected virtual void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
