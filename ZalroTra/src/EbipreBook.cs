@@ -62,7 +62,7 @@ namespace ZalroTra
 		private unsafe string toEncoding(string str)
 		{
 			byte[] bytes = Encoding.Unicode.GetBytes(str);
-			return Encoding.GetEncoding(65001).GetString(bytes);
+			return Encoding.UTF8.GetString(bytes);
 		}
 
 		private unsafe void ReleaseBook()
