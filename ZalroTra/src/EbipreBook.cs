@@ -38,7 +38,7 @@ namespace ZalroTra
 		/// Runs once, before the type is first used; the result is kept in a static field for the
 		/// life of the process.
 		/// </summary>
-		static unsafe EbipreBook()
+		static EbipreBook()
 		{
 			holder = EbipreModuleInitializer.Initialize();
 		}
@@ -59,7 +59,7 @@ namespace ZalroTra
 			_fontDataList = engine.Fonts.ConvertAll(font => new EbipreFont(font));
 		}
 
-		private unsafe string toEncoding(string str)
+		private string toEncoding(string str)
 		{
 			byte[] bytes = Encoding.Unicode.GetBytes(str);
 			return Encoding.UTF8.GetString(bytes);
