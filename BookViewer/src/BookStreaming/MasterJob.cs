@@ -71,16 +71,16 @@ namespace BookStreaming
 			items.ForEach(this.AssignMaster);
 			this.SubQueue = items.Cast<IJob>().ToList();
 
-			var trn = new UrlInfo(this.Url);
-			// A passed lang wins. Otherwise the language comes from the URL when agy() is true,
-			// and is null if not.
-			var langCode = lang ?? (trn.agy() ? trn.agr() : null);
+			var urlInfo = new UrlInfo(this.Url);
+			// A passed lang wins. Otherwise the language comes from the URL when HasLangOrQuery() is
+			// true, and is null if not.
+			var langCode = lang ?? (urlInfo.HasLangOrQuery() ? urlInfo.GetLangCode() : null);
 			this.Title = title ?? this.Title;
 
 			//作品ID加工
 			this.BookId = new BookId(this.book_id.BookId.ToString(), langCode);
 			//ファイル名ガイドを決定
-			this.SetFileNameGuide(trn.ahm() + (this.BookId.HasLang ? "." + this.BookId.Lang : string.Empty));
+			this.SetFileNameGuide(urlInfo.GetWorkId() + (this.BookId.HasLang ? "." + this.BookId.Lang : string.Empty));
 
 			foreach (var item in items)
 			{

@@ -14,7 +14,7 @@ namespace BookViewer
 	{
 		public override string Cmd
 		{
-			get { return this.commit_info?.aig(); }
+			get { return this.commit_info?.GetCommand(); }
 		}
 
 		/// <summary>
@@ -40,15 +40,15 @@ namespace BookViewer
 			this.Url = url;
 			var urlInfo = !string.IsNullOrEmpty(url) ? new UrlInfo(url) : null;
 			// Ext is null when url is null or empty.
-			this.Ext = urlInfo != null ? urlInfo.agq() : null;
+			this.Ext = urlInfo != null ? urlInfo.GetExtension() : null;
 			this.__local_directory = localDirectory;
 
 			// commit_info is set only here. The commit methods read it only when __do_command is
 			// true, which is set in the same branch.
-			if (urlInfo != null && urlInfo.agz() == UrlInfo.UrlKind.__io_local)
+			if (urlInfo != null && urlInfo.GetKind() == UrlInfo.UrlKind.__io_local)
 			{
 				this.__do_command = true;
-				this.commit_info = ItemStore.ItemPolicy.aiv(commandParameter);
+				this.commit_info = ItemStore.ItemPolicy.CreateCommitInfo(commandParameter);
 			}
 		}
 
@@ -104,8 +104,8 @@ namespace BookViewer
 		/// <param name="uri"></param>
 		protected override void CommitInfoToServer(UrlInfo uri)
 		{
-			// When agy() is false, nothing is logged or sent.
-			if (uri.agy())
+			// When HasLangOrQuery() is false, nothing is logged or sent.
+			if (uri.HasLangOrQuery())
 			{
 				if (this.__skip_proc_info)
 				{
@@ -120,19 +120,19 @@ namespace BookViewer
 				if (this.__do_command)
 				{
 					//情報通知
-					if (this.commit_info.aii())
+					if (this.commit_info.HasCommand())
 					{
 						//URI発行
-						if (this.commit_info.aih() == CommitInfo.CommitState.Info || this.commit_info.aih() == CommitInfo.CommitState.InfoRetry)
+						if (this.commit_info.GetState() == CommitInfo.CommitState.Info || this.commit_info.GetState() == CommitInfo.CommitState.InfoRetry)
 						{
-							commandUri = this.commit_info.aij();
+							commandUri = this.commit_info.IssueUri();
 						}
 					}
 				}
 				//ストレージ(ローカルまたはスタイル付きURL)直接参照
 				else
 				{
-					commandUri = uri.agq(UrlInfo.UrlTarget.__info);
+					commandUri = uri.GetCommitUrl(UrlInfo.UrlTarget.__info);
 				}
 
 				// With no URI, no request is made, but both log lines are still written.
@@ -151,7 +151,7 @@ namespace BookViewer
 		/// <param name="uri"></param>
 		protected override void CommitDownloadToServer(UrlInfo uri)
 		{
-			if (uri.agy())
+			if (uri.HasLangOrQuery())
 			{
 				if (this.__skip_proc_info)
 				{
@@ -166,19 +166,19 @@ namespace BookViewer
 				if (this.__do_command)
 				{
 					//情報通知
-					if (this.commit_info.aii())
+					if (this.commit_info.HasCommand())
 					{
 						//URI発行
-						if (this.commit_info.aih() == CommitInfo.CommitState.DownloadEnd)
+						if (this.commit_info.GetState() == CommitInfo.CommitState.DownloadEnd)
 						{
-							commandUri = this.commit_info.aij();
+							commandUri = this.commit_info.IssueUri();
 						}
 					}
 				}
 				//ストレージ(ローカルまたはスタイル付きURL)直接参照
 				else
 				{
-					commandUri = uri.agq(UrlInfo.UrlTarget.__dl_end);
+					commandUri = uri.GetCommitUrl(UrlInfo.UrlTarget.__dl_end);
 				}
 
 				if (commandUri != null)

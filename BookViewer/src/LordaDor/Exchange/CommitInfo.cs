@@ -33,7 +33,7 @@ namespace LordaDor.Exchange
 		/// <summary>
 		/// The command (meth) of the queue item.
 		/// </summary>
-		internal string aig()
+		internal string GetCommand()
 		{
 			return this.command;
 		}
@@ -41,12 +41,12 @@ namespace LordaDor.Exchange
 		/// <summary>
 		/// True when the item carries a command, so the server is to be notified.
 		/// </summary>
-		internal bool aii()
+		internal bool HasCommand()
 		{
 			return this.command != null;
 		}
 
-		internal CommitState aih()
+		internal CommitState GetState()
 		{
 			return this.state;
 		}
@@ -54,7 +54,7 @@ namespace LordaDor.Exchange
 		/// <summary>
 		/// The URI for the current state. Issuing the info URI moves on to the download end.
 		/// </summary>
-		internal string aij()
+		internal string IssueUri()
 		{
 			var page = this.state == CommitState.DownloadEnd ? DownloadEndpoints.NotifyDownloadCompleteUrl : DownloadEndpoints.NotifyRegistDownloadInfoUrl;
 			this.state = CommitState.DownloadEnd;

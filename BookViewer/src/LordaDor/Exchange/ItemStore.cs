@@ -7,7 +7,7 @@ namespace LordaDor.Exchange
 			/// <summary>
 			/// The commits of a Web-API queue item, from its URL.
 			/// </summary>
-			internal static CommitInfo aiv(string commandParameter)
+			internal static CommitInfo CreateCommitInfo(string commandParameter)
 			{
 				return new CommitInfo(commandParameter);
 			}

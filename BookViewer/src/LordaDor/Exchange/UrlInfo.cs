@@ -55,7 +55,7 @@ namespace LordaDor.Exchange
 		/// <summary>
 		/// File extension, for example ".ebix".
 		/// </summary>
-		internal string agq()
+		internal string GetExtension()
 		{
 			return Path.GetExtension(this.name);
 		}
@@ -63,12 +63,12 @@ namespace LordaDor.Exchange
 		/// <summary>
 		/// The URL to call for the target, or null when the query names none.
 		/// </summary>
-		internal string agq(UrlTarget target)
+		internal string GetCommitUrl(UrlTarget target)
 		{
 			return this.GetParameter(target == UrlTarget.__info ? "info" : "dl_end");
 		}
 
-		internal UrlKind agz()
+		internal UrlKind GetKind()
 		{
 			return this.GetParameter("qid") != null ? UrlKind.__io_local : UrlKind.__storage;
 		}
@@ -76,15 +76,15 @@ namespace LordaDor.Exchange
 		/// <summary>
 		/// True when the URL carries a language code or a query.
 		/// </summary>
-		internal bool agy()
+		internal bool HasLangOrQuery()
 		{
-			return this.agr() != null || this.query.Length != 0;
+			return this.GetLangCode() != null || this.query.Length != 0;
 		}
 
 		/// <summary>
 		/// Language code of the file name, or null.
 		/// </summary>
-		internal string agr()
+		internal string GetLangCode()
 		{
 			var guide = Path.GetFileNameWithoutExtension(this.name);
 			var dot = guide.IndexOf('.');
@@ -94,7 +94,7 @@ namespace LordaDor.Exchange
 		/// <summary>
 		/// Work ID: the file name before its language code and extension.
 		/// </summary>
-		internal string ahm()
+		internal string GetWorkId()
 		{
 			var guide = Path.GetFileNameWithoutExtension(this.name);
 			var dot = guide.IndexOf('.');
