@@ -88,18 +88,18 @@ namespace BookStreaming
 				// recorded in file_urls.
 				if (string.Equals(item.Ext, ".lna", StringComparison.OrdinalIgnoreCase))
 				{
-					this.file_urls.afi(item.Url);
-					this.file_urls.afl(item.Title);
+					this.file_urls.SetLnaUrl(item.Url);
+					this.file_urls.SetLnaTitle(item.Title);
 				}
 				else if (string.Equals(item.Ext, ".ebx", StringComparison.OrdinalIgnoreCase))
 				{
-					this.file_urls.afj(item.Url);
-					this.file_urls.afm(item.Title);
+					this.file_urls.SetEbxUrl(item.Url);
+					this.file_urls.SetEbxTitle(item.Title);
 				}
 				else if (string.Equals(item.Ext, ".ebz", StringComparison.OrdinalIgnoreCase))
 				{
-					this.file_urls.afk(item.Url);
-					this.file_urls.afn(item.Title);
+					this.file_urls.SetEbzUrl(item.Url);
+					this.file_urls.SetEbzTitle(item.Title);
 				}
 			}
 		}
@@ -129,7 +129,7 @@ namespace BookStreaming
 			}
 		}
 
-		public string AdditionalFilesString { get { return this.file_urls.afo(); } }
+		public string AdditionalFilesString { get { return this.file_urls.Format(); } }
 
 		/// <summary>
 		/// ボディ作成前の作品情報登録
