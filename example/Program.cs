@@ -128,7 +128,7 @@ namespace Example
             var store = BookViewer.KeyStoreResolver.GetMasterStore(".ebix");
             store.StoreKey(key.BookId, key);
             var stored = store.GetKey(key.BookId);
-            output.WriteLine("Stored " + Path.Combine(Factory.GetFactory<BookStreaming.SecondaryBookFactory>().GetSecondaryExtensionText(), key.BookId + ".ckx") + ": book " + stored.BookId + ", " + stored.Raw.Length + " bytes");
+            output.WriteLine("Stored " + Path.Combine(Factory.GetFactory<BookStreaming.SecondaryBookFactory>().GetKeyFolder(), key.BookId + ".ckx") + ": book " + stored.BookId + ", " + stored.Raw.Length + " bytes");
             return 0;
         }
 

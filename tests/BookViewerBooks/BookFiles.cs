@@ -25,7 +25,7 @@ namespace Tests.BookViewerBooks
                 lock (typeof(Factory))
                     if (!Factory.GetExtentions().Any())
                         Factory.LoadFactory(Root, () => Path.Combine(Root, "keys"), () => "reader01");
-                return Directory.CreateDirectory(Factory.GetFactory<SecondaryBookFactory>().GetSecondaryExtensionText()).FullName;
+                return Directory.CreateDirectory(Factory.GetFactory<SecondaryBookFactory>().GetKeyFolder()).FullName;
             }
         }
 

@@ -50,7 +50,7 @@ namespace BookStreaming
 
         protected override ushort GetDisplayOrder()
         {
-            return lk;
+            return displayOrder;
         }
 
         protected override bool GetSupportsStreaming()
@@ -85,18 +85,18 @@ namespace BookStreaming
 
         #region Version Organizer
 
-        internal override void SetPathResolver(Func<string> g)
+        internal override void SetPathResolver(Func<string> resolver)
         {
-            ll = g;
+            pathResolver = resolver;
         }
 
         /// <summary>
         /// Empty when no resolver is set. The delegate is copied first, so a concurrent
         /// SetPathResolver cannot null it between the check and the call.
         /// </summary>
-        internal string GetPrimaryExtensionText()
+        internal string GetKeyFolder()
         {
-            var func = ll;
+            var func = pathResolver;
 
             if (func == null)
             {

@@ -59,7 +59,7 @@ namespace BookStreaming
 
         protected override ushort GetDisplayOrder()
         {
-            return to;
+            return displayOrder;
         }
 
         protected override bool GetSupportsStreaming()
@@ -100,18 +100,18 @@ namespace BookStreaming
 
         #region Version Organizer
 
-        internal override void SetPathResolver(Func<string> g)
+        internal override void SetPathResolver(Func<string> resolver)
         {
-            tp = g;
+            pathResolver = resolver;
         }
 
         /// <summary>
         /// Empty when no resolver is set. The delegate is copied first, so a concurrent
         /// SetPathResolver cannot null it between the check and the call.
         /// </summary>
-        internal string GetSecondaryExtensionText()
+        internal string GetKeyFolder()
         {
-            var func = tp;
+            var func = pathResolver;
 
             if (func == null)
             {

@@ -105,7 +105,7 @@ namespace BookStreaming
 			this.pathResolver = resolver;
 		}
 
-		internal string InvokeStringProvider()
+		internal string GetKeyFolder()
 		{
 			// Returns an empty string when no resolver has been set.
 			return this.pathResolver == null ? string.Empty : this.pathResolver();

@@ -48,7 +48,7 @@ namespace BookViewer
             // Only hex keys are accepted, because the file body is the hex text itself.
             if (!(setter is HexKeyRepresentation))
                 throw new ArgumentException("key");
-            var outTarget = LordaDor.Factory.GetFactory<SecondaryBookFactory>().GetSecondaryExtensionText();
+            var outTarget = LordaDor.Factory.GetFactory<SecondaryBookFactory>().GetKeyFolder();
             // When the folder is missing the key is silently not stored, and the folder is not
             // created.
             if (!Directory.Exists(outTarget))
@@ -65,7 +65,7 @@ namespace BookViewer
         /// </summary>
         IKeyRepresentation IKeyStoreByPath.GetKey(String bookId)
         {
-            var srcPath = Path.Combine(LordaDor.Factory.GetFactory<SecondaryBookFactory>().GetSecondaryExtensionText(), bookId + ".ckx");
+            var srcPath = Path.Combine(LordaDor.Factory.GetFactory<SecondaryBookFactory>().GetKeyFolder(), bookId + ".ckx");
             if (File.Exists(srcPath))
                 return ReadInternal(srcPath);
             Logger.WriteLine("ckx file not found," + bookId);
@@ -77,7 +77,7 @@ namespace BookViewer
         /// </summary>
         void IKeyStoreByPath.RemoveKey(String bookId)
         {
-            var targetFolder = LordaDor.Factory.GetFactory<SecondaryBookFactory>().GetSecondaryExtensionText();
+            var targetFolder = LordaDor.Factory.GetFactory<SecondaryBookFactory>().GetKeyFolder();
             if (!Directory.Exists(targetFolder))
                 return;
             FileEx.Delete(Path.Combine(targetFolder, bookId + ".ckx"));

@@ -70,14 +70,14 @@ namespace BookStreaming
     internal partial class PrimaryBookFactory
     {
         /// <summary>Display order: first, as LoadFactory registers it.</summary>
-        readonly ushort lk = 1;
-        Func<string> ll;
+        readonly ushort displayOrder = 1;
+        Func<string> pathResolver;
     }
 
     internal partial class SecondaryBookFactory
     {
         /// <summary>Display order: second, as LoadFactory registers it.</summary>
-        readonly ushort to = 2;
-        Func<string> tp;
+        readonly ushort displayOrder = 2;
+        Func<string> pathResolver;
     }
 }
