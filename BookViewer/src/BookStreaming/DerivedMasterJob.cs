@@ -13,13 +13,13 @@ namespace BookStreaming
 		/// <summary>
 		/// Returned as MasterJob, so callers reach the overrides only through virtual calls.
 		/// </summary>
-		internal static MasterJob CreateDerivedJob(string title, IKeyRepresentation book_id, string file_url_master, string info_url_master, string h_url_master)
+		internal static MasterJob CreateDerivedJob(string title, IKeyRepresentation key, string url, string localDirectory, string commandParameter)
 		{
-			return new DerivedMasterJob(title, book_id, file_url_master, info_url_master, h_url_master);
+			return new DerivedMasterJob(title, key, url, localDirectory, commandParameter);
 		}
 
-		public DerivedMasterJob(string title, IKeyRepresentation book_id, string file_url_master, string info_url_master, string h_url_master)
-			: base(title, book_id, file_url_master, info_url_master, h_url_master)
+		public DerivedMasterJob(string title, IKeyRepresentation key, string url, string localDirectory, string commandParameter)
+			: base(title, key, url, localDirectory, commandParameter)
 		{
 		}
 
@@ -29,10 +29,10 @@ namespace BookStreaming
 		public override void PreCreateNewRecord()
 		{
 			// Uses the sub store keyed by BookUID instead of BookId.
-			var ex = KeyStoreResolver.GetSubStore(this.Ext);
-			if (ex != null)
+			var store = KeyStoreResolver.GetSubStore(this.Ext);
+			if (store != null)
 			{
-				ex.StoreKey(this.BookUID, this.book_id);
+				store.StoreKey(this.BookUID, this.book_key);
 			}
 		}
 
@@ -42,12 +42,12 @@ namespace BookStreaming
 		/// <param name="bookId"></param>
 		public override void PostCompleteRecord(BookId bookId)
 		{
-			var ex = KeyStoreResolver.GetSubStore(this.Ext);
-			if (ex != null)
+			var store = KeyStoreResolver.GetSubStore(this.Ext);
+			if (store != null)
 			{
 				// The bookId argument is not used. Removal uses BookUID, the same key
 				// PreCreateNewRecord stored under.
-				ex.RemoveKey(this.BookUID);
+				store.RemoveKey(this.BookUID);
 			}
 		}
 	}

@@ -19,17 +19,17 @@ namespace BookStreaming
 		/// Parent job that owns the sub-file jobs. Their local file names come from this job's file
 		/// name guide.
 		/// </summary>
-		internal MasterJob(string title, IKeyRepresentation book_id, string file_url_master, string info_url_master, string h_url_master)
-			: base(title, file_url_master, info_url_master, h_url_master)
+		internal MasterJob(string title, IKeyRepresentation key, string url, string localDirectory, string commandParameter)
+			: base(title, url, localDirectory, commandParameter)
 		{
 			this.file_urls = new AdditionalFiles();
 			this.sub_queue = new List<IJob>();
-			this.book_id = book_id;
+			this.book_key = key;
 		}
 
-		internal static MasterJob CreateMasterJob(string title, IKeyRepresentation book_id, string file_url_master, string info_url_master, string h_url_master)
+		internal static MasterJob CreateMasterJob(string title, IKeyRepresentation key, string url, string localDirectory, string commandParameter)
 		{
-			return new MasterJob(title, book_id, file_url_master, info_url_master, h_url_master);
+			return new MasterJob(title, key, url, localDirectory, commandParameter);
 		}
 
 		#region IMasterJob メンバ
@@ -78,7 +78,7 @@ namespace BookStreaming
 			this.Title = title ?? this.Title;
 
 			//作品ID加工
-			this.BookId = new BookId(this.book_id.BookId.ToString(), langCode);
+			this.BookId = new BookId(this.book_key.BookId.ToString(), langCode);
 			//ファイル名ガイドを決定
 			this.SetFileNameGuide(urlInfo.GetWorkId() + (this.BookId.HasLang ? "." + this.BookId.Lang : string.Empty));
 
@@ -118,13 +118,13 @@ namespace BookStreaming
 
 		protected override void WriteKeyData(Stream stream)
 		{
-			if (this.book_id != null)
+			if (this.book_key != null)
 			{
 				// A key is written only for .ebix or .ebipre, compared case-sensitively, and never
-				// when book_id is null.
+				// when book_key is null.
 				if (this.Ext == ".ebix" || this.Ext == ".ebipre")
 				{
-					BookKeyWriter.WriteVersion4Key(stream, this.book_id);
+					BookKeyWriter.WriteVersion4Key(stream, this.book_key);
 				}
 			}
 		}
@@ -137,10 +137,10 @@ namespace BookStreaming
 		public virtual void PreCreateNewRecord()
 		{
 			// The store is chosen by extension. When none exists, nothing is recorded.
-			var ex = KeyStoreResolver.GetMasterStore(this.Ext);
-			if (ex != null)
+			var store = KeyStoreResolver.GetMasterStore(this.Ext);
+			if (store != null)
 			{
-				ex.StoreKey(this.BookId, this.book_id);
+				store.StoreKey(this.BookId, this.book_key);
 			}
 		}
 
@@ -150,16 +150,16 @@ namespace BookStreaming
 		/// <param name="bookId"></param>
 		public virtual void PostCompleteRecord(BookId bookId)
 		{
-			var ex = KeyStoreResolver.GetMasterStore(this.Ext);
-			if (ex != null)
+			var store = KeyStoreResolver.GetMasterStore(this.Ext);
+			if (store != null)
 			{
 				// The key is removed by the bookId argument, while PreCreateNewRecord stores it
 				// under this.BookId.
-				ex.RemoveKey(bookId);
+				store.RemoveKey(bookId);
 			}
 		}
 
-		protected IKeyRepresentation book_id;
+		protected IKeyRepresentation book_key;
 		List<IJob> sub_queue;
 
 		private AdditionalFiles file_urls;

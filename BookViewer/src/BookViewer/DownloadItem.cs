@@ -52,7 +52,7 @@ namespace BookViewer
 			}
 		}
 
-		internal static DownloadItem CreateDownloadItem(string title, IKeyRepresentation bookId, string url, string localDirectory, string commandParameter)
+		internal static DownloadItem CreateDownloadItem(string title, IKeyRepresentation key, string url, string localDirectory, string commandParameter)
 		{
 			return new DownloadItem(title, url, localDirectory, commandParameter);
 		}

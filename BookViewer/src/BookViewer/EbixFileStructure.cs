@@ -29,8 +29,8 @@ namespace BookViewer {
                 foreach(var subExt in FileExtentions)
                     FileEx.Delete(Path.ChangeExtension(path, subExt));
             }
-            var key = KeyStoreResolver.GetMasterStore(Path.GetExtension(masterFileName));
-            key?.RemoveKey(bookId);
+            var store = KeyStoreResolver.GetMasterStore(Path.GetExtension(masterFileName));
+            store?.RemoveKey(bookId);
         }
 
         /// <summary>
@@ -42,8 +42,8 @@ namespace BookViewer {
                 foreach(var subExt in FileExtentions)
                     FileEx.Delete(Path.ChangeExtension(path, subExt));
             }
-            var key = KeyStoreResolver.GetSubStore(Path.GetExtension(masterFileName));
-            key?.RemoveKey(bookUid);
+            var store = KeyStoreResolver.GetSubStore(Path.GetExtension(masterFileName));
+            store?.RemoveKey(bookUid);
         }
     }
 }

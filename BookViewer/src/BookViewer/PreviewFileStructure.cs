@@ -39,8 +39,8 @@ namespace BookViewer {
                     FileEx.Delete(item);
                 DirectoryEx.DeleteDirectory(arcivedDir, false);
             }
-            var key = KeyStoreResolver.GetMasterStore(Path.GetExtension(masterFileName));
-            key?.RemoveKey(bookId);
+            var store = KeyStoreResolver.GetMasterStore(Path.GetExtension(masterFileName));
+            store?.RemoveKey(bookId);
         }
 
         /// <summary>
@@ -59,8 +59,8 @@ namespace BookViewer {
                     FileEx.Delete(item);
                 DirectoryEx.DeleteDirectory(arcivedDir, false);
             }
-            var key = KeyStoreResolver.GetSubStore(Path.GetExtension(masterFileName));
-            key?.RemoveKey(bookUid);
+            var store = KeyStoreResolver.GetSubStore(Path.GetExtension(masterFileName));
+            store?.RemoveKey(bookUid);
         }
     }
 }
