@@ -47,16 +47,16 @@ namespace BookStreaming
 
 		public override bool IsXmdfBook { get { return false; } }
 
-		internal override IEnumerable<string> GetFilePaths()
+		internal override IEnumerable<string> GetExtensions()
 		{
 			Contract.Ensures(Contract.Result<IEnumerable<string>>() != null);
 			return null;
 		}
 
-		internal override bool HasFilePath(string filePath)
+		internal override bool HasSubExtension(string extension)
 		{
-			// Callers must pass a non-empty path.
-			Contract.Requires(!string.IsNullOrEmpty(filePath));
+			// Callers must pass a non-empty extension.
+			Contract.Requires(!string.IsNullOrEmpty(extension));
 			return false;
 		}
 

@@ -9,12 +9,12 @@ namespace BookStreaming
         /// <summary>
         /// Yields one extension only.
         /// </summary>
-        internal override IEnumerable<string> GetFilePaths()
+        internal override IEnumerable<string> GetExtensions()
         {
             yield return LordaDor.Factory.GetFileStructure<PreviewFileStructure>().MasterFileExtention;
         }
 
-        internal override bool HasFilePath(string filePath)
+        internal override bool HasSubExtension(string extension)
         {
             return false;
         }

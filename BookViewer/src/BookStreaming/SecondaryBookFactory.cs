@@ -11,12 +11,12 @@ namespace BookStreaming
         /// <summary>
         /// Yields one extension only.
         /// </summary>
-        internal override IEnumerable<string> GetFilePaths()
+        internal override IEnumerable<string> GetExtensions()
         {
             yield return LordaDor.Factory.GetFileStructure<EbixFileStructure>().MasterFileExtention;
         }
 
-        internal override bool HasFilePath(string filePath)
+        internal override bool HasSubExtension(string extension)
         {
             return false;
         }

@@ -35,13 +35,13 @@ namespace BookStreaming
 			return this.bookCount;
 		}
 
-		internal override System.Collections.Generic.IEnumerable<string> GetFilePaths()
+		internal override System.Collections.Generic.IEnumerable<string> GetExtensions()
 		{
 			// Yields only the master file extension.
 			yield return Factory.GetFileStructure<ComponentFileStructure>().MasterFileExtention;
 		}
 
-		internal override bool HasFilePath(string extension)
+		internal override bool HasSubExtension(string extension)
 		{
 			return Factory.GetFileStructure<ComponentFileStructure>().SubFileExtentions.ToList().Exists(ext => ext == extension);
 		}

@@ -55,9 +55,9 @@ namespace BookViewer
         /// These members are internal or protected, so they stay outside the IFactory surface, yet
         /// every concrete factory must supply them.
         /// </summary>
-        internal abstract IEnumerable<string> GetFilePaths();
+        internal abstract IEnumerable<string> GetExtensions();
 
-        internal abstract bool HasFilePath(string filePath);
+        internal abstract bool HasSubExtension(string extension);
 
         protected abstract ushort GetDisplayOrder();
 

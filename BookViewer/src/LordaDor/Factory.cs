@@ -68,7 +68,7 @@ namespace LordaDor
                 {
                     for (int i = 0; i < formats.Count; i++)
                     {
-                        if (formats[i].HasFilePath(itemId))
+                        if (formats[i].HasSubExtension(itemId))
                         {
                             ret = formats[i];
                             return ret;
@@ -108,7 +108,7 @@ namespace LordaDor
         {
             public bool MatchesExtension(BookFactoryBase format)
             {
-                return format.GetFilePaths().Contains(extension);
+                return format.GetExtensions().Contains(extension);
             }
             public string extension;
         }
@@ -226,7 +226,7 @@ namespace LordaDor
         private static IEnumerable<string> GetExtentionsPri()
         {
             // Distinct drops extensions claimed by more than one plugin.
-            return _plugins.SelectMany(_ => _.GetFilePaths()).Distinct();
+            return _plugins.SelectMany(_ => _.GetExtensions()).Distinct();
         }
 
         /// <summary>
