@@ -194,8 +194,8 @@ namespace BookStreaming
         public int OnBodyCopy(Stream buffer, long position, Action onWriteKey)
         {
             if (!IsBodyDownloadStarted) { return 0; }
-            var danger = UpdateBodyStream(BodyStreamReadPosition, buffer, position, true);
-            return (danger == null ? 0 : danger.Item1);
+            var next = UpdateBodyStream(BodyStreamReadPosition, buffer, position, true);
+            return (next == null ? 0 : next.Item1);
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace BookStreaming
         /// </summary>
         public void OnInitialized(Stream buffer, bool[] downloadedPageadMap)
         {
-            SetPageLoadMap((downloadedPageadMap != null ? downloadedPageadMap : (new bool[(int)PageCount])));
+            SetPageLoadMap((downloadedPageadMap != null ? downloadedPageadMap : (new bool[PageCount])));
             _status = StreamingState.Usealbe;
         }
         #endregion
@@ -308,19 +308,19 @@ namespace BookStreaming
             if (newlyCreatedPages.Count > 0)
             {
                 var rStart = GetLocalPageOffset2(start);
-                foreach (var cpth in newlyCreatedPages)
+                foreach (var page in newlyCreatedPages)
                 {
                     // The last page runs to the end of the file; every other page ends where the
                     // next one begins.
-                    var pos = (uint)(GetLocalPageOffset2(cpth));
+                    var pos = (uint)GetLocalPageOffset2(page);
                     uint end;
-                    if (cpth + 1 == GetPageCountValue())
+                    if (page + 1 == GetPageCountValue())
                     {
                         end = fileSize;
                     }
                     else
                     {
-                        end = (uint)GetLocalPageOffset2(cpth + 1);
+                        end = (uint)GetLocalPageOffset2(page + 1);
                     }
                     // Example: rStart 1000, position 200, pos 1500 and end 1800 give s 300. With a
                     // buffer of 1000 bytes, l = min(300, 700) = 300.
@@ -352,9 +352,9 @@ namespace BookStreaming
                     // A lock entry must exist for every page written here.
                     lock (((ICollection)_pageLoadMap).SyncRoot)
                     {
-                        _pageLoadMap[cpth] = true;
-                        lfs.Unlock(_pageLocker[cpth].Item1, _pageLocker[cpth].Item2);
-                        _pageLocker.Remove(cpth);
+                        _pageLoadMap[page] = true;
+                        lfs.Unlock(_pageLocker[page].Item1, _pageLocker[page].Item2);
+                        _pageLocker.Remove(page);
                     }
                     // Offset in the buffer just past this page; with the numbers above, 300 + 300
                     // = 600.
@@ -382,10 +382,10 @@ namespace BookStreaming
                 // true, only the consumed length is returned.
                 if (!cont)
                 {
-                    result = IsPageDownloadCompletedOnTheWayDown(start);
+                    result = FindNextMissingRange(start);
                     if (result == null)
                     {
-                        return IsPageDownloadCompletedOnTheWayDown(0);
+                        return FindNextMissingRange(0);
                     }
                 }
                 else
@@ -401,15 +401,15 @@ namespace BookStreaming
         #region Subscribe
 
         /// <summary>
-        /// Finds the first missing page at or after g and the end of its run, which is exclusive.
-        /// With the map [T, F, F, T] and g = 0 this gives pages 1 to 3. Null when no page at or
-        /// after g is missing.
+        /// Finds the first missing page at or after start and the end of its run, which is
+        /// exclusive. With the map [T, F, F, T] and start = 0 this gives pages 1 to 3. Null when no
+        /// page at or after start is missing.
         /// </summary>
-        private Tuple<int, long, int, int> IsPageDownloadCompletedOnTheWayDown(int g)
+        private Tuple<int, long, int, int> FindNextMissingRange(int start)
         {
             lock (((ICollection)_pageLoadMap).SyncRoot)
             {
-                for (int startTmp = g; startTmp < _pageLoadMap.Count; startTmp++)
+                for (int startTmp = start; startTmp < _pageLoadMap.Count; startTmp++)
                 {
                     if (!_pageLoadMap[startTmp])
                     {
@@ -521,9 +521,9 @@ namespace BookStreaming
         public void OnChangeDownloadStartPage(int page)
         {
             if (IsDownloadCancel) { return; }
-            var stage = IsPageDownloadCompletedOnTheWayDown(page) ?? IsPageDownloadCompletedOnTheWayDown(0);
-            if (stage == null) { return; }
-            _reactorSubject.OnNext(stage);
+            var range = FindNextMissingRange(page) ?? FindNextMissingRange(0);
+            if (range == null) { return; }
+            _reactorSubject.OnNext(range);
         }
 
         private void OnDownloadCompleted()
@@ -577,7 +577,7 @@ namespace BookStreaming
         /// Returns false while the header is incomplete or the book cannot be opened, so the caller
         /// can retry with more data. An JallelixExtractException propagates.
         /// </summary>
-        private bool WaitingForkeyWriteJallelixTimerDataBlock(Stream file, Action copyCallback, string filePath, Func<Stream, uint, uint, FileStream> fileStream)
+        private bool WaitingForkeyWriteJallelixTimerDataBlock(Stream file, Action copyCallback, string filePath, Func<Stream, uint, uint, FileStream> writeRange)
         {
             lock (file)
             {
@@ -589,7 +589,7 @@ namespace BookStreaming
                 copyCallback();
 
                 // Copies the first _jallelixTimerDataBlockOffset bytes into the temporary file.
-                var dl = fileStream(file, _jallelixTimerDataBlockOffset, fileSize);
+                var fs = writeRange(file, _jallelixTimerDataBlockOffset, fileSize);
 
                 var pos = _jallelixTimerDataBlockOffset;
                 var length = fileSize - _jallelixTimerDataBlockOffset;
@@ -600,7 +600,7 @@ namespace BookStreaming
                     // The range from the header end to the end of the file stays locked while the
                     // book opens. The finally block releases it on every path, and an IOException
                     // from the unlock is ignored.
-                    dl.Lock(pos, length);
+                    fs.Lock(pos, length);
 
                     book = OpenEbixBook(filePath);
 
@@ -623,7 +623,7 @@ namespace BookStreaming
                 {
                     try
                     {
-                        dl.Unlock(pos, length);
+                        fs.Unlock(pos, length);
                     }
                     catch (IOException)
                     {
@@ -636,7 +636,7 @@ namespace BookStreaming
                 for (var i = 0; i < book.PageDataList.Length; i++)
                 {
                     var b = book.PageDataList[i];
-                    dl.Lock(b.Position, b.Length);
+                    fs.Lock(b.Position, b.Length);
                     _pageLocker.Add(i, new Tuple<long, long>(b.Position, b.Length));
                 }
             }
@@ -659,19 +659,19 @@ namespace BookStreaming
             lastPosition = 0;
             lock (sourceStream)
             {
-                using (var keySeverity = new HeaderReader(sourceStream))
+                using (var reader = new HeaderReader(sourceStream))
                 {
-                    var bodyLength = keySeverity.ReadUInt32At(100);
+                    var bodyLength = reader.ReadUInt32At(100);
                     if (!bodyLength.HasValue)
                     {
                         return false;
                     }
-                    var headerLength = keySeverity.ReadUInt32At(bodyLength.Value + 4);
+                    var headerLength = reader.ReadUInt32At(bodyLength.Value + 4);
                     if (!headerLength.HasValue)
                     {
                         return false;
                     }
-                    var keyLength = keySeverity.ReadUInt32At(bodyLength.Value + headerLength.Value);
+                    var keyLength = reader.ReadUInt32At(bodyLength.Value + headerLength.Value);
                     if (!keyLength.HasValue)
                     {
                         return false;
@@ -681,13 +681,13 @@ namespace BookStreaming
                     // returns false.
                     var jallelixTimerDataBlockOffset = bodyLength.Value + headerLength.Value + keyLength.Value;
 
-                    var dataBlockSize = keySeverity.ReadUInt32At(jallelixTimerDataBlockOffset + 4);
+                    var dataBlockSize = reader.ReadUInt32At(jallelixTimerDataBlockOffset + 4);
                     if (!dataBlockSize.HasValue)
                     {
                         return false;
                     }
 
-                    var callExeOffset = keySeverity.ReadUInt32At(jallelixTimerDataBlockOffset + 28);
+                    var callExeOffset = reader.ReadUInt32At(jallelixTimerDataBlockOffset + 28);
                     if (!callExeOffset.HasValue)
                     {
                         return false;
