@@ -41,8 +41,7 @@ namespace BookStreaming
 			lock (((ICollection)this.page_loaded).SyncRoot)
 			{
 				// Returns a copy, so callers can read it after the lock is released.
-				bool[] data = this.page_loaded.ToArray();
-				return data;
+				return this.page_loaded.ToArray();
 			}
 		}
 
@@ -215,20 +214,20 @@ namespace BookStreaming
 
 			// True only when at least one page in start..end is not loaded yet. Data for pages
 			// already marked is not written again.
-			var ssp = false;
+			var hasUnloadedPage = false;
 			lock (((ICollection)this.page_loaded).SyncRoot)
 			{
 				for (var i = start; i <= end; i++)
 				{
 					if (!this.page_loaded[i])
 					{
-						ssp = true;
+						hasUnloadedPage = true;
 					}
 				}
 			}
 
 			var write_size = 0;
-			if (ssp)
+			if (hasUnloadedPage)
 			{
 				// Locks are always taken buffer first, then file_store.
 				lock (buffer)
@@ -476,12 +475,12 @@ namespace BookStreaming
 				return;
 			}
 
-			var e = this.FindNextMissingRange(page);
-			if (e == null)
+			var range = this.FindNextMissingRange(page);
+			if (range == null)
 			{
 				return;
 			}
-			this.t_subject.OnNext(e);
+			this.t_subject.OnNext(range);
 		}
 
 		private void NotifyCompleted()
