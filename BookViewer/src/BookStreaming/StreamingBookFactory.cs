@@ -53,24 +53,24 @@ namespace BookStreaming
 
 		public override IBook CreateInstanceForFaceImage(string filePath)
 		{
-			var bb = new XmdfBook(filePath, false, true, null);
+			var book = new XmdfBook(filePath, false, true, null);
 			// When the header cannot be loaded, the book is disposed and the caller gets null.
-			if (bb.LoadBookHeader())
+			if (book.LoadBookHeader())
 			{
-				return bb;
+				return book;
 			}
 
-			bb.Dispose();
+			book.Dispose();
 			return null;
 		}
 
 		public override IBook CreateInstance(string filePath, XmdfProperty xmdfParam = null)
 		{
-			var bb = new XmdfBook(filePath, true, false, xmdfParam);
-			this.xmdfTypeCode = bb.GetPageCountValue();
-			this.supportsStreaming = bb.yu;
-			this.bookCount = bb.yv;
-			return bb;
+			var book = new XmdfBook(filePath, true, false, xmdfParam);
+			this.xmdfTypeCode = book.GetPageCountValue();
+			this.supportsStreaming = book.yu;
+			this.bookCount = book.yv;
+			return book;
 		}
 
 		public override bool IsXmdfBook
@@ -88,9 +88,9 @@ namespace BookStreaming
 
 		public override Form CreateDetailDialog(string filePath)
 		{
-			var vic = new BookInfoDialog();
-			vic.LoadBookInfo(filePath);
-			return vic;
+			var form = new BookInfoDialog();
+			form.LoadBookInfo(filePath);
+			return form;
 		}
 
 		#region JallelixPlat削減

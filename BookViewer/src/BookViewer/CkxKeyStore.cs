@@ -17,9 +17,9 @@ namespace BookViewer
     /// </summary>
     internal class CkxKeyStore : IKeyStore, IKeyStoreByPath
     {
-        public void StoreKey(BookId bookId, IKeyRepresentation setter)
+        public void StoreKey(BookId bookId, IKeyRepresentation keyRepr)
         {
-            ((IKeyStoreByPath)this).StoreKey(bookId.ToString(), setter);
+            ((IKeyStoreByPath)this).StoreKey(bookId.ToString(), keyRepr);
         }
 
         public IKeyRepresentation GetKey(BookId bookId)
@@ -35,18 +35,18 @@ namespace BookViewer
         /// <summary>
         /// Details are not kept by this store.
         /// </summary>
-        public void StoreKeyDetails(BookId bookId, string serverPlace, string modalPlace)
+        public void StoreKeyDetails(BookId bookId, string xmdfKey, string iSeriesEncKey)
         {
         }
-        private static HexKeyRepresentation ReadInternal(String dir)
+        private static HexKeyRepresentation ReadInternal(String path)
         {
-            return new HexKeyRepresentation(File.ReadAllText(dir, System.Text.Encoding.UTF8));
+            return new HexKeyRepresentation(File.ReadAllText(path, System.Text.Encoding.UTF8));
         }
 
-        void IKeyStoreByPath.StoreKey(String bookId, IKeyRepresentation setter)
+        void IKeyStoreByPath.StoreKey(String bookId, IKeyRepresentation keyRepr)
         {
             // Only hex keys are accepted, because the file body is the hex text itself.
-            if (!(setter is HexKeyRepresentation))
+            if (!(keyRepr is HexKeyRepresentation))
                 throw new ArgumentException("key");
             var outTarget = LordaDor.Factory.GetFactory<SecondaryBookFactory>().GetKeyFolder();
             // When the folder is missing the key is silently not stored, and the folder is not
@@ -54,7 +54,7 @@ namespace BookViewer
             if (!Directory.Exists(outTarget))
                 return;
             var outPath = Path.Combine(outTarget, bookId + ".ckx");
-            var body = ((HexKeyRepresentation)setter).GetHexText();
+            var body = ((HexKeyRepresentation)keyRepr).GetHexText();
             // An existing key file is overwritten.
             File.WriteAllText(outPath, body);
         }
