@@ -115,7 +115,7 @@ namespace BookViewer
 				Logger.WriteLine("(ASP)Begin Info Commit To Server");
 
 				//コマンド発行用URI
-				var commandUri = (string)null;
+				string commandUri = null;
 				//Web-API使用
 				if (this.__do_command)
 				{
@@ -161,7 +161,7 @@ namespace BookViewer
 				Logger.WriteLine("(ASP)Begin Download Commit To Server");
 
 				//コマンド発行用URI
-				var commandUri = (string)null;
+				string commandUri = null;
 				//Web-API使用
 				if (this.__do_command)
 				{
