@@ -68,8 +68,8 @@ namespace BookStreaming
 		{
 			var book = new XmdfBook(filePath, true, false, xmdfParam);
 			this.xmdfTypeCode = book.GetPageCountValue();
-			this.supportsStreaming = book.yu;
-			this.bookCount = book.yv;
+			this.supportsStreaming = book.SupportsStreaming;
+			this.bookCount = book.BookCount;
 			return book;
 		}
 

@@ -57,11 +57,11 @@ namespace BookViewer
     {
         /// <summary>
         /// Streaming support and book count, read by StreamingBookFactory.CreateInstance. It builds
-        /// plain XmdfBooks, so yu is false there; the factory contract (BookStreaming.BookFactoryBase)
-        /// fixes the book count at 0, and nothing raises yv.
+        /// plain XmdfBooks, so SupportsStreaming is false there; the factory contract (BookStreaming.BookFactoryBase)
+        /// fixes the book count at 0, and nothing raises BookCount.
         /// </summary>
-        internal bool yu => this is IBookStreaming;
-        internal int yv;
+        internal bool SupportsStreaming => this is IBookStreaming;
+        internal int BookCount;
     }
 }
 
