@@ -56,7 +56,7 @@ namespace LordaDor
 
         private static IFactory GetFormatFromFileName(string fileName, List<BookFactoryBase> formats, bool allowNull, string itemId)
         {
-            FindApropriateFormat @find = new FindApropriateFormat();
+            FindApropriateFormat formatFinder = new FindApropriateFormat();
             IFactory ret = null;
 
             //明示的に固有id指定があったらそれを優先的に取りに行く.
@@ -79,19 +79,19 @@ namespace LordaDor
 
             // Path.GetExtension keeps the leading dot, returns null for a null path and empty when
             // there is no extension.
-            @find.extension = Path.GetExtension(fileName);
+            formatFinder.extension = Path.GetExtension(fileName);
 
-            if (!string.IsNullOrEmpty(@find.extension))
+            if (!string.IsNullOrEmpty(formatFinder.extension))
             {
                 // The first registered match wins, so registration order in LoadFactoryPri settles
                 // ties.
-                ret = formats.FirstOrDefault(@find.MatchesExtension);
+                ret = formats.FirstOrDefault(formatFinder.MatchesExtension);
             }
 
             if (ret == null)
             {
                 // Logged only when fileName was non-null.
-                if (@find.extension != null) Logger.WriteLine("unavailable file type. " + fileName);
+                if (formatFinder.extension != null) Logger.WriteLine("unavailable file type. " + fileName);
 
                 // Fallback to the first format in the list. For an assembly-filtered list with no
                 // entries this throws.
@@ -124,12 +124,12 @@ namespace LordaDor
 
         private static IFactory GetFormatFromAssembly(Assembly assembly, string fileName, bool allowNull, string itemId)
         {
-            FindApropriateFormatForAssembly @fina = new FindApropriateFormatForAssembly();
-            @fina.assembly = assembly;
+            FindApropriateFormatForAssembly assemblyFinder = new FindApropriateFormatForAssembly();
+            assemblyFinder.assembly = assembly;
 
             // The fallback and first-match rules apply only to plugins whose type is defined in
             // the given assembly.
-            return GetFormatFromFileName(fileName, _plugins.Where(@fina.IsFromAssembly).ToList(), allowNull, itemId);
+            return GetFormatFromFileName(fileName, _plugins.Where(assemblyFinder.IsFromAssembly).ToList(), allowNull, itemId);
         }
 
         private class FindApropriateFormatForAssembly
@@ -151,18 +151,18 @@ namespace LordaDor
 
         static IFileStructure GetFileStructurePri(string fileName, bool allowNull = false)
         {
-            FindApropariateFileStructure @fins = new FindApropariateFileStructure();
-            @fins.masterExtension = Path.GetExtension(fileName);
+            FindApropariateFileStructure structureFinder = new FindApropariateFileStructure();
+            structureFinder.masterExtension = Path.GetExtension(fileName);
 
             IFileStructure ret = null;
-            if (!string.IsNullOrEmpty(@fins.masterExtension))
+            if (!string.IsNullOrEmpty(structureFinder.masterExtension))
             {
-                ret = _fileStructures.FirstOrDefault(@fins.MatchesMasterExtension);
+                ret = _fileStructures.FirstOrDefault(structureFinder.MatchesMasterExtension);
             }
 
             if (ret == null)
             {
-                if (@fins.masterExtension != null) Logger.WriteLine("unavailable file type. " + fileName);
+                if (structureFinder.masterExtension != null) Logger.WriteLine("unavailable file type. " + fileName);
 
                 // FirstOrDefault here returns null when nothing is registered, unlike the factory
                 // path, which throws.
