@@ -614,7 +614,7 @@ namespace BookViewer
         internal static string GetMinorVersionTag(JallelixContainerVersion version)
         {
             // Only Version100Minor500 carries a minor tag.
-            return version == JallelixContainerVersion.Version100Minor500 ? "MINOR500" : string.Empty;
+            return version == JallelixContainerVersion.Version100Minor500 ? BookVersionInfo.VersionTag : string.Empty;
         }
 
         internal static JallelixContainerVersion ParseVersion(string version, string minorVersion)
@@ -622,7 +622,7 @@ namespace BookViewer
             // Matching is exact and case-sensitive. "HVQBOOK1.00" with any minor tag other than
             // "MINOR500" counts as Version100.
             if (version == versionStrings[JallelixContainerVersion.Version100])
-                return minorVersion == "MINOR500" ? JallelixContainerVersion.Version100Minor500 : JallelixContainerVersion.Version100;
+                return minorVersion == BookVersionInfo.VersionTag ? JallelixContainerVersion.Version100Minor500 : JallelixContainerVersion.Version100;
 
             if (version == versionStrings[JallelixContainerVersion.Version200])
                 return JallelixContainerVersion.Version200;
